@@ -1,0 +1,83 @@
+using System.Buffers.Binary;
+using System.Security.Cryptography;
+using System.IO;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace MemoLex.Services;
+
+internal static class StubbornWordCache
+{
+    private const long MaxCacheBytes = 32 * 1024 * 1024;
+
+    internal static StubbornWordList? Load(string profile, string accountId)
+    {
+        try
+        {
+            using var stream = File.OpenRead(PathFor(profile, accountId));
+            // An empty file or one above 32 MB is rejected before any parsing.
+            if (stream.Length is < 1 or > MaxCacheBytes)
+            {
+                return null;
+            }
+            var snapshot = JsonSerializer.Deserialize<StubbornWordList>(stream);
+            // A snapshot is discarded whole if Total is below the word count, or if any spelling
+            // is empty, longer than 100 characters, or contains control characters.
+            return snapshot?.Words is { } words && snapshot.Total >= words.Count
+                && words.All(word => word is { Spelling.Length: > 0 and <= 100 } && !word.Spelling.Any(char.IsControl))
+                ? snapshot : null;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+    }
+
+    internal static void Save(string profile, string accountId, StubbornWordList snapshot)
+    {
+        string path = PathFor(profile, accountId);
+        // Writing to a uniquely named temporary file and then moving it over the target means
+        // readers never see a half-written file.
+        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            Directory.CreateDirectory(profile);
+            using (var stream = File.Create(temporary))
+            {
+                JsonSerializer.Serialize(stream, snapshot);
+            }
+            File.Move(temporary, path, true);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+        finally
+        {
+            // After a successful move this delete finds no file and does nothing; after a failure
+            // it removes the leftover temporary file.
+            DeleteFile(temporary);
+        }
+    }
+
+    internal static void Remove(string profile, string accountId) => DeleteFile(PathFor(profile, accountId));
+
+    private static string PathFor(string profile, string accountId)
+    {
+        // The account id is hashed, so the file name is a fixed 64 hex characters whatever the id
+        // contains.
+        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(accountId)));
+        return Path.Combine(profile, "stubborn-" + hash + ".json");
+    }
+
+    private static void DeleteFile(string path)
+    {
+        try
+        {
+            File.Delete(path);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+}
