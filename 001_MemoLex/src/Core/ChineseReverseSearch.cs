@@ -472,3 +472,21 @@ public sealed class ChineseReverseSearch : IDisposable
     private sealed record Sense(string Text, string Normalized, string Literal, bool Specialist, int Order, string Pos);
     public void Dispose() => _postings?.Dispose();
 }
+
+/// <summary>
+/// One English headword found for a Chinese query. Meaning is the row's own translation; Sense is
+/// the line that matched and Reason says how (完全匹配, 释义匹配, 近义表达 or 词网同义).
+/// </summary>
+public sealed record ChineseSearchResult(string Word, string Meaning, string Sense, string Reason, double Score)
+{
+    public bool IsExactMatch { get; init; }
+
+    /// <summary>"local-brief" for the curated short definitions, otherwise "ecdict".</summary>
+    public string Source { get; init; } = "ecdict";
+
+    /// <summary>Curated short definitions rank above the general ones on an equal match.</summary>
+    public bool IsPreferredSource => Source == "local-brief";
+}
+
+/// <summary>The shown results of a query; Total counts every result that passed the filters.</summary>
+public sealed record ChineseSearchPage(string Query, ChineseSearchResult[] Items, int Total);

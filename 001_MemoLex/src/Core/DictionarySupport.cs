@@ -55,7 +55,7 @@ public sealed class DictionaryEntry
     /// lookahead rejects a word that only begins with a label, such as "nation".
     /// </summary>
     internal static bool IsPartOfSpeechLabel(string word) => ListPartOfSpeech.IsMatch(word + ".");
-    internal static (string PartOfSpeech, string Gloss) SplitDisplaySense(string line)
+    internal static (string Pos, string Definition) SplitDisplaySense(string line)
     {
         var match = ListPartOfSpeech.Match(line);
         // When no label matches, the match length is 0, so the label is empty and the whole
@@ -508,5 +508,3 @@ public sealed class LocalDictionary(string? directory = null) : IDisposable
 
     public void Dispose() => _data?.Dispose();
 }
-
-public sealed record MnemonicPart(string Form, string Meaning, string Role = "词根", IReadOnlyList<string>? Examples = null, string? FocusExplanation = null);

@@ -76,7 +76,7 @@ public sealed class MistakeBookStore
                     Word: item.Word.Trim(),
                     Sentence: item.ContextSentence!.Trim(),
                     Translation: item.ContextTranslation?.Trim() ?? "",
-                    ArticleTitle: "例句错题");
+                    Source: "例句错题");
             }
             // This is reached only when the mistake has no sentence snapshot, because any snapshot
             // is already resolved by synthesis above. It takes the first saved sentence for the

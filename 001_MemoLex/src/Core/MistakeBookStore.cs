@@ -9,12 +9,12 @@ public sealed record MistakeBookItem(
     int WrongCount,
     int RightCount,
     string LastReason = "拼写错误",
-    string LastWrongInput = null,
-    string ContextSentence = null,
-    string ContextTranslation = null,
+    string? LastWrongInput = null,
+    string? ContextSentence = null,
+    string? ContextTranslation = null,
     DateTimeOffset FirstWrongAt = default,
     DateTimeOffset UpdatedAt = default,
-    string Category = null,
-    string ContextItemId = null);
+    string? Category = null,
+    string? ContextItemId = null);
 
 public sealed record MistakeRightResult(bool WasInBook, int RemainingWeight, bool Removed);

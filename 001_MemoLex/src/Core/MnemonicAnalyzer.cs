@@ -60,7 +60,7 @@ namespace MemoLex.Core
     /// </summary>
     public sealed record MnemonicBreakdown
     {
-        public MnemonicBreakdown(IReadOnlyList<MnemonicPart> Parts, string Explanation, string Word)
+        public MnemonicBreakdown(IReadOnlyList<MnemonicPart> Parts, string Explanation, string? Word)
         {
             // Record equality compares this list by reference, so two breakdowns whose parts match
             // but sit in different list instances are not equal.
@@ -76,7 +76,7 @@ namespace MemoLex.Core
         public string Explanation { get; init; }
 
         /// <summary>原始英文单词。</summary>
-        public string Word { get; init; }
+        public string? Word { get; init; }
     }
 
     /// <summary>

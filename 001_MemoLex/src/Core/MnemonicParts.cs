@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-using MemoLex.Serialization;
-using MemoLex.Views;
 
 namespace MemoLex.Core;
 
@@ -1126,16 +1124,3 @@ public static partial class MnemonicParts
     }
 }
 
-/// <summary>
-/// One part of a formula line with its role, examples and guide hints.
-/// </summary>
-public readonly record struct MnemonicPart(
-    string Form,
-    string Meaning,
-    string Role,
-    IReadOnlyList<string> Examples,
-    string? Focus = null,
-    string? BeginnerTip = null,
-    string? AffixId = null,
-    string? VariantLine = null,
-    string? RoleTip = null);

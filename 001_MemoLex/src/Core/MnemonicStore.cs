@@ -239,7 +239,7 @@ public sealed partial class MnemonicStore
         {
             var type = MnemonicTypes.Normalize(note.NoteType);
             if (type is not ("词根词缀" or "派生")) continue;
-            foreach (var breakdown in MnemonicParts.Parse(word, note.NoteType, note.Text, primaryForm: null, primaryPos))
+            foreach (var breakdown in MnemonicParts.Parse(word, note.NoteType, note.Text, wordPrimaryPos: primaryPos))
             {
                 if (breakdown.Parts.Any(p => normalizedKeys.Contains(MnemonicParts.NormalizeFormKey(p.Form))))
                     return breakdown;
@@ -342,6 +342,52 @@ public sealed partial class MnemonicStore
 
     /// <summary>在后台线程加载本地助记，避免阻塞 UI 线程。</summary>
     public Task LoadAsync() => Task.Run(LoadFromDisk);
+
+    /// <summary>
+    /// Reads the bundled notes and the user file. A user file that cannot be read is left as it is
+    /// on disk and blocks every save, so a later save cannot overwrite the notes it still holds.
+    /// </summary>
+    private void LoadFromDisk()
+    {
+        var bundled = File.Exists(_bundledPath)
+            ? Read(_bundledPath, out _)
+            : new Dictionary<string, StoredMnemonic[]>(StringComparer.OrdinalIgnoreCase);
+        var saved = new Dictionary<string, StoredMnemonic[]>(StringComparer.OrdinalIgnoreCase);
+        var updatedTypes = false;
+        var writeBlocked = false;
+        string? warning = null;
+        try
+        {
+            if (File.Exists(_userPath)) saved = Read(_userPath, out updatedTypes);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
+        {
+            writeBlocked = true;
+            warning = "本地助记文件无法读取，已暂停保存以保护原文件。";
+        }
+        lock (_gate)
+        {
+            _bundled = bundled;
+            _saved = saved;
+            _morphemeIndex = null;
+            _writeBlocked = writeBlocked;
+            LoadWarning = warning;
+            if (!writeBlocked)
+            {
+                MigrateGeneratedNotes();
+                // Old type names were normalised on read; the file is rewritten so it holds them too.
+                if (updatedTypes)
+                {
+                    try { Write(_saved); }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    {
+                        LoadWarning = "助记类型已更新，但本地文件暂未写回。";
+                    }
+                }
+            }
+            _loaded = true;
+        }
+    }
 
     /// <summary>释义修订只迁移来源可证明的旧生成内容；用户自己的释义不含新版哈希，必须永不改写。</summary>
     private void MigrateGeneratedNotes()

@@ -6,4 +6,4 @@ public sealed record SynonymUsageNote(string Word, string UsageDirection, string
 /// <summary>
 /// Record equality compares the Members array by reference, not by element.
 /// </summary>
-public sealed record SynonymUsageGroup(string SharedMeaning, string DifferenceAxis, SynonymUsageNote[] Members);
+public sealed record SynonymUsageGroup(string SharedMeaning, string DifferenceAxis, params SynonymUsageNote[] Members);

@@ -5,6 +5,25 @@ using System.Threading.Tasks;
 
 namespace MemoLex.Core
 {
+    public sealed record RelatedWord(string Word, string Meaning)
+    {
+        public IEnumerable<RelatedSense> Senses => Meaning.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(line =>
+            {
+                var (pos, definition) = DictionaryEntry.SplitDisplaySense(line);
+                return new RelatedSense(pos, definition);
+            });
+    }
+
+    /// <summary>One meaning line of a related word: its part-of-speech label and its gloss.</summary>
+    public sealed record RelatedSense(string Pos, string Definition);
+
+    public sealed record WordRelations(
+        IReadOnlyList<RelatedWord> Synonyms,
+        IReadOnlyList<RelatedWord> Similar,
+        IReadOnlyList<RelatedWord> Derivatives,
+        IReadOnlyList<RelatedWord> Phrases);
+
     /// <summary>词语的近义关系与词源构件。这是参考资料，不参与记忆调度。</summary>
     public sealed class RelatedWords : IDisposable
     {

@@ -29,12 +29,12 @@ public sealed record RootAffixEntry(
 /// <summary>UI-ready question card for the Root &amp; Affix drill surface.</summary>
 public sealed record RootAffixQuizQuestion(
     string Prompt,
-    string BadgeForm,
-    string BadgeRole,
+    string Answer,
+    string FamilyKey,
     IReadOnlyList<string> Options,
     int CorrectIndex,
     string Explanation,
-    IReadOnlyList<string> RelatedWords);
+    IReadOnlyList<string> FamilyWords);
 
 /// <summary>
 /// Filtered guide-row view-model consumed by the Root &amp; Affix overlay.

@@ -1354,7 +1354,8 @@ public static class RootAffixGuide
             var preview = store.FindMorphemeFamily(
                 entry.PrimaryKey,
                 entry.Meaning,
-                maxResults: 10,
+                excludeWord: "",
+                maxCount: 10,
                 lookupMeaning: lookupMeaning);
             var count = store.CountMorphemeFamily(entry.PrimaryKey, entry.Meaning);
             // Practice is offered only when the store counts at least two family words. The

@@ -4,6 +4,12 @@ using System.Text.Json;
 namespace MemoLex.Core;
 
 /// <summary>
+/// Explains likely real-word spelling mistakes without marking every word-level lexical choice as a mistake.
+/// </summary>
+public sealed record SpellingMistakeAnalysis(string PatternKey, string Kind, string ContextMask,
+    string Question, string CorrectOption, string WrongOption, string Explanation);
+
+/// <summary>
 /// One observed misspelling and its targeted micro-drill.
 /// </summary>
 public sealed record SpellingMistakeRecord(
@@ -389,6 +395,45 @@ public sealed class SpellingMistakeStore
                 .OrderByDescending(r => r.MistakeCount)
                 .ThenByDescending(r => r.UpdatedAt)
                 .ToArray();
+        }
+    }
+
+    /// <summary>Number of words that still have an unmastered drill.</summary>
+    public int ActiveCount
+    {
+        get
+        {
+            lock (_gate)
+            {
+                EnsureLoaded();
+                return _records.Values.Count(r => r.CleanStreak < MasteredCleanStreak);
+            }
+        }
+    }
+
+    /// <summary>Size of the ledger file on disk; a missing or unreadable file reports 0.</summary>
+    public long FileSizeBytes
+    {
+        get
+        {
+            lock (_gate)
+            {
+                try { return File.Exists(_path) ? new FileInfo(_path).Length : 0L; }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return 0L; }
+            }
+        }
+    }
+
+    /// <summary>Forgets every recorded mistake and deletes the ledger file.</summary>
+    public void Clear()
+    {
+        lock (_gate)
+        {
+            // Loading first sets _loaded, so a file whose deletion fails is not read back later.
+            EnsureLoaded();
+            _records.Clear();
+            try { if (File.Exists(_path)) File.Delete(_path); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
     }
 

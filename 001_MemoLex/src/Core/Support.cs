@@ -116,6 +116,10 @@ public sealed class Preferences
     public string StubbornSort { get; set; } = "review";
     public bool StubbornAlphabetDescending { get; set; }
     public bool HideStubbornMeanings { get; set; }
+    // Clicking a word in the stubborn list reads it aloud; no setting turns this off yet.
+    public bool StubbornReadAloud { get; set; } = true;
+    // Off until the user turns it on with the recall toggle.
+    public bool RecallModeEnabled { get; set; }
     public Dictionary<string, List<string>> ConfirmedLearnedWords { get; set; } = new();
 
     // Hover lookup

@@ -738,7 +738,7 @@ namespace MemoLex.Core
         /// when either word is blank, when the target is not in the bank, or when no group of the
         /// target also holds the candidate.
         /// </summary>
-        public static (SynonymUsageGroup Group, SynonymUsageNote Click, SynonymUsageNote Candidate)? FindPair(
+        public static (SynonymUsageGroup Group, SynonymUsageNote Target, SynonymUsageNote Candidate)? FindPair(
             string targetWord,
             string candidateWord)
         {
