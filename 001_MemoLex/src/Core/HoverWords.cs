@@ -15,7 +15,8 @@ static partial class HoverWords
             .Select(match => new AccessibleSpan(
                 match.Index,
                 match.Length,
-                Normalize(match.Value)!,
+                // Normalize accepts Latin words only, so a Chinese run keeps its own text.
+                Normalize(match.Value) ?? match.Value,
                 match.Value.Any(c =>
                     c is >= '\u3400' and <= '\u9fff')))
             .ToArray();
