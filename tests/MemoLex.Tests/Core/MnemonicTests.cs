@@ -25,6 +25,25 @@ public class MnemonicTests
     };
 
     [Fact]
+    public async Task ShippedBundleGivesNotesAndRootFamilies()
+    {
+        using var temp = new TempFolder();
+        var store = new MnemonicStore(temp.File("mnemonics.user.json"));
+        await store.LoadAsync();
+        Assert.Equal(20, store.BundledCount);
+        Assert.Equal(["联想", "固定搭配"], store.Get("TASTE").Select(note => note.NoteType));
+
+        var family = store.FindMorphemeFamily("spect", "看", "inspect", word => "释义 " + word);
+        Assert.Equal(["expect", "respect"], family.Select(member => member.Word).Order());
+        Assert.All(family, member => Assert.StartsWith("释义 ", member.Meaning));
+        var guide = RootAffixGuide.BuildGuideItems(store, word => word, "spect");
+        var spect = Assert.Single(guide, item => item.Entry.PrimaryKey == "spect");
+        Assert.Equal(3, spect.FamilyCount);
+        Assert.True(spect.CanPractice);
+        Assert.False(File.Exists(temp.File("mnemonics.user.json")));
+    }
+
+    [Fact]
     public async Task UserNotesOverBundledNotesSurviveAReload()
     {
         using var temp = new TempFolder();
