@@ -136,7 +136,7 @@ internal static class MnemonicEditor
             previewWrap.Children.Clear();
             if (!isCompound) { previewCard.Visibility = Visibility.Collapsed; return; }
             // Runs on every keystroke and every type change.
-            var analysis = MnemonicParts.Analyze(word, selectedType!, text.Text ?? "", primaryPos: primaryPos);
+            var analysis = MnemonicParts.Analyze(word, selectedType!, text.Text ?? "", wordPrimaryPos: primaryPos);
             if (analysis.Breakdowns.Count == 0)
             {
                 var empty = InputDialog.Text("拆解预览：写成「re-（再次）＋view（看）→回头再看」即可实时预览彩色词根积木", true);
