@@ -35,7 +35,7 @@ internal sealed class BaiduPronunciationClient : IDisposable
         cancellationToken.ThrowIfCancellationRequested();
         string text = ExampleText.NormalizeLookup(spelling).Trim();
         if (!Headword.IsMatch(text)) return null;
-        string lan = accent == EnglishAccent.BritishRP ? "uk" : "en";
+        string lan = accent == EnglishAccent.British ? "uk" : "en";
         string url = $"{Endpoint}?lan={lan}&text={Uri.EscapeDataString(text)}&spd=3&source=web";
         try
         {

@@ -99,6 +99,41 @@ public sealed partial class MaiMemoClient : IDisposable
         return valid;
     }
 
+    /// <summary>
+    /// Asks the service once whether the token is still accepted: true when it is, false when it
+    /// is refused, null when the answer is unknown (network failure, timeout, 429 or a server
+    /// error). It runs while SendAsync holds the request gate, so it sends directly instead of
+    /// through SendAsync, keeping only the request spacing.
+    /// </summary>
+    private async Task<bool?> VerifyCredentialAsync(
+        string token, string credential, CancellationToken cancellation)
+    {
+        if (TokenStore.Fingerprint(token) != credential) return null;
+        var delay = _minimumRequestInterval - Stopwatch.GetElapsedTime(_lastRequest);
+        if (_lastRequest != 0 && delay > TimeSpan.Zero)
+            await Task.Delay(delay, cancellation);
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        timeout.CancelAfter(TimeSpan.FromSeconds(10));
+        using var request = new HttpRequestMessage(HttpMethod.Get, "vocabulary?spelling=hello");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        try
+        {
+            _lastRequest = Stopwatch.GetTimestamp();
+            using var response = await _http.SendAsync(request, timeout.Token);
+            if (response.StatusCode == HttpStatusCode.Unauthorized) return false;
+            if (!response.IsSuccessStatusCode) return null;
+            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(timeout.Token));
+            var root = document.RootElement;
+            // A 200 answer with success false is judged by the same categories as SendAsync.
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("success", out var success)
+                && success.ValueKind == JsonValueKind.False)
+                return SafeApiError(root).StatusCode == HttpStatusCode.Unauthorized ? false : null;
+            return true;
+        }
+        catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { return null; }
+        catch (Exception exception) when (exception is HttpRequestException or IOException or JsonException) { return null; }
+    }
+
     internal event Action<string, bool>? AuthenticationResult;
 
     private void ReportAuthentication(string token, bool accepted)
@@ -401,6 +436,94 @@ public sealed partial class MaiMemoClient : IDisposable
         finally { _writeGate.Release(); }
     }
 
+    /// <summary>
+    /// Deletes a whole notepad. The service must echo it back as DELETED, or the result is
+    /// reported as unconfirmed.
+    /// </summary>
+    public async Task DeleteNotepadAsync(
+        CloudNotepad notepad, CancellationToken cancellationToken = default)
+    {
+        using var accountScope = BeginAccountOperation();
+        ArgumentNullException.ThrowIfNull(notepad);
+        EnsureEditable(notepad);
+        await _writeGate.WaitAsync(cancellationToken);
+        try
+        {
+            var data = await SendAsync(
+                HttpMethod.Delete, "notepads/" + Uri.EscapeDataString(notepad.Id), null, cancellationToken);
+            if (!AcceptDeleted(data, notepad))
+                throw new MaiMemoException("暂时无法确认云词本是否已删除，请刷新列表查看。");
+        }
+        finally { _writeGate.Release(); }
+    }
+
+    /// <summary>
+    /// Creates a phrase (example sentence) for the word, or updates phraseId. Missing fields in
+    /// the echo fall back to what was sent.
+    /// </summary>
+    public async Task<MemoPhrase> SavePhraseAsync(
+        string vocId, string? phraseId, string sentence, string? translation,
+        IReadOnlyList<string>? tags, string? source, CancellationToken cancellationToken = default)
+    {
+        using var accountScope = BeginAccountOperation();
+        sentence = (sentence ?? "").Trim();
+        translation = (translation ?? "").Trim();
+        source = (source ?? "").Trim();
+        phraseId = string.IsNullOrWhiteSpace(phraseId) ? null : phraseId;
+        var tagList = (tags ?? []).Select(tag => tag.Trim()).Where(tag => tag.Length > 0)
+            .Distinct(StringComparer.Ordinal).ToArray();
+        if (sentence.Length is < 1 or > 2000 || translation.Length > 2000 || source.Length > 100
+            || string.IsNullOrWhiteSpace(vocId))
+            throw new ArgumentException("请填写有效的例句（1–2000 个字符）。");
+        await _writeGate.WaitAsync(cancellationToken);
+        try
+        {
+            // As with notes, a create carries voc_id and an update addresses the phrase in the path.
+            object payload = phraseId is null
+                ? new { phrase = new { voc_id = vocId, phrase = sentence, interpretation = translation, tags = tagList, origin = source } }
+                : new { phrase = new { phrase = sentence, interpretation = translation, tags = tagList, origin = source } };
+            var data = await SendAsync(HttpMethod.Post,
+                phraseId is null ? "phrases" : "phrases/" + Uri.EscapeDataString(phraseId),
+                payload, cancellationToken);
+            if (!data.TryGetProperty("phrase", out var phrase)
+                || Text(phrase, "id") is not { Length: > 0 } savedId
+                || (phraseId is not null && savedId != phraseId))
+                throw new MaiMemoException("暂时无法确认例句是否保存成功，请重新查词查看。");
+            if (Text(phrase, "status") == "DELETED")
+                throw new MaiMemoException("这条云端例句已删除，请重新查词后操作。");
+            return new MemoPhrase(savedId, Text(phrase, "phrase", sentence),
+                Text(phrase, "interpretation", translation), Text(phrase, "origin", source),
+                Text(phrase, "status", "PUBLISHED"),
+                phrase.TryGetProperty("tags", out _) ? Strings(phrase, "tags") : tagList);
+        }
+        finally { _writeGate.Release(); }
+    }
+
+    /// <summary>
+    /// Deletes a phrase. When the service does not echo it as DELETED and the word is known, the
+    /// word's phrases are read back and the phrase counts as deleted once it is gone.
+    /// </summary>
+    public async Task DeletePhraseAsync(
+        string phraseId, string? vocId, CancellationToken cancellationToken = default)
+    {
+        using var accountScope = BeginAccountOperation();
+        if (string.IsNullOrWhiteSpace(phraseId))
+            throw new ArgumentException("无效的云端例句 ID。");
+        await _writeGate.WaitAsync(cancellationToken);
+        try
+        {
+            var data = await SendAsync(
+                HttpMethod.Delete, "phrases/" + Uri.EscapeDataString(phraseId), null, cancellationToken);
+            if (data.TryGetProperty("phrase", out var phrase) && Text(phrase, "id") == phraseId
+                && Text(phrase, "status") == "DELETED")
+                return;
+            if (vocId is not null && (await GetPhrasesAsync(vocId, cancellationToken)).All(item => item.Id != phraseId))
+                return;
+            throw new MaiMemoException("暂时无法确认云端例句是否已删除，请重新查词查看。");
+        }
+        finally { _writeGate.Release(); }
+    }
+
     private static void EnsureEditable(CloudNotepad pad)
     {
         if (pad.Type == "FAVORITE" || pad.Status == "DELETED")
@@ -569,6 +692,7 @@ public sealed partial class MaiMemoClient : IDisposable
                             await RecheckAuthenticationAsync(
                                 token, credential, cancellationToken,
                                 attempt == 0 && retrySafe);
+                            continue;
                         }
                         else if (studyReadLike && !addToToday &&
                             response.StatusCode == HttpStatusCode.Forbidden)
@@ -615,9 +739,12 @@ public sealed partial class MaiMemoClient : IDisposable
                     {
                         var failure = SafeApiError(root);
                         if (failure.StatusCode == HttpStatusCode.Unauthorized)
+                        {
                             await RecheckAuthenticationAsync(
                                 token, credential, cancellationToken,
                                 attempt == 0 && retrySafe);
+                            continue;
+                        }
                         else if (studyReadLike && !addToToday &&
                             failure.StatusCode == HttpStatusCode.Forbidden)
                             await RecheckCredentialAsync(token, credential, cancellationToken);
@@ -1102,7 +1229,12 @@ public sealed partial class MaiMemoClient : IDisposable
         // Fails if the day rolled over during the reads, so progress and items belong to the same
         // day.
         CheckStudyDay(day);
-        return new(day, target, finished, items);
+        // A full page may have cut off either kind, so neither count is exact. A shorter page is
+        // the whole day, and then its finished rows must match the reported progress.
+        var full = items.Count >= StudyBatchLimit;
+        return new(day, target, finished, items,
+            NewTruncated: full, ReviewTruncated: full,
+            SyncMismatch: !full && finished != items.Count(item => item.IsFinished));
     }
 
     public async Task<TodayStudyCandidates> GetTodayCandidatesAsync(

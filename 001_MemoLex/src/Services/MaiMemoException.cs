@@ -32,4 +32,10 @@ public sealed partial class EmptyNotepadException : MaiMemoException
     /// The notepad whose word list was empty.
     /// </summary>
     public CloudNotepad Notepad { get; }
+
+    public EmptyNotepadException(CloudNotepad notepad)
+        : base("这是云词本中的最后一个单词，移除后词本将为空。")
+    {
+        Notepad = notepad;
+    }
 }

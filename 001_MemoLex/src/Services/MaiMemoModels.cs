@@ -33,7 +33,8 @@ public sealed record MemoPhrase(
     string Text,
     string Interpretation,
     string Origin,
-    string Status);
+    string Status,
+    IReadOnlyList<string>? Tags = null);
 
 /// <summary>
 /// 单词本

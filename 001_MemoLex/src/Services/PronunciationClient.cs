@@ -37,6 +37,28 @@ internal sealed partial class PronunciationClient : IDisposable
     private readonly Dictionary<string, byte[]> _sentenceCache = new(StringComparer.Ordinal);
     private readonly Queue<string> _cachedSentences = new();
 
+    /// <summary>
+    /// The number of cached sentences and the bytes of their audio.
+    /// </summary>
+    public int CachedCount
+    {
+        get { lock (_sentenceCache) return _sentenceCache.Count; }
+    }
+
+    public long CachedBytes
+    {
+        get { lock (_sentenceCache) return _sentenceCache.Values.Sum(audio => (long)audio.Length); }
+    }
+
+    public void ClearCache()
+    {
+        lock (_sentenceCache)
+        {
+            _sentenceCache.Clear();
+            _cachedSentences.Clear();
+        }
+    }
+
     public PronunciationClient() : this(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
     {
     }
@@ -59,8 +81,8 @@ internal sealed partial class PronunciationClient : IDisposable
         {
             return null;
         }
-        // BritishIpa maps to the "uk" voice, and every other accent maps to "en".
-        string language = accent == EnglishAccent.BritishIpa ? "uk" : "en";
+        // British maps to the "uk" voice, and every other accent maps to "en".
+        string language = accent == EnglishAccent.British ? "uk" : "en";
         using HttpRequestMessage request = BaiduRequest(normalized, language, 3);
         return await DownloadAudioAsync(request, TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(false);
     }

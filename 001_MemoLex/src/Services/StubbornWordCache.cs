@@ -62,6 +62,44 @@ internal static class StubbornWordCache
 
     internal static void Remove(string profile, string accountId) => DeleteFile(PathFor(profile, accountId));
 
+    /// <summary>
+    /// Counts the cached lists of every account in the profile and their total size in bytes.
+    /// </summary>
+    internal static (int Count, long Bytes) MeasureAll(string profile)
+    {
+        var files = CacheFiles(profile);
+        long bytes = 0;
+        foreach (var file in files)
+        {
+            try { bytes += new FileInfo(file).Length; }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+        }
+        return (files.Length, bytes);
+    }
+
+    internal static void RemoveAll(string profile)
+    {
+        foreach (var file in CacheFiles(profile)) DeleteFile(file);
+    }
+
+    /// <summary>
+    /// Only names PathFor makes are matched: "stubborn-", 64 hex characters, ".json".
+    /// </summary>
+    private static string[] CacheFiles(string profile)
+    {
+        try
+        {
+            return Directory.GetFiles(profile, "stubborn-*.json")
+                .Where(file => Path.GetFileNameWithoutExtension(file)["stubborn-".Length..] is { Length: 64 } hash
+                    && hash.All(char.IsAsciiHexDigit))
+                .ToArray();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return [];
+        }
+    }
+
     private static string PathFor(string profile, string accountId)
     {
         // The account id is hashed, so the file name is a fixed 64 hex characters whatever the id

@@ -6,7 +6,7 @@ internal sealed class StubbornWordRotation
     private int _position;
 
     internal IReadOnlyList<StubbornWord> Words { get; private set; } = Array.Empty<StubbornWord>();
-    internal StubbornSortMode Mode { get; private set; } = StubbornSortMode.ShortestInterval;
+    internal StubbornSortMode Mode { get; private set; } = StubbornSortMode.Review;
     internal StubbornWord? Current => Words.Count == 0 ? null : Words[_position];
 
     internal void Reset(

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using MemoLex.Membership;
 
 namespace MemoLex.Services;
 
@@ -95,3 +94,7 @@ public sealed record TodayStudyPlan(
         }
     }
 }
+
+public sealed record TodayStudyCandidates(
+    IReadOnlyList<Vocabulary> Words,
+    int Excluded);

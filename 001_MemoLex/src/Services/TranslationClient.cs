@@ -22,6 +22,19 @@ public sealed class TranslationClient : IDisposable
     private DateTimeOffset _retryAfter;
     private string? _failedCredential;
 
+    /// <summary>
+    /// The number of cached translation results.
+    /// </summary>
+    public int CachedCount
+    {
+        get { lock (_state) return _cache.Count; }
+    }
+
+    public void ClearCache()
+    {
+        lock (_state) _cache.Clear();
+    }
+
     public string PreferredProvider => string.IsNullOrEmpty(_deepLKey()) ? Backup : DeepL;
     public TranslationClient() : this(BundledTranslationKey.Get) { }
 

@@ -1,4 +1,4 @@
-namespace MemoLex.ViewModels;
+namespace MemoLex.Services;
 
 /// 账号切换/管理的单项（设计.md §4：只管理搜词插件自己的账号）。
 public sealed record SavedAccount(
