@@ -120,14 +120,21 @@ public sealed partial class MaiMemoClient : IDisposable
         {
             _lastRequest = Stopwatch.GetTimestamp();
             using var response = await _http.SendAsync(request, timeout.Token);
+            // A word the service does not know still means the token got past authentication.
             if (response.StatusCode == HttpStatusCode.Unauthorized) return false;
+            if (response.StatusCode == HttpStatusCode.NotFound) return true;
             if (!response.IsSuccessStatusCode) return null;
             using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(timeout.Token));
             var root = document.RootElement;
             // A 200 answer with success false is judged by the same categories as SendAsync.
             if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("success", out var success)
                 && success.ValueKind == JsonValueKind.False)
-                return SafeApiError(root).StatusCode == HttpStatusCode.Unauthorized ? false : null;
+                return SafeApiError(root).StatusCode switch
+                {
+                    HttpStatusCode.Unauthorized => false,
+                    HttpStatusCode.NotFound => true,
+                    _ => null
+                };
             return true;
         }
         catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { return null; }
