@@ -16,7 +16,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using MemoLex.Core;
-using MemoLex.Diagnostics;
 using MemoLex.Desktop;
 using MemoLex.Services;
 namespace MemoLex;

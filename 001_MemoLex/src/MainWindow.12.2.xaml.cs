@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using MemoLex.Core;
 using MemoLex.Desktop;
-using MemoLex.Hotkeys;
 using MemoLex.Services;
 using WinFormsColorDialog = System.Windows.Forms.ColorDialog;
 using WinFormsDialogResult = System.Windows.Forms.DialogResult;

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using MemoLex.Core;
-using MemoLex.Infrastructure;
 using MemoLex.Services;
 using MessageBox = System.Windows.MessageBox;
 using Size = System.Windows.Size;

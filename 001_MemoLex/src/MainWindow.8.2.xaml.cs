@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using MemoLex.Core;
 using MemoLex.Desktop;
 using MemoLex.Services;
-using MemoLex.UI;
 
 namespace MemoLex;
 

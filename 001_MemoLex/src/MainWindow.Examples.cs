@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using MemoLex.Core;
 using MemoLex.Desktop;
 using MemoLex.Services;

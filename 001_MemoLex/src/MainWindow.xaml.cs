@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using MemoLex.Core;
 using MemoLex.Desktop;
 using MemoLex.Services;
-using MemoLex.Update;
 using Clipboard = System.Windows.Clipboard;
 using LocalPhrase = MemoLex.Core.PhraseMatch;
 using Microsoft.Web.WebView2.Wpf;

@@ -1,5 +1,8 @@
 using MemoLex.Core;
 using MemoLex.Services;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace MemoLex;
 

@@ -1,4 +1,7 @@
 using MemoLex.Services;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace MemoLex;
 
