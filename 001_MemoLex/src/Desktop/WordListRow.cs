@@ -54,7 +54,8 @@ internal sealed class WordListRow : INotifyPropertyChanged
     {
         get
         {
-            if (IsConcealed) return ConcealedText;
+            // A concealed row with nothing to reveal says so rather than inviting a click.
+            if (IsConcealed && CanToggleMeaning) return ConcealedText;
             if (Meaning.Length > 0) return Meaning;
             FetchMeaning();
             // A meaning already cached by the online dictionary arrives before this line.
@@ -62,8 +63,8 @@ internal sealed class WordListRow : INotifyPropertyChanged
         }
     }
 
-    public string MeaningTooltip => IsConcealed
-        ? "点击显示释义"
+    public string MeaningTooltip => IsConcealed && CanToggleMeaning
+        ? ConcealedText
         : Meaning.Length > 0 ? Meaning + "\n点击遮住释义" : DisplayMeaning;
 
     /// <summary>Shows a concealed meaning or hides a shown one; a row with nothing to show stays as it is.</summary>
