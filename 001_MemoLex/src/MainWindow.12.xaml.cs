@@ -194,30 +194,3 @@ public partial class MainWindow : System.Windows.Window
         }
     }
 }
-public sealed class WordSuggestionItem(string word, int lookupCount) : System.ComponentModel.INotifyPropertyChanged
-{
-    int _lookupCount = lookupCount;
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
-    public string Word { get; } = word;
-    public int LookupCount
-    {
-        get => _lookupCount;
-        set
-        {
-            // Setting an unchanged count raises no notifications.
-            if (_lookupCount == value) return;
-            _lookupCount = value;
-            // The badge properties are computed from the count, so each one is raised here too.
-            PropertyChanged?.Invoke(this, new("LookupCount"));
-            PropertyChanged?.Invoke(this, new("IsRepeated"));
-            PropertyChanged?.Invoke(this, new("RepeatBadgeVisibility"));
-            PropertyChanged?.Invoke(this, new("RepeatBadge"));
-        }
-    }
-    /// <summary>
-    /// The badge appears from the second lookup on; a count of 3 shows "3次".
-    /// </summary>
-    public bool IsRepeated => _lookupCount >= 2;
-    public System.Windows.Visibility RepeatBadgeVisibility => IsRepeated ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-    public string RepeatBadge => $"{_lookupCount}次";
-}
