@@ -25,6 +25,6 @@ cd "$out"
     sep=,
   done
   printf ']}\n'
-} > app/package.json.tmp
-mv app/package.json.tmp app/package.json
+} > "$build/package.json"
+mv "$build/package.json" app/package.json
 echo "package: $out"
