@@ -12,6 +12,71 @@ namespace MemoLex;
 
 public partial class MainWindow : Window
 {
+    // ---- Services, set by the constructor ----
+    private readonly Preferences _preferences;
+    private readonly TokenStore _tokens;
+    private readonly LocalDictionary _dictionary;
+    private readonly ExampleSentenceClient _examples;
+    private readonly MaiMemoClient _api;
+    private readonly RelatedWords _related;
+    private readonly TranslationClient _translation;
+    private readonly OnlineDictionaryClient _onlineDictionary;
+    private readonly ChineseReverseSearch _chinese;
+    private readonly MnemonicStore _mnemonics;
+    private UpdateManager? _updates;
+    private readonly bool _allowCloud, _desktopIntegration;
+
+    // ---- Window state ----
+    private bool _ready, _initializing, _navigating, _editingSettings, _exitRequested;
+    private bool _changingExampleFilter, _changingLists, _screenTranslating, _updateChecksStarted, _useNativeResize;
+    private ViewTarget _viewTarget = ViewTarget.Word;
+    private WindowState _restoreState = WindowState.Normal;
+    private HwndSource? _source, _resizeSurface;
+    private System.Windows.Shapes.Rectangle? _resizeFace;
+    private NativeRect _resizeMonitor;
+    private TrayIcon? _tray;
+    private HoverLookupController? _hover;
+    private IDisposable? _doubleCopy;
+    private QuickLookupBar? _quickLookupBar;
+    private HaiciDictionaryWindow? _haiciWindow;
+    private SpotlightTourController? _onboardingTour;
+    private Window? _updateNotice, _stubbornDialog;
+    private UpdateRelease? _pendingUpdateNotice;
+    private System.Windows.Threading.DispatcherTimer? _recallTimer, _examCountdownTimer, _studyDayTimer, _accountTimer;
+    private IDisposable? _accountWatcher;
+
+    // ---- Account ----
+    private string _accountCredentialKey;
+    private int _accountVersion;
+    private bool _accountAuthenticated, _accountRejected;
+
+    // ---- Word page ----
+    private int _wordVersion, _notesVersion, _membershipVersion;
+    private bool _adding, _refreshing, _isMember, _recallModeActive;
+    private DateTime _recallStartedAt;
+    private Vocabulary? _vocabulary;
+    private PendingWordContext? _pendingContext;
+    private CancellationTokenSource? _lookupCts, _notesCts, _suggestionCts, _chineseCts, _clipboardCts, _translationCts;
+    private int _translationVersion;
+    private CancellationTokenSource? _pronunciationRequest;
+    private string? _pronunciationFile;
+    private System.Windows.Media.MediaPlayer? _pronunciationPlayer;
+
+    // ---- Exam examples ----
+    private int _exampleVersion, _exampleOffset, _exampleTotal;
+    private bool _examplesLoading, _examplesLoaded, _examplesError, _examplesHaveMore;
+    private CancellationTokenSource? _examplesCts;
+
+    // ---- Stubborn words and today's study ----
+    private StubbornWordList? _stubbornWords;
+    private bool _stubbornLoading;
+    private int _stubbornVersion, _stubbornLoaded, _stubbornTotal, _studyReadVersion;
+    private string? _stubbornError, _studyLoadingWord, _studyWordInFlight;
+    private DateTimeOffset? _stubbornFetched, _stubbornRetryAt;
+    private Task? _stubbornTask;
+    private CancellationTokenSource? _stubbornCts, _studyCts, _studyLoadCts;
+    private DateOnly _studyDate;
+
     // ---- Account ----
     private CancellationTokenSource _accountCts = new();
 

@@ -514,11 +514,4 @@ public partial class MainWindow : Window
         public string? expandedFamilyKey;
         public MnemonicPart? expandedFamilyPart;
     }
-
-    private sealed partial class ChipSelectHandler
-    {
-        public ChipPanel Owner = null!;
-        public int choice;
-        public Button chip = null!;
-    }
 }

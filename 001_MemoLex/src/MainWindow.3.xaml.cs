@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using MemoLex.Core;
 using MemoLex.Desktop;
 using MemoLex.Services;
-using AuthProtocol = MemoLex.Desktop.AuthProtocol;
 using Clipboard = System.Windows.Clipboard;
 using CloseMessageBox = System.Windows.MessageBox;
 using Cursors = System.Windows.Input.Cursors;

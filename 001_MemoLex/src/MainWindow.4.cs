@@ -316,24 +316,6 @@ public partial class MainWindow : Window
 
     private sealed partial class ChipPanel
     {
-        public MainWindow Owner;
-        public string currentWord;
-        public MnemonicPart? expandedFamilyPart;
-        public Border familyDrawer;
-        public string? expandedFamilyKey;
-        public WrapPanel familyWrap;
-        public Button familyPracticeBtn;
-        public TextBlock familyHeader;
-        public HashSet<int> selected;
-        public Dictionary<int, (Button, MnemonicPart)> buttons;
-        public WrapPanel cognatesRow;
-        public StackPanel beginnerInfoStack;
-        public Border beginnerInfo;
-        public TextBlock detail;
-        public MnemonicBreakdown breakdown;
-        public (MnemonicPart, int, bool) primaryRootCandidate;
-        public Style pillStyle;
-
         internal (MnemonicPart, int, bool) CreateRootCandidate(MnemonicPart p)
         {
             // The tuple holds the part, the size of its family relative to the current word, and

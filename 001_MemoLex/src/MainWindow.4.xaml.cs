@@ -284,7 +284,7 @@ public partial class MainWindow
         var localConfirmation = LocallyConfirmedLearned(_word);
         // A local learned confirmation overrides any server status.
         var status = localConfirmation ? TodayStudyStatus.AlreadyLearned : study?.Status;
-        var planned = status is TodayStudyStatus.Added or TodayStudyStatus.AlreadyPlanned or TodayStudyStatus.Planned;
+        var planned = status is TodayStudyStatus.Added or TodayStudyStatus.AlreadyToday or TodayStudyStatus.Planned;
         var learned = status == TodayStudyStatus.AlreadyLearned;
         var verifying = status == TodayStudyStatus.PendingVerification;
         var syncRequired = status == TodayStudyStatus.SyncRequired;

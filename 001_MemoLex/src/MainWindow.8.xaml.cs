@@ -39,7 +39,6 @@ using Color = System.Windows.Media.Color;
 using CornerRadius = System.Windows.CornerRadius;
 using Orientation = System.Windows.Controls.Orientation;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using SystemDragDrop = System.Windows.Forms.DragDrop;
 using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 
 namespace MemoLex;

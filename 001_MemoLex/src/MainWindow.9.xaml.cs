@@ -33,7 +33,6 @@ namespace MemoLex;
 
 public partial class MainWindow : Window
 {
-    private sealed record StubbornSortChoice(string Key, string Label);
     private sealed record StudyWordSnapshot(DateTime CheckedAt, TodayStudyStatus? Status, string? Error = null, bool Missing = false);
     private sealed record TranslationSnapshot(string Input, string Direction, string Output, string Source, double ScrollOffset, string Provider);
 

@@ -22,7 +22,7 @@ public partial class MainWindow
         if (_stubbornLoading) return;
         // The new source replaces the field without cancelling the previous one; cancelling it
         // from elsewhere stops this load, and Current() then rejects anything that still arrives.
-        var token = (_stubbornCancellation = new CancellationTokenSource()).Token;
+        var token = (_stubbornCts = new CancellationTokenSource()).Token;
         var version = ++_stubbornVersion;
         var account = _accountVersion;
         var key = _accountCredentialKey ?? _tokens.CredentialKey;
