@@ -50,6 +50,7 @@ internal static class SettingsDialog
             ["鼠标取词"] = "\uE8B0",
             ["快捷键"] = "\uE765",
             ["软件更新"] = "\uE896",
+            ["缓存"] = "\uE74D",
             ["反馈"] = "\uE90A",
             ["关于与赞助"] = "\uE946"
         };
@@ -64,16 +65,17 @@ internal static class SettingsDialog
     public static void Edit(Window owner, TokenStore store, Preferences preferences,
         Func<Dictionary<string, string>, string?>? validateShortcuts = null,
         Func<Task>? accountChanged = null, string? initialPage = null,
-        UpdateManager? updates = null, Action? startOnboarding = null, Action? settingsChanged = null)
+        UpdateManager? updates = null, Action? startOnboarding = null, Action? settingsChanged = null,
+        CacheMaintenanceHost? cacheMaintenance = null)
         => Build(owner, store, preferences, validateShortcuts, accountChanged: accountChanged,
             initialPage: initialPage, updates: updates, startOnboarding: startOnboarding,
-            settingsChanged: settingsChanged).ShowDialog();
+            settingsChanged: settingsChanged, cacheMaintenance: cacheMaintenance).ShowDialog();
 
     internal static Window Build(Window owner, TokenStore store, Preferences preferences,
         Func<Dictionary<string, string>, string?>? validateShortcuts = null,
         IStartupRegistration? startupRegistration = null, Func<Task>? accountChanged = null,
         string? initialPage = null, UpdateManager? updates = null, Action? startOnboarding = null,
-        Action? settingsChanged = null)
+        Action? settingsChanged = null, CacheMaintenanceHost? cacheMaintenance = null)
     {
         var dialog = InputDialog.Shell(owner, "设置", out var root);
         // 主窗口较大时仍限制宽度，否则左右两栏会离得很远，像两个孤立区域。
@@ -537,12 +539,20 @@ internal static class SettingsDialog
             dialog.Closed += (_, _) => updates.Dispose();
         dialog.RegisterName("SettingsUpdatePage", Content("软件更新"));
 
+        // The cache page needs the main window's caches, so only a caller that supplies them gets it.
+        if (cacheMaintenance is not null)
+        {
+            var cachePage = Page("缓存", "查看并清除本机缓存与记录，不影响墨墨云端数据。");
+            cachePage.Children.Add(cacheMaintenance.BuildPanel(dialog));
+            dialog.RegisterName("SettingsCachePage", Content("缓存"));
+        }
+
         var hoverPage = Page("鼠标取词", "鼠标停在英文单词上时显示释义，移开后自动收起。");
         hoverPage.Children.Add(HoverSettingsPanel.Build(dialog, preferences, out var applyHover));
         dialog.RegisterName("SettingsHoverPage", Content("鼠标取词"));
 
-        string[] detailPages = ["常规", "墨墨账号", "鼠标取词", "快捷键", "软件更新", "反馈", "关于与赞助"];
-        pages = detailPages.Select(title => pages.Single(page => page.Key == title)).ToList();
+        string[] detailPages = ["常规", "墨墨账号", "鼠标取词", "快捷键", "软件更新", "缓存", "反馈", "关于与赞助"];
+        pages = detailPages.Where(title => pages.Any(page => page.Key == title)).Select(title => pages.Single(page => page.Key == title)).ToList();
         var iconTemplate = new FrameworkElementFactory(typeof(StackPanel));
         iconTemplate.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
         iconTemplate.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
