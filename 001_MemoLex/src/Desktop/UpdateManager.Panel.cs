@@ -69,14 +69,15 @@ internal sealed partial class UpdateManager
             caption.Width = 90;
             caption.VerticalAlignment = VerticalAlignment.Center;
             row.Children.Add(caption);
-            var box = new ComboBox { Width = 180, HorizontalAlignment = HorizontalAlignment.Left, DisplayMemberPath = "Label", SelectedValuePath = "Id" };
-            box.ItemsSource = items.Select(item => new { item.Id, item.Label }).ToArray();
-            box.SelectedValue = items.Any(item => item.Id == selected) ? selected : items[1].Id;
+            // The first item stands for a value the list does not know.
+            var box = new ComboBox { Width = 180, HorizontalAlignment = HorizontalAlignment.Left };
+            foreach (var (id, text) in items) box.Items.Add(new ComboBoxItem { Content = text, Tag = id });
+            box.SelectedItem = box.Items.Cast<ComboBoxItem>().FirstOrDefault(item => (string)item.Tag == selected) ?? box.Items[0];
             row.Children.Add(box);
             options.Children.Add(row);
             return box;
         }
-        var frequency = Choice("检查频率", [("startup", "每次启动"), ("daily", "每天"), ("weekly", "每周")], _preferences.UpdateFrequency);
+        var frequency = Choice("检查频率", [("daily", "每天"), ("weekly", "每周"), ("startup", "每次启动")], _preferences.UpdateFrequency);
         var source = Choice("下载线路",
             [.. DownloadSources.Select(item => (item.Id, item.Label)), ("auto", "自动选择")], _preferences.UpdateSource);
         options.Children.Add(InputDialog.Text("加速线路由第三方镜像提供；下载的安装包都会校验 SHA-256。", true));
@@ -85,8 +86,8 @@ internal sealed partial class UpdateManager
         {
             _preferences.AutomaticUpdates = automatic.IsChecked == true;
             _preferences.AutomaticUpdateDownloads = automaticDownloads.IsChecked == true;
-            _preferences.UpdateFrequency = (string)frequency.SelectedValue;
-            _preferences.UpdateSource = (string)source.SelectedValue;
+            _preferences.UpdateFrequency = (string)((ComboBoxItem)frequency.SelectedItem).Tag;
+            _preferences.UpdateSource = (string)((ComboBoxItem)source.SelectedItem).Tag;
             automaticDownloads.IsEnabled = frequency.IsEnabled = _preferences.AutomaticUpdates;
             if (!_preferences.TrySave()) status.Text = "暂时无法保存更新设置，请检查本机目录权限。";
         }
