@@ -21,7 +21,7 @@ internal sealed class HoverLookupWindow : Window
     private readonly Button _bookmarkButton, _speakButton;
     private readonly TextBlock _bookmarkHint;
     private readonly Func<string, HoverBookmark> _bookmarkStatus;
-    private readonly Func<string, HoverBookmark, Task<string>> _save;
+    private readonly Func<string, HoverBookmark, Task<string?>> _save;
     private readonly Func<string, Task>? _speak;
     private HoverBookmark _bookmark;
     /// <summary>
@@ -34,7 +34,7 @@ internal sealed class HoverLookupWindow : Window
     internal event Action? Dismissed;     // close from the tooltip's own ✕ (hover stays off)
 
     internal HoverLookupWindow(Func<string, HoverBookmark> bookmarkStatus,
-        Func<string, HoverBookmark, Task<string>> save, Func<string, Task>? speak = null)
+        Func<string, HoverBookmark, Task<string?>> save, Func<string, Task>? speak = null)
     {
         _word = new TextBlock { FontSize = 21, FontWeight = FontWeights.Bold,
             Foreground = new SolidColorBrush(Color.FromRgb(0x0B, 0x22, 0x34)),
@@ -162,7 +162,7 @@ internal sealed class HoverLookupWindow : Window
             SetHint("");
             // Start the save before refreshing the button, so the refresh can already read the
             // pending state and show "收藏中…" with the button disabled; this blocks a second click.
-            Task<string> pending = _save(word, target);
+            Task<string?> pending = _save(word, target);
             UpdateBookmark();
             string? message = await pending;
             // After the await the card may show another word or be hidden; skip every UI update
