@@ -1,0 +1,133 @@
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using MemoLex.Core;
+
+namespace MemoLex.Services;
+
+/// <summary>
+/// Saved flashcard progress (the snapshot StubbornFlashcards exports after every answer), one
+/// JSON file per key in the profile directory: an account id for the stubborn words, or
+/// "notepad:&lt;id&gt;" for a cloud notepad.
+/// </summary>
+internal static class FlashcardProgressStore
+{
+    private const string Prefix = "flashcards-";
+    private const long MaxFileBytes = 16 * 1024 * 1024;
+
+    /// <summary>
+    /// Null when nothing is saved, or the file is empty, over 16 MB, unreadable or lacks its word
+    /// list or queue.
+    /// </summary>
+    internal static FlashcardProgressSnapshot? Load(string profile, string accountId)
+    {
+        var snapshot = Read<FlashcardProgressSnapshot>(PathFor(profile, Prefix, accountId));
+        return snapshot is { Words: not null, Queue: not null } ? snapshot : null;
+    }
+
+    internal static void Save(string profile, string accountId, FlashcardProgressSnapshot snapshot)
+        => Write(profile, PathFor(profile, Prefix, accountId), snapshot);
+
+    internal static void Remove(string profile, string accountId) => DeleteFile(PathFor(profile, Prefix, accountId));
+
+    /// <summary>
+    /// Counts every saved self-test progress in the profile, the sentence quizzes'
+    /// (ContextQuizProgressStore) included, and their total size in bytes.
+    /// </summary>
+    internal static (int Count, long Bytes) MeasureAll(string profile)
+    {
+        var files = ProgressFiles(profile);
+        long bytes = 0;
+        foreach (var file in files)
+        {
+            try { bytes += new FileInfo(file).Length; }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+        }
+        return (files.Length, bytes);
+    }
+
+    /// <summary>Removes every flashcard and sentence-quiz progress in the profile.</summary>
+    internal static void RemoveAll(string profile)
+    {
+        foreach (var file in ProgressFiles(profile)) DeleteFile(file);
+    }
+
+    /// <summary>
+    /// Only names PathFor makes are matched: one of the two prefixes, 64 hex characters, ".json".
+    /// </summary>
+    private static string[] ProgressFiles(string profile)
+    {
+        try
+        {
+            return new[] { Prefix, ContextQuizProgressStore.Prefix }
+                .SelectMany(prefix => Directory.GetFiles(profile, prefix + "*.json")
+                    .Where(file => Path.GetFileNameWithoutExtension(file)[prefix.Length..] is { Length: 64 } hash
+                        && hash.All(char.IsAsciiHexDigit)))
+                .ToArray();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return [];
+        }
+    }
+
+    /// <summary>
+    /// The key is hashed, so the file name is a fixed 64 hex characters whatever the key contains.
+    /// </summary>
+    internal static string PathFor(string profile, string prefix, string key)
+    {
+        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
+        return Path.Combine(profile, prefix + hash + ".json");
+    }
+
+    internal static T? Read<T>(string path) where T : class
+    {
+        try
+        {
+            using var stream = File.OpenRead(path);
+            if (stream.Length is < 1 or > MaxFileBytes) return null;
+            return JsonSerializer.Deserialize<T>(stream);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Written to a uniquely named temporary file and moved over the target, so a reader never
+    /// sees half a file. A failure leaves the previous progress in place.
+    /// </summary>
+    internal static void Write<T>(string profile, string path, T value)
+    {
+        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            Directory.CreateDirectory(profile);
+            using (var stream = File.Create(temporary))
+            {
+                JsonSerializer.Serialize(stream, value);
+            }
+            File.Move(temporary, path, true);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+        finally
+        {
+            DeleteFile(temporary);
+        }
+    }
+
+    internal static void DeleteFile(string path)
+    {
+        try
+        {
+            File.Delete(path);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+}
