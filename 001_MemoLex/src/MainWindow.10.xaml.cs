@@ -354,32 +354,24 @@ namespace MemoLex
             }
         }
 
-        private sealed class NoteValidator
-        {
-            public CancellationToken token;
-            public int version;
-            public int accountVersion;
-            public string? credential;
-            public string? accountKey;
+        /// <summary>
+        /// A note result applies only if nothing changed since the request began: not
+        /// cancelled, same notes version, same word, same account version and the window's
+        /// credential still the active one.
+        /// </summary>
+        private bool IsCurrentLookupRequest(string word, int version, int accountVersion) =>
+            _notesCts?.IsCancellationRequested != true
+            && version == _notesVersion
+            && word == _word
+            && accountVersion == _accountVersion
+            && _accountCredentialKey == _tokens.CredentialKey;
 
-            /// <summary>
-            /// A note result applies only if nothing changed since the request began: not
-            /// cancelled, same notes version, same word, same account version and same credential.
-            /// </summary>
-            internal bool IsStillCurrent(ref WordLookupState state) =>
-                !token.IsCancellationRequested
-                && version == state.Window._notesVersion
-                && state.word == state.Window._word
-                && accountVersion == state.Window._accountVersion
-                && credential == state.Window._tokens.CredentialKey;
-
-            /// <summary>
-            /// The stored id is "cloud:" plus the note id. The raw id is passed separately, with
-            /// origin "cloud" and this account key.
-            /// </summary>
-            internal StoredMnemonic ToStoredMnemonic(MemoNote note) =>
-                new StoredMnemonic("cloud:" + note.Id, note.NoteType, note.Text, note.Id, "cloud", accountKey);
-        }
+        /// <summary>
+        /// The stored id is "cloud:" plus the note id. The raw id is passed separately, with
+        /// origin "cloud" and this account key.
+        /// </summary>
+        private static StoredMnemonic ToStoredMnemonic(MemoNote note, string? accountKey) =>
+            new StoredMnemonic("cloud:" + note.Id, note.NoteType, note.Text, note.Id, "cloud", accountKey);
 
         private sealed partial class MnemonicEditorContext
         {

@@ -19,298 +19,214 @@ namespace MemoLex;
 
 public partial class MainWindow
 {
-    void SyncWorkspace()
+    private sealed partial class StudyPlannerPanel
     {
-        var words = choices.SelectedItems.Count;
-        selection.Text = $"已选 {words} 词 · Ctrl / Shift 多选";
-        // Confirm is limited to 1000 words, the same cap used for random picks and manual staging.
-        confirm.IsEnabled = !busy && words is > 0 and <= 1000;
-        selectAll.IsEnabled = !busy && choices.Items.Count > 0;
-        clear.IsEnabled = !busy && words > 0;
-        refresh.IsEnabled = pads.IsEnabled = count.IsEnabled = !busy;
-        input.IsEnabled = manualButton.IsEnabled = choices.IsEnabled = refresh.IsEnabled = !busy;
-        loadPad.IsEnabled = random.IsEnabled = !busy && pads.SelectedItem is CloudNotepad;
-        stageWords.IsEnabled = !busy && !string.IsNullOrWhiteSpace(input.Text);
-    }
-
-    void RefreshChoices(HashSet<string> selected)
-    {
-        // The search box is shared by both tabs; the inactive tab's text is kept in queries,
-        // indexed 0 for due, 1 for add.
-        var query = (tab == 1 ? search.Text : queries[1]).Trim();
-        var rows = candidateRows.Where(row => Match(row, query)).ToArray();
-        // Adding rows back to SelectedItems raises Choices_Changed once per row; the flag
-        // suppresses those until the single SyncWorkspace call below.
-        updatingSelection = true;
-        choices.ItemsSource = rows;
-        foreach (var row in rows.Where(row => selected.Contains(row.Id))) choices.SelectedItems.Add(row);
-        updatingSelection = false;
-        choicesEmpty.Text = rows.Length > 0 ? "" : candidateRows.Length == 0 ? "选择云词本或手动输入单词" : "未找到匹配的单词";
-        SyncWorkspace();
-    }
-
-    void RefreshDue()
-    {
-        var query = (tab == 0 ? search.Text : queries[0]).Trim();
-        var rows = dueRows.Where(row => (dueFilter == 0 || row.Kind == (dueFilter == 1 ? "新学" : "复习")) && Match(row, query)).ToArray();
-        due.ItemsSource = rows;
-        dueEmpty.Text = rows.Length > 0 ? "" : plan == null ? "" : "没有符合条件的待学词汇";
-    }
-
-    void Refresh()
-    {
-        if (tab == 0) RefreshDue();
-        else RefreshChoices(Selected().ToHashSet(StringComparer.Ordinal));
-    }
-
-    async Task FetchMeanings(IEnumerable<string> words)
-    {
-        // Only words without a cached meaning are fetched, compared case-insensitively so "Word"
-        // and "word" cost one lookup.
-        var missing = words.Distinct(StringComparer.OrdinalIgnoreCase).Where(word => !meanings.ContainsKey(word)).ToArray();
-        foreach (var item in await Task.Run(() => _api.FetchMeanings(missing), cancellation)) meanings[item.Key] = item.Value;
-    }
-
-    WordListRow Row(string id, string word, string kind = "") => new(word, meanings.GetValueOrDefault(word, ""), _onlineDictionary, false, conceal.IsChecked == true) { Id = id, Kind = kind };
-
-    async Task RefreshCandidates(HashSet<string> selected)
-    {
-        var entries = eligible.Values.OrderBy(item => item.Spelling, StringComparer.OrdinalIgnoreCase).ToArray();
-        await FetchMeanings(entries.Select(item => item.Spelling));
-        var existing = candidateRows.ToDictionary(row => row.Id, StringComparer.Ordinal);
-        candidateRows = entries.Select(item => Row(item.Id, item.Spelling)).ToArray();
-        RefreshChoices(selected);
-    }
-
-    void ClearSearches()
-    {
-        queries[1] = "";
-        if (tab == 1) search.Clear();
-    }
-
-    void SelectTab(int index)
-    {
-        // Save the outgoing tab's query before switching; setting search.Text fires
-        // Filter_Changed, which already refreshes, so Refresh is called directly only when the
-        // text is unchanged.
-        queries[tab] = search.Text;
-        tab = index;
-        duePanel.Visibility = index == 0 ? Visibility.Visible : Visibility.Collapsed;
-        addPanel.Visibility = index == 1 ? Visibility.Visible : Visibility.Collapsed;
-        if (search.Text != queries[index]) search.Text = queries[index];
-        else Refresh();
-    }
-
-    void SelectDueFilter(int index)
-    {
-        dueFilter = index;
-        RefreshDue();
-    }
-
-    void ShowProgress()
-    {
-        // Before layout the track width is 0, so the bar is drawn later from
-        // StudyProgressSizeChanged.
-        if (studyTrack.ActualWidth <= 0 || plan == null) return;
-        // A zero target yields an empty bar instead of dividing by zero; the ratio is clamped so
-        // finishing more than the target still fills exactly the track.
-        var ratio = plan.Target > 0 ? Math.Clamp(plan.Finished / (double)plan.Target, 0, 1) : 0;
-        UiMotion.AnimateWidth(studyFill, studyTrack.ActualWidth * ratio, 320);
-    }
-
-    void StudyProgressSizeChanged(object sender, SizeChangedEventArgs e) => ShowProgress();
-
-    async Task RefreshToday()
-    {
-        plan = await _api.GetTodayPlanAsync(cancellation);
-        var needNew = plan.Items.Count(item => item.IsNew && !item.IsFinished);
-        var needReview = plan.Items.Count(item => !item.IsNew && !item.IsFinished);
-        var newText = plan.NewWordsNeeded is { } missing ? $"还需加入 {missing} 词" : "新词缺口待同步";
-        overview.Text = $"{plan.Day} · 已完成 {plan.Finished}/{plan.Target} · 待新学 {needNew} · 待复习 {needReview} · {newText}"
-            + (plan.Items.Count == 1000 ? " · 词表最多显示前 1000 条" : "");
-        ShowProgress();
-        // The random count defaults to the remaining new-word gap, capped at 1000.
-        if (plan.NewWordsNeeded is { } wanted) count.Text = Math.Min(wanted, 1000).ToString();
-        var entries = plan.Items.Where(item => !item.IsFinished).ToArray();
-        await FetchMeanings(entries.Select(item => item.Spelling));
-        dueRows = entries.Select(item => Row(item.Id, item.Spelling, item.Kind)).ToArray();
-        RefreshDue();
-    }
-
-    /// <summary>
-    /// Runs one UI operation with the busy overlay shown; while busy, SyncWorkspace disables every
-    /// input, so a second operation cannot start until this one finishes. Errors from the action
-    /// are shown, not rethrown, so async void handlers awaiting this never crash the dispatcher.
-    /// </summary>
-    async Task Load(string pending, Func<Task> action, bool write = false)
-    {
-        busy = true;
-        // writing is set only for the confirm path; MainWindow_Closing refuses to close the window
-        // while it is true, unless cancellation has already been requested.
-        writing = write;
-        labour.Width = pending.StartsWith("正在确认") ? 46 : 38;
-        UiMotion.SetVisible(loading, true);
-        // Clearing any running opacity animation first, so the direct Opacity = 1 assignment takes
-        // effect.
-        labour.BeginAnimation(OpacityProperty, null);
-        labour.Opacity = 1;
-        labour.Assign(pending.StartsWith("正在确认") ? LabourStates.AddWords : LabourStates.Syncing);
-        loadingText.Text = pending;
-        const double degreesPerSecond = 40;
-        const double globeSwayDegrees = 16;
-        const double swayCycleSeconds = 5.2;
-        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-        // Angle is a steady spin plus a sine sway: at 2.6 s it is 2.6 × 40 + sin(π) × 16 ≈ 104
-        // degrees, one full sway every 5.2 s.
-        void moveGlobe(object? _, EventArgs __)
+        void SyncWorkspace()
         {
-            var seconds = stopwatch.Elapsed.TotalSeconds;
-            ((RotateTransform)labour.RenderTransform).Angle =
-                seconds * degreesPerSecond
-                + Math.Sin(seconds / swayCycleSeconds * 2 * Math.PI) * globeSwayDegrees;
+            var words = choices.SelectedItems.Count;
+            selection.Text = $"已选 {words} 词 · Ctrl / Shift 多选";
+            // Confirm is limited to 1000 words, the same cap used for random picks and manual staging.
+            confirm.IsEnabled = !busy && words is > 0 and <= 1000;
+            selectAll.IsEnabled = !busy && choices.Items.Count > 0;
+            clear.IsEnabled = !busy && words > 0;
+            refresh.IsEnabled = pads.IsEnabled = count.IsEnabled = !busy;
+            input.IsEnabled = manualButton.IsEnabled = choices.IsEnabled = refresh.IsEnabled = !busy;
+            loadPad.IsEnabled = random.IsEnabled = !busy && pads.SelectedItem is CloudNotepad;
+            stageWords.IsEnabled = !busy && !string.IsNullOrWhiteSpace(input.Text);
         }
-        // The handler must be removed in finally, otherwise it would keep firing every rendered
-        // frame after the overlay hides.
-        CompositionTarget.Rendering += moveGlobe;
-        try { await action(); }
-        catch (Exception error) { status.Text = error.Message; MessageBox.Show(error.Message, "怪怪同步", MessageBoxButton.OK, MessageBoxImage.Error); }
-        finally
+
+        internal void RefreshChoices(HashSet<string> selected)
         {
-            CompositionTarget.Rendering -= moveGlobe;
-            busy = false;
-            writing = false;
-            UiMotion.SetVisible(loading, false);
+            // The search box is shared by both tabs; the inactive tab's text is kept in queries,
+            // indexed 0 for due, 1 for add.
+            var query = (tab == 1 ? search.Text : queries[1]).Trim();
+            var rows = candidateRows.Where(row => MatchesRowQuery(row, query)).ToArray();
+            // Adding rows back to SelectedItems raises Choices_Changed once per row; the flag
+            // suppresses those until the single SyncWorkspace call below.
+            updatingSelection = true;
+            choices.ItemsSource = rows;
+            foreach (var row in rows.Where(row => selected.Contains(row.Id))) choices.SelectedItems.Add(row);
+            updatingSelection = false;
+            choicesEmpty.Text = rows.Length > 0 ? "" : candidateRows.Length == 0 ? "选择云词本或手动输入单词" : "未找到匹配的单词";
             SyncWorkspace();
         }
-    }
 
-    async Task PrepareSelected()
-    {
-        var pad = pads.SelectedItem as CloudNotepad;
-        var result = await _api.GetTodayCandidatesAsync(pad!.Id, null, cancellation);
-        var selected = Selected().ToHashSet(StringComparer.Ordinal);
-        // Words from the previously loaded list are dropped unless the user selected them, so
-        // switching lists keeps selections but not the old candidates.
-        foreach (var id in cloudIds.Where(id => !selected.Contains(id))) eligible.Remove(id);
-        // Ids already submitted are never offered again.
-        cloudIds = result.Words.Select(item => item.Id).Where(id => !submitted.Contains(id)).ToHashSet(StringComparer.Ordinal);
-        foreach (var entry in result.Words.Where(item => cloudIds.Contains(item.Id))) eligible[entry.Id] = entry;
-        loadedPad = pad.Id;
-        await RefreshCandidates(selected);
-        status.Text = $"词本中有 {cloudIds.Count} 个可选新词";
-    }
-
-    async Task LoadNotepads()
-    {
-        // Lists already bound to the combo are reused; the service is asked only when none are
-        // present.
-        var lists = (NotepadCombo.ItemsSource as IEnumerable)?.OfType<CloudNotepad>().ToArray() ?? [];
-        if (lists.Length == 0) lists = (await _api.ListNotepadsAsync(cancellation)).ToArray();
-        pads.ItemsSource = lists;
-        pads.SelectedItem = lists.FirstOrDefault(book => book.Id == _preferences.NotepadId) ?? lists.FirstOrDefault();
-    }
-
-    async void Today_Load(object sender, RoutedEventArgs e) => await Load("正在读取今日学习…", async () =>
-    {
-        // Notepads still load when the plan fails, unless the window is closing.
-        try { await RefreshToday(); }
-        finally { if (!cancellation.IsCancellationRequested) await LoadNotepads(); }
-        status.Text = plan.NewWordsNeeded == null ? "请打开墨墨背单词并同步今日学习数据" : "";
-    });
-    async void Refresh_Load(object sender, RoutedEventArgs e) => await Load("正在刷新今日学习…", async () =>
-    {
-        await RefreshToday();
-        if (pads.Items.Count == 0) await LoadNotepads();
-        status.Text = "今日学习已刷新";
-    });
-
-    void Filter_Changed(object sender, TextChangedEventArgs e) => Refresh();
-
-    void ConcealEntries_Checked(object sender, RoutedEventArgs e)
-    {
-        foreach (var item in dueRows.Concat(candidateRows)) item.SetConceal(true);
-    }
-
-    void ConcealEntries_Unchecked(object sender, RoutedEventArgs e)
-    {
-        foreach (var item in dueRows.Concat(candidateRows)) item.SetConceal(false);
-    }
-
-    void Choices_Changed(object sender, SelectionChangedEventArgs e) { if (!updatingSelection) SyncWorkspace(); }
-    void SelectAll_Click(object sender, RoutedEventArgs e) => choices.SelectAll();
-    void ClearSelection_Click(object sender, RoutedEventArgs e) => choices.UnselectAll();
-
-    void Choices_KeyDown(object sender, System.Windows.Input.KeyEventArgs args)
-    {
-        if (args.Key == System.Windows.Input.Key.A && System.Windows.Input.Keyboard.Modifiers == System.Windows.Input.ModifierKeys.Control)
+        void RefreshDue()
         {
-            choices.SelectAll();
-            args.Handled = true;
+            var query = (tab == 0 ? search.Text : queries[0]).Trim();
+            var rows = dueRows.Where(row => (dueFilter == 0 || row.Kind == (dueFilter == 1 ? "新学" : "复习")) && MatchesRowQuery(row, query)).ToArray();
+            due.ItemsSource = rows;
+            dueEmpty.Text = rows.Length > 0 ? "" : plan == null ? "" : "没有符合条件的待学词汇";
         }
-    }
-    void Words_Changed(object sender, TextChangedEventArgs e) => SyncWorkspace();
-    void Notepad_Changed(object sender, SelectionChangedEventArgs e) => SyncWorkspace();
-    async void Load_Pad(object sender, RoutedEventArgs e) => await Load("正在核对词本中的新词…", PrepareSelected);
 
-    async void Random_Pick(object sender, RoutedEventArgs e)
-    {
-        await Load("正在随机选词…", async () =>
+        void Refresh()
         {
-            if (!int.TryParse(count.Text, out var amount) || amount is < 1 or > 1000) throw new ArgumentException("随机数量请输入 1 到 1000");
+            if (tab == 0) RefreshDue();
+            else RefreshChoices(SelectedIds().ToHashSet(StringComparer.Ordinal));
+        }
+
+        async Task FetchMeanings(IEnumerable<string> words)
+        {
+            // Only words without a cached meaning are fetched, compared case-insensitively so "Word"
+            // and "word" cost one lookup.
+            var missing = words.Distinct(StringComparer.OrdinalIgnoreCase).Where(word => !meanings.ContainsKey(word)).ToArray();
+            foreach (var item in await Task.Run(() => new MeaningLookupContext { missing = missing, Window = this }.BuildMeaningDictionary(), cancellation)) meanings[item.Key] = item.Value;
+        }
+
+        internal WordListRow Row(string id, string word, string kind = "") => new(word, meanings.GetValueOrDefault(word, ""), Host._onlineDictionary, false, conceal.IsChecked == true) { Id = id, Kind = kind };
+
+        internal async Task RefreshCandidates(HashSet<string> selected)
+        {
+            var entries = eligible.Values.OrderBy(item => item.Spelling, StringComparer.OrdinalIgnoreCase).ToArray();
+            await FetchMeanings(entries.Select(item => item.Spelling));
+            var existing = candidateRows.ToDictionary(row => row.Id, StringComparer.Ordinal);
+            candidateRows = entries.Select(new CandidateRowsContext { existing = existing, Window = this }.GetOrCreateRow).ToArray();
+            RefreshChoices(selected);
+        }
+
+        void ClearSearches()
+        {
+            queries[1] = "";
+            if (tab == 1) search.Clear();
+        }
+
+        internal void SelectTab(int index)
+        {
+            // Save the outgoing tab's query before switching; setting search.Text fires
+            // Filter_Changed, which already refreshes, so Refresh is called directly only when the
+            // text is unchanged.
+            queries[tab] = search.Text;
+            tab = index;
+            duePanel.Visibility = index == 0 ? Visibility.Visible : Visibility.Collapsed;
+            addPanel.Visibility = index == 1 ? Visibility.Visible : Visibility.Collapsed;
+            if (search.Text != queries[index]) search.Text = queries[index];
+            else Refresh();
+        }
+
+        internal void SelectDueFilter(int index)
+        {
+            dueFilter = index;
+            RefreshDue();
+        }
+
+        void ShowProgress()
+        {
+            // Before layout the track width is 0, so the bar is drawn later from
+            // StudyProgressSizeChanged.
+            if (studyTrack.ActualWidth <= 0 || plan == null) return;
+            // A zero target yields an empty bar instead of dividing by zero; the ratio is clamped so
+            // finishing more than the target still fills exactly the track.
+            var ratio = plan.Target > 0 ? Math.Clamp(plan.Finished / (double)plan.Target, 0, 1) : 0;
+            UiMotion.AnimateWidth(studyFill, studyTrack.ActualWidth * ratio, 320);
+        }
+
+        internal void StudyProgressSizeChanged(object sender, SizeChangedEventArgs e) => ShowProgress();
+
+        internal async Task RefreshToday()
+        {
+            plan = await Host._api.GetTodayPlanAsync(cancellation);
+            var needNew = plan.Items.Count(item => item.IsNew && !item.IsFinished);
+            var needReview = plan.Items.Count(item => !item.IsNew && !item.IsFinished);
+            var newText = plan.NewWordsNeeded is { } missing ? $"还需加入 {missing} 词" : "新词缺口待同步";
+            overview.Text = $"{plan.Day} · 已完成 {plan.Finished}/{plan.Target} · 待新学 {needNew} · 待复习 {needReview} · {newText}"
+                + (plan.Items.Count == 1000 ? " · 词表最多显示前 1000 条" : "");
+            ShowProgress();
+            // The random count defaults to the remaining new-word gap, capped at 1000.
+            if (plan.NewWordsNeeded is { } wanted) count.Text = Math.Min(wanted, 1000).ToString();
+            var entries = plan.Items.Where(item => !item.IsFinished).ToArray();
+            await FetchMeanings(entries.Select(item => item.Spelling));
+            dueRows = entries.Select(item => Row(item.Id, item.Spelling, item.Kind)).ToArray();
+            RefreshDue();
+        }
+
+        async Task PrepareSelected()
+        {
             var pad = pads.SelectedItem as CloudNotepad;
-            // Random picks come from the selected list, loading it first when a different list is
-            // currently loaded.
-            if (pad!.Id != loadedPad) await PrepareSelected();
-            var selected = cloudIds.ToArray();
-            Random.Shared.Shuffle(selected);
-            // Shuffling then taking the first amount gives distinct picks; fewer come back when
-            // the list holds fewer than amount.
-            var picks = selected.Take(amount).ToHashSet(StringComparer.Ordinal);
-            // Previous selection is discarded, so the batch is exactly the random picks.
-            choices.UnselectAll();
-            ClearSearches();
-            await RefreshCandidates(picks);
-            status.Text = $"已随机选中 {picks.Count} 词，确认后才会添加";
-        });
-    }
-
-    async void Stage_Click(object sender, RoutedEventArgs e)
-    {
-        await Load("正在核对输入的单词…", async () =>
-        {
-            var result = await _api.GetTodayCandidatesAsync(null, input.Text, cancellation);
-            var selected = Selected().ToHashSet(StringComparer.Ordinal);
-            foreach (var item in result.Words.Where(item => !submitted.Contains(item.Id)))
-            {
-                eligible[item.Id] = item;
-                // Manually entered words are added as candidates even past 1000, but only the
-                // first up to 1000 are auto-selected.
-                if (selected.Count < 1000) selected.Add(item.Id);
-            }
-            ClearSearches();
+            var result = await Host._api.GetTodayCandidatesAsync(pad!.Id, null, cancellation);
+            var selected = SelectedIds().ToHashSet(StringComparer.Ordinal);
+            // Words from the previously loaded list are dropped unless the user selected them, so
+            // switching lists keeps selections but not the old candidates.
+            foreach (var id in cloudIds.Where(id => !selected.Contains(id))) eligible.Remove(id);
+            // Ids already submitted are never offered again.
+            cloudIds = result.Words.Select(item => item.Id).Where(id => !submitted.Contains(id)).ToHashSet(StringComparer.Ordinal);
+            foreach (var entry in result.Words.Where(item => cloudIds.Contains(item.Id))) eligible[entry.Id] = entry;
+            loadedPad = pad.Id;
             await RefreshCandidates(selected);
-            input.Clear();
-            manualRow.Visibility = Visibility.Collapsed;
-            manualButton.Content = "手动输入";
-            // Focus is deferred to Input priority so it lands after the list has been rebuilt and
-            // the manual row collapsed.
-            Dispatcher.BeginInvoke(() => choices.Focus(), System.Windows.Threading.DispatcherPriority.Input);
-            status.Text = $"找到 {result.Words.Count} 个可选新词 · {result.Excluded} 个已在计划或未被墨墨收录";
-        });
-    }
-    void MainWindow_Closing(object sender, CancelEventArgs args) { if (writing && !cancellation.IsCancellationRequested) args.Cancel = true; }
-    void Window_Closed(object sender, EventArgs e) => session.Cancel();
+            status.Text = $"词本中有 {cloudIds.Count} 个可选新词";
+        }
 
-    async void Confirm_Click(object sender, RoutedEventArgs e)
-    {
-        var ids = Selected();
-        var day = plan?.Day ?? MaiMemoClient.TodayPlanDay();
-        // Nothing is sent unless at least one word is selected and the user confirms the batch
-        // size in the dialog.
-        if (ids.Length == 0 || !TodayStudyConfirmationDialog.ConfirmBatch(dialog, ids.Length)) return;
-        await Load("正在确认并添加新词…", async () =>
+        async Task LoadNotepads()
         {
-            await RefreshCandidates(Selected().ToHashSet(StringComparer.Ordinal));
-        }, true);
+            // Lists already bound to the combo are reused; the service is asked only when none are
+            // present.
+            var lists = (Host.NotepadCombo.ItemsSource as IEnumerable)?.OfType<CloudNotepad>().ToArray() ?? [];
+            if (lists.Length == 0) lists = (await Host._api.ListNotepadsAsync(cancellation)).ToArray();
+            pads.ItemsSource = lists;
+            pads.SelectedItem = lists.FirstOrDefault(book => book.Id == Host._preferences.NotepadId) ?? lists.FirstOrDefault();
+        }
+
+        internal async void Today_Load(object sender, RoutedEventArgs e) => await RunPendingAction("正在读取今日学习…", async () =>
+        {
+            // Notepads still load when the plan fails, unless the window is closing.
+            try { await RefreshToday(); }
+            finally { if (!cancellation.IsCancellationRequested) await LoadNotepads(); }
+            status.Text = plan.NewWordsNeeded == null ? "请打开墨墨背单词并同步今日学习数据" : "";
+        });
+        internal async void Refresh_Load(object sender, RoutedEventArgs e) => await RunPendingAction("正在刷新今日学习…", async () =>
+        {
+            await RefreshToday();
+            if (pads.Items.Count == 0) await LoadNotepads();
+            status.Text = "今日学习已刷新";
+        });
+
+        internal void Filter_Changed(object sender, TextChangedEventArgs e) => Refresh();
+
+        internal void ConcealEntries_Checked(object sender, RoutedEventArgs e)
+        {
+            foreach (var item in dueRows.Concat(candidateRows)) item.SetConceal(true);
+        }
+
+        internal void ConcealEntries_Unchecked(object sender, RoutedEventArgs e)
+        {
+            foreach (var item in dueRows.Concat(candidateRows)) item.SetConceal(false);
+        }
+
+        internal void Choices_Changed(object sender, SelectionChangedEventArgs e) { if (!updatingSelection) SyncWorkspace(); }
+        internal void SelectAll_Click(object sender, RoutedEventArgs e) => choices.SelectAll();
+        internal void ClearSelection_Click(object sender, RoutedEventArgs e) => choices.UnselectAll();
+
+        internal void Choices_KeyDown(object sender, System.Windows.Input.KeyEventArgs args)
+        {
+            if (args.Key == System.Windows.Input.Key.A && System.Windows.Input.Keyboard.Modifiers == System.Windows.Input.ModifierKeys.Control)
+            {
+                choices.SelectAll();
+                args.Handled = true;
+            }
+        }
+        internal void Words_Changed(object sender, TextChangedEventArgs e) => SyncWorkspace();
+        internal void Notepad_Changed(object sender, SelectionChangedEventArgs e) => SyncWorkspace();
+        internal async void Load_Pad(object sender, RoutedEventArgs e) => await RunPendingAction("正在核对词本中的新词…", PrepareSelected);
+
+        internal async void Random_Pick(object sender, RoutedEventArgs e)
+        {
+            await RunPendingAction("正在随机选词…", async () =>
+            {
+                if (!int.TryParse(count.Text, out var amount) || amount is < 1 or > 1000) throw new ArgumentException("随机数量请输入 1 到 1000");
+                var pad = pads.SelectedItem as CloudNotepad;
+                // Random picks come from the selected list, loading it first when a different list is
+                // currently loaded.
+                if (pad!.Id != loadedPad) await PrepareSelected();
+                var selected = cloudIds.ToArray();
+                Random.Shared.Shuffle(selected);
+                // Shuffling then taking the first amount gives distinct picks; fewer come back when
+                // the list holds fewer than amount.
+                var picks = selected.Take(amount).ToHashSet(StringComparer.Ordinal);
+                // Previous selection is discarded, so the batch is exactly the random picks.
+                choices.UnselectAll();
+                ClearSearches();
+                await RefreshCandidates(picks);
+                status.Text = $"已随机选中 {picks.Count} 词，确认后才会添加";
+            });
+        }
     }
 }

@@ -46,7 +46,7 @@ public partial class MainWindow : System.Windows.Window
         internal async void ConfirmAndAddAsync(object sender, RoutedEventArgs e)
         {
             TodayBatchContext batch = new() { Window = this };
-            batch.ids = GetSelectedIds();
+            batch.ids = SelectedIds();
             // If no plan has been loaded, the batch falls back to today's plan day.
             batch.day = plan?.Day ?? MaiMemoClient.TodayPlanDay();
             // Nothing is sent when nothing is selected or the user declines the dialog.
@@ -63,7 +63,7 @@ public partial class MainWindow : System.Windows.Window
         internal async Task RunBackgroundSync()
         {
             TodayStudyCandidates result = await Host._api.GetTodayCandidatesAsync(null, input.Text, cancellation);
-            HashSet<string> ids = GetSelectedIds().ToHashSet(StringComparer.Ordinal);
+            HashSet<string> ids = SelectedIds().ToHashSet(StringComparer.Ordinal);
             // Words already submitted in this session are filtered out, so re-checking the same
             // input does not offer them again.
             foreach (Vocabulary item in result.Words.Where(EligibilityFilter ??= item => !submitted.Contains(item.Id)))
@@ -72,13 +72,13 @@ public partial class MainWindow : System.Windows.Window
                 // than 1000 ids. Ids the user had already picked are kept.
                 eligible[item.Id] = item; if (ids.Count < 1000) ids.Add(item.Id);
             }
-            ResetSearch(); await AddSelectedWords(ids); input.Clear(); manualRow.Visibility = Visibility.Collapsed; manualButton.Content = "手动输入";
+            ClearSearches(); await RefreshCandidates(ids); input.Clear(); manualRow.Visibility = Visibility.Collapsed; manualButton.Content = "手动输入";
             // Focus is queued at Input priority rather than set directly, so it runs after the
             // handler has finished changing the rows.
             Host.Dispatcher.BeginInvoke(ResetAction ??= () => choices.Focus(), DispatcherPriority.Input);
             status.Text = $"找到 {result.Words.Count} 个可选新词 · {result.Excluded} 个已在计划或未被墨墨收录";
         }
-        internal async Task RunPendingAction(string pending, Func<Task> action, bool write)
+        internal async Task RunPendingAction(string pending, Func<Task> action, bool write = false)
         {
             // This is a reentrancy guard. A second click while an action is running, or after
             // cancellation, is ignored rather than queued.
@@ -86,7 +86,7 @@ public partial class MainWindow : System.Windows.Window
             busy = true;
             writing = write;
             status.Text = pending;
-            RefreshSelectionState();
+            SyncWorkspace();
             try { await action(); }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
             catch (Exception error)
@@ -102,7 +102,7 @@ public partial class MainWindow : System.Windows.Window
                 // Both flags are always cleared, even on failure. The selection UI is not touched
                 // after cancellation.
                 busy = writing = false;
-                if (!cancellation.IsCancellationRequested) RefreshSelectionState();
+                if (!cancellation.IsCancellationRequested) SyncWorkspace();
             }
         }
     }
@@ -126,7 +126,7 @@ public partial class MainWindow : System.Windows.Window
     {
         public Dictionary<string, WordListRow> existing;
         public StudyPlannerPanel Window;
-        internal WordListRow GetOrCreateRow(Vocabulary item) => existing.GetValueOrDefault(item.Id) ?? Window.CreateRow(item.Id, item.Spelling, "");
+        internal WordListRow GetOrCreateRow(Vocabulary item) => existing.GetValueOrDefault(item.Id) ?? Window.Row(item.Id, item.Spelling, "");
     }
     private sealed class TodayBatchContext
     {
@@ -141,11 +141,11 @@ public partial class MainWindow : System.Windows.Window
             Window.submitted.UnionWith(ids); Window.cloudIds.ExceptWith(ids);
             foreach (var id in ids) Window.eligible.Remove(id);
             // Passing an empty set clears the selection.
-            await Window.AddSelectedWords(new HashSet<string>());
+            await Window.RefreshCandidates(new HashSet<string>());
             Window.status.Text = result.Summary;
             try
             {
-                await Window.LoadTodayPlan();
+                await Window.RefreshToday();
             }
             catch (MaiMemoException)
             {

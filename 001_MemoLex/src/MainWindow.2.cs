@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     private IDisposable? _accountWatcher;
 
     // ---- Account ----
-    private string _accountCredentialKey;
+    private string? _accountCredentialKey;
     private int _accountVersion;
     private bool _accountAuthenticated, _accountRejected;
 
@@ -83,6 +83,8 @@ public partial class MainWindow : Window
     // ---- Chinese meaning reverse lookup ----
     private string _chineseQuery = "";
     private ChineseSearchResult[] _chineseItems = Array.Empty<ChineseSearchResult>();
+    private int _chineseTotal;
+    private bool _chineseReady;
 
     // ---- Under-cursor meaning bar ----
     private readonly HashSet<string> _hoverAdding = new(StringComparer.OrdinalIgnoreCase);
@@ -119,7 +121,7 @@ public partial class MainWindow : Window
     private readonly PronunciationClient _pronunciation = new();
 
     private readonly HashSet<int> _registeredHotkeys = new();
-    private readonly StubbornWordRotation _stubbornRotation = new(null);
+    private readonly StubbornWordRotation _stubbornRotation = new();
     internal Action<Window> PresentStubbornWords { get; set; } = dialog => dialog.ShowDialog();
     private readonly Dictionary<string, StudyWordSnapshot> _todayStudyStates
         = new(StringComparer.OrdinalIgnoreCase);

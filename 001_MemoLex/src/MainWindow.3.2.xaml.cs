@@ -269,7 +269,7 @@ public partial class MainWindow
             }
             string? singleWord = HoverWords.Normalize(captured);
             if (singleWord is not null)
-                await LoadWordAsync(singleWord, addHistory: true, preferDictionary: true);
+                await LoadWordAsync(singleWord, recordHistory: true);
             else
                 await TranslateClipboardAsync(captured, "en|zh-CN", "截图翻译");
         }

@@ -61,7 +61,7 @@ public partial class MainWindow
             this,
             _mnemonics,
             word => _dictionary.Lookup(word)?.DisplayMeaning,
-            word => _ = LoadWordAsync(word, addToHistory: true),
+            word => _ = LoadWordAsync(word, recordHistory: true),
             (form, meaning) => OpenMorphemePractice(form, meaning, ValidWord(_word) ? _word : "")
         ,
             focusEntryId).ShowDialog();
@@ -87,7 +87,7 @@ public partial class MainWindow
             this,
             group,
             (word, accent) => PlaySpeechAsync(word, accent),
-            word => _ = LoadWordAsync(word, addToHistory: true),
+            word => _ = LoadWordAsync(word, recordHistory: true),
             _mistakeBook).ShowDialog();
         // Runs after the modal dialog closes, since the drill was given the mistake book.
         UpdateContextReviewButtons();
@@ -146,12 +146,12 @@ public partial class MainWindow
             // Cloud results are reused for five minutes per account and word. The key combines the
             // credential with the lowercased word, so "Export" and "export" share one entry but
             // two accounts never do.
-            if (_cloudCache.TryGetValue(cacheKey, out var cached) && DateTime.UtcNow - cached.at < TimeSpan.FromMinutes(5))
+            if (_cloudCache.TryGetValue(cacheKey, out var cached) && DateTime.UtcNow - cached.Loaded < TimeSpan.FromMinutes(5))
             {
-                voc = cached.voc;
-                notes = cached.notes;
-                phrases = cached.phrases;
-                phrasesLoaded = cached.phrasesLoaded;
+                voc = cached.Vocabulary;
+                notes = cached.Notes;
+                phrases = cached.Phrases;
+                phrasesLoaded = cached.Board;
             }
             else
             {
@@ -190,13 +190,7 @@ public partial class MainWindow
             SetAccountStatus("已连接");
 
             var records = notes.Where(note => !string.IsNullOrWhiteSpace(note.Text))
-                .Select(note => new StoredMnemonic(
-                    $"cloud:{note.Id}",
-                    MemoLex.Desktop.MnemonicType.FromText(note.TypeName),
-                    note.Text,
-                    note.Image == null ? null : Convert.ToBase64String(note.Image),
-                    note.ImageType,
-                    null))
+                .Select(note => ToStoredMnemonic(note, accountKey))
                 .ToArray();
             if (records.Length > 0)
             {
@@ -312,8 +306,8 @@ public partial class MainWindow
             note.NoteType,
             note.Text,
             _allowCloud && _tokens.HasToken,
-            (content, typeName, syncCloud) =>
-                SaveLocalMnemonicAsync(word, account, note, content, typeName, syncCloud),
+            (typeName, content, syncCloud) =>
+                SaveLocalMnemonicAsync(word, account, accountKey, note, typeName, content, syncCloud),
             pos,
             focusEntryId => OpenRootAffixGuide(focusEntryId));
     }

@@ -26,9 +26,9 @@ public partial class MainWindow
         var accountVersion = _accountVersion;
         var tokenAccount = _accountCredentialKey;
 
-        string? chosen = null;
         var dialog = InputDialog.Shell(this, "顽固单词", out _);
         _stubbornDialog = dialog;
+        var view = new StubbornListDialog { owner = this, dialog = dialog };
         // The height is capped to fit the work area. With a 680-pixel work area the dialog is 620
         // high rather than 650.
         dialog.Width = 730; dialog.Height = Math.Min(650, SystemParameters.WorkArea.Height - 60); dialog.MinWidth = 520; dialog.MinHeight = 400;
@@ -105,7 +105,7 @@ public partial class MainWindow
         {
             if (button is not Button { Tag: string row }) return;
             if (_preferences.StubbornReadAloud) ReadStubbornWord(row);
-            SearchStubbornWord(row);
+            view.Choose(button, args);
         }));
         wordColumns.Columns.Add(new GridViewColumn { Header = "单词", Width = 190, CellTemplate = new DataTemplate { VisualTree = wordButtonTemplate } });
         var meaningStyle = new Style(typeof(Button), (Style)FindResource("StubbornWordButton"));
@@ -151,31 +151,16 @@ public partial class MainWindow
         };
         var hint = InputDialog.Text("", false); hint.FontSize = 11; hint.Margin = new Thickness(0,11,0,0); Grid.SetRow(hint, 4); grid.Children.Add(hint);
         var entries = new Dictionary<string, WordListRow>(StringComparer.OrdinalIgnoreCase);
-        List<WordListRow>? displayed = null; string? renderedOrder = null; string? renderedFilter = null; var definitionsReady = false; var visibleCount = 0;
-        practiceButton.Click += (_, _) => StartStubbornPractice();
-        sort.SelectionChanged += (_, _) =>
-        {
-            // A missing selection falls back to review order.
-            var selected = sort.SelectedValue as string ?? "review";
-            direction.Visibility = StubbornWords.ParseSortMode(selected) == StubbornSortMode.Alphabetical
-                ? Visibility.Visible : Visibility.Hidden;
-            ApplyStubbornSort(selected);
-        };
-        direction.Click += (_, _) =>
-        {
-            var descending = !_preferences.StubbornAlphabetDescending;
-            // The direction is saved before re-sorting, and the summaries are invalidated so they
-            // are rebuilt in the new direction.
-            _preferences.StubbornAlphabetDescending = descending; _preferences.Save();
-            direction.Content = descending ? "Z–A" : "A–Z";
-            InvalidateStubbornSummaries();
-            ApplyStubbornSort((sort.SelectedValue as string) ?? _preferences.StubbornSort);
-        };
-        conceal.Checked += (_, _) => ApplyMeaningConcealmentChanged(); conceal.Unchecked += (_, _) => ApplyMeaningConcealmentChanged();
-        refresh.Click += (_, _) => RefreshStubbornWordsAsync(_stubbornError != null);
-        filter.TextChanged += (_, _) => UpdateStubbornList();
+        view.entries = entries; view.meaningColumn = meaningColumn; view.list = list; view.filter = filter; view.count = count; view.refresh = refresh;
+        view.practiceButton = practiceButton; view.hint = hint; view.sort = sort; view.direction = direction; view.conceal = conceal;
+        practiceButton.Click += view.Practice;
+        sort.SelectionChanged += view.ChangeSort;
+        direction.Click += view.ToggleDirection;
+        conceal.Checked += view.ToggleConceal; conceal.Unchecked += view.ToggleConceal;
+        refresh.Click += view.RefreshClicked;
+        filter.TextChanged += view.FilterChanged;
         // Existing bubbles remain bound to their word when refreshed data arrives.
-        void OnStubbornChanged() { ApplyStubbornSort(_preferences.StubbornSort); UpdateStubbornList(); }
+        void OnStubbornChanged() => view.Render();
         // Unsubscribed in the finally block, so a closed dialog no longer reacts to list changes.
         StubbornChanged += OnStubbornChanged;
         dialog.RegisterName("StubbornWordsList", list);
@@ -212,9 +197,9 @@ public partial class MainWindow
             if (!_exitRequested && IsVisible && !previousStubbornEditing)
             { RefreshGlobalShortcut(); RefreshDoubleCopy(); RefreshHoverLookup(); }
         }
-        if (chosen is not null && accountVersion == _accountVersion
+        if (view.chosen is not null && accountVersion == _accountVersion
             && tokenAccount == _tokens.CredentialKey)
-            await SearchAsync(chosen, fromStubborn: true);
+            await SearchAsync(view.chosen, true);
     }
 
     // The hash is the cloud identity; a display rename must not clear other

@@ -247,7 +247,7 @@ public partial class MainWindow
             WindowChrome.GetWindowChrome(panel.dialog).ResizeBorderThickness = new Thickness(6);
             // The registration is disposed before the session, in the nested finally blocks, once
             // ShowDialog returns.
-            var cancellationRegistration = panel.cancellation.Register(panel.ScheduleClose);
+            var cancellationRegistration = panel.cancellation.Register(panel.CloseLater);
             try
             {
                 // Root rows are the plan card (0), the toolbar (1), the list card (2, stretching)
@@ -360,7 +360,7 @@ public partial class MainWindow
                 };
                 AutomationProperties.SetName(panel.input, "手动输入英文单词或短语");
                 panel.manualRow.Children.Add(panel.input);
-                panel.manualButton.Click += panel.OnManualToggleClick;
+                panel.manualButton.Click += panel.ToggleManualInput;
 
                 panel.choices = StudyList(false);
                 // Extended selection allows Ctrl and Shift multi-select, as the selection tooltip
@@ -388,7 +388,7 @@ public partial class MainWindow
                 panel.plan = null; panel.eligible = new(StringComparer.Ordinal); panel.submitted = new(StringComparer.Ordinal);
                 panel.cloudIds = new(StringComparer.Ordinal); panel.meanings = new(StringComparer.OrdinalIgnoreCase);
                 panel.dueRows = []; panel.candidateRows = []; panel.loadedPad = null; panel.busy = false; panel.writing = false; panel.updatingSelection = false;
-                var modeTabs = StudySegments(["待学词汇", "加入新学"], panel.SwitchTab);
+                var modeTabs = StudySegments(["待学词汇", "加入新学"], panel.SelectTab);
                 var toolbar = new DockPanel { Margin = new(0, 0, 0, 7) };
                 modeTabs.Margin = new(0, 0, 12, 0); DockPanel.SetDock(modeTabs, Dock.Left);
                 toolbar.Children.Add(modeTabs);
@@ -397,25 +397,25 @@ public partial class MainWindow
                 root.Children.Add(toolbar);
                 // With no row set, the due filter segments land in row 0 of duePanel, above the
                 // list.
-                panel.duePanel.Children.Add(StudySegments(["全部待学", "待新学", "待复习"], panel.SetDueFilter));
+                panel.duePanel.Children.Add(StudySegments(["全部待学", "待新学", "待复习"], panel.SelectDueFilter));
 
                 // All handlers are wired before ShowDialog, because Loaded fires during the call
                 // and starts the first read.
-                panel.studyTrack.SizeChanged += panel.OnStudyTrackResized;
-                panel.dialog.Loaded += panel.OnLoadClicked;
-                panel.refresh.Click += panel.OnRefreshClicked;
-                panel.search.TextChanged += panel.OnSearchTextChanged;
-                panel.conceal.Checked += panel.OnConcealAllClick;
-                panel.conceal.Unchecked += panel.OnRevealAllClick;
-                panel.choices.SelectionChanged += panel.OnChoiceSelectionChanged;
-                panel.selectAll.Click += panel.OnSelectAllClick;
-                panel.clear.Click += panel.OnUnselectAllClick;
-                panel.choices.PreviewKeyDown += panel.OnChoicesKeyDown;
-                panel.input.TextChanged += panel.OnCountTextChanged;
-                panel.pads.SelectionChanged += panel.OnPadSelectionChanged;
-                panel.loadPad.Click += panel.OnCloudLoadClick;
-                panel.random.Click += panel.OnRandomPickClick;
-                panel.stageWords.Click += panel.OnConfirmClick;
+                panel.studyTrack.SizeChanged += panel.StudyProgressSizeChanged;
+                panel.dialog.Loaded += panel.Today_Load;
+                panel.refresh.Click += panel.Refresh_Load;
+                panel.search.TextChanged += panel.Filter_Changed;
+                panel.conceal.Checked += panel.ConcealEntries_Checked;
+                panel.conceal.Unchecked += panel.ConcealEntries_Unchecked;
+                panel.choices.SelectionChanged += panel.Choices_Changed;
+                panel.selectAll.Click += panel.SelectAll_Click;
+                panel.clear.Click += panel.ClearSelection_Click;
+                panel.choices.PreviewKeyDown += panel.Choices_KeyDown;
+                panel.input.TextChanged += panel.Words_Changed;
+                panel.pads.SelectionChanged += panel.Notepad_Changed;
+                panel.loadPad.Click += panel.Load_Pad;
+                panel.random.Click += panel.Random_Pick;
+                panel.stageWords.Click += panel.CheckInputClick;
                 panel.confirm.Click += panel.ConfirmAndAddAsync;
                 panel.dialog.Closing += panel.OnWindowClosing;
                 // Closing the dialog cancels the session. This also stops any reads still running
@@ -423,7 +423,7 @@ public partial class MainWindow
                 panel.dialog.Closed += panel.CancelSession;
                 // Applies the filter once with an empty set so the choice list starts in a defined
                 // state before the dialog is shown.
-                panel.ApplyChoiceFilter(new HashSet<string>());
+                panel.RefreshChoices(new HashSet<string>());
                 // ShowDialog blocks until the dialog closes; only then do the finally blocks
                 // release the registration and the session.
                 panel.dialog.ShowDialog();

@@ -434,20 +434,20 @@ public partial class MainWindow : Window
         if (!_ready || _changingExampleFilter) return;
         _preferences.ExamplePaperType = SelectedPaperType;
         _preferences.Save();
-        // A paper-type change always reloads from the first page with the loading state shown.
-        await LoadExamplesAsync(reset: true, showLoading: true);
+        // A paper-type change reloads from the first page and is recorded as a step in the navigation history.
+        await LoadExamplesAsync(reset: true, recordFilterNavigation: true);
     }
 
     private async void MoreExamplesButton_Click(object sender, RoutedEventArgs e)
     {
-        await LoadExamplesAsync(reset: false, showLoading: false);
+        await LoadExamplesAsync(reset: false, recordFilterNavigation: false);
     }
 
     private async void RetryExamplesButton_Click(object sender, RoutedEventArgs e)
     {
         // Retry starts over only when nothing has been shown yet. Otherwise it continues paging
         // after the items already shown.
-        await LoadExamplesAsync(reset: _shownExamples.Count == 0, showLoading: false);
+        await LoadExamplesAsync(reset: _shownExamples.Count == 0, recordFilterNavigation: false);
     }
 
     private void RenderTags(DictionaryEntry? entry)

@@ -316,7 +316,10 @@ public partial class MainWindow
                 resume, "顽固单词 · 卡片自测",
                 (word, accent) => owner.PlaySpeechAsync(word, accent, false),
                 word => owner._mnemonics.Get(word, owner.MnemonicAccountKey),
-                owner._mnemonics, owner._preferences, owner._spellingMistakes, owner._contextSentences, null).ShowDialog();
+                owner._mnemonics, owner._preferences, owner._spellingMistakes, owner._contextSentences, null,
+                owner.MnemonicAccountKey, owner._mistakeBook).ShowDialog();
+            // The self-test can record mistakes, so the review buttons are refreshed once it closes.
+            owner.UpdateContextReviewButtons();
         }
 
         public void ChangeSort(object sender, SelectionChangedEventArgs args)
@@ -362,9 +365,9 @@ public partial class MainWindow
         public void FilterChanged(object sender, TextChangedEventArgs args) => Render();
     }
 
-    private sealed partial class TodayPlanPicker
+    private sealed partial class StudyPlannerPanel
     {
-        public MainWindow owner = null!;
+        public MainWindow Host = null!;
         public Window dialog = null!;
         public DockPanel manualRow = null!;
         public Button manualButton = null!;
@@ -391,7 +394,7 @@ public partial class MainWindow
         public int dueFilter;
         public ListView due = null!;
         public TextBlock dueEmpty = null!;
-        public TodayStudyPlan plan = null!;
+        public TodayStudyPlan? plan;
         public Dictionary<string, string> meanings = null!;
         public CancellationToken cancellation;
         public CheckBox conceal = null!;
@@ -407,13 +410,18 @@ public partial class MainWindow
         public HashSet<string> submitted = null!;
         public string? loadedPad;
         public CancellationTokenSource? session;
+        // Delegates made once per dialog and reused on every later call.
+        public Func<Task>? SyncAction;
+        public Func<Vocabulary, bool>? EligibilityFilter;
+        public Action? ResetAction;
+        public Func<string, string>? WordNormalizer;
 
         /// <summary>
         /// Closing is deferred to the dispatcher and skipped if the dialog has already been closed
         /// by then.
         /// </summary>
         public void CloseLater() =>
-            owner.Dispatcher.BeginInvoke(new Action(() =>
+            Host.Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (dialog.IsVisible) dialog.Close();
             }));

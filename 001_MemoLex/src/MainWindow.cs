@@ -65,13 +65,7 @@ public partial class MainWindow
         _hover ??= new HoverLookupController(
             this,
             _preferences,
-            async (word, cancellation) =>
-            {
-                Dictionary? dictionary = await _dictionary.LookupOnDemandAsync(word, cancellation);
-                var memories = await _mnemonicReferenceService.ReferencesForAsync(word, cancellation);
-                // A null lookup result yields a null entry alongside the memories.
-                return (dictionary?.Entries[0], memories);
-            },
+            ResolveHoverEntryAsync,
             () => !_editingSettings && !_screenTranslating && IsEnabled,
             async word =>
             {

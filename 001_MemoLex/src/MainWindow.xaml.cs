@@ -53,7 +53,7 @@ public partial class MainWindow
     {
         if (!_ready) return;
         MySentencesDialog.Build(this,
-            () => _contextSentences.List(account: MnemonicAccountKey),
+            () => _contextSentences.List(accountKey: MnemonicAccountKey),
             word => LoadWordAsync(word, true, true),
             (btn, text) => SpeakExampleAsync(btn, text),
             (owner, item) => OpenContextSentenceEditor(item, item?.Word ?? (ValidWord(_word) ? _word : ""), owner, item is null),
@@ -63,13 +63,13 @@ public partial class MainWindow
             {
                 // Saved quiz progress is limited to the ids of sentences currently listed for this
                 // account.
-                var visible = _contextSentences.List(account: MnemonicAccountKey).Select(x => x.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var visible = _contextSentences.List(accountKey: MnemonicAccountKey).Select(x => x.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 return ContextQuizProgressStore.Load(_tokens.ProfileDirectory, MnemonicAccountKey, visible);
             }).ShowDialog();
         RefreshContextSentenceViews(_word);
     }
 
-    private void AddContextSentenceButton_Click(object sender, RoutedEventArgs e) => OpenContextSentenceEditor();
+    private void AddContextSentenceButton_Click(object sender, RoutedEventArgs e) => OpenContextSentenceEditor(null);
 
     private void OpenContextSentenceEditor(ContextSentenceItem? original, string? explicitWord = null, Window? dialogOwner = null, bool allowEditWord = false)
     {
@@ -325,10 +325,10 @@ public partial class MainWindow
         }
         if (state.Target == ViewTarget.ChineseSearch && state.Chinese is { } chinese)
         {
-            await SearchChineseAsync(chinese.Query, restoreState: chinese);
+            await SearchChineseAsync(chinese.Query, false, false, chinese);
             return;
         }
-        await LoadWordAsync(state.Word, restoreState: state);
+        await LoadWordAsync(state.Word, false, false, state);
     }
 
     private async void BackButton_Click(object sender, RoutedEventArgs e) => await MoveNavigationAsync(-1);
@@ -407,7 +407,7 @@ public partial class MainWindow
             // A cache entry stamped after this request started comes from a newer local change,
             // such as ApplyNotepadSnapshot. It wins over the server response, which may predate
             // that change.
-            if (_notepadCache.TryGetValue(id, out var cached) && cached.Stamp > started) return cached.Pad;
+            if (_notepadCache.TryGetValue(id, out var cached) && cached.Loaded > started) return cached.Notepad;
             CacheNotepad(pad);
             return pad;
         }
@@ -453,8 +453,8 @@ public partial class MainWindow
             CloudNotepad current;
             // A cached snapshot younger than three minutes is reused unless force is set, which
             // always goes to the server.
-            if (!force && _notepadCache.TryGetValue(pad.Id, out var cached) && DateTime.UtcNow - cached.Stamp < TimeSpan.FromMinutes(3))
-                current = cached.Pad;
+            if (!force && _notepadCache.TryGetValue(pad.Id, out var cached) && DateTime.UtcNow - cached.Loaded < TimeSpan.FromMinutes(3))
+                current = cached.Notepad;
             else
                 current = await ReadNotepadAsync(pad.Id);
             // A newer call or a word change while awaiting makes this result stale.
