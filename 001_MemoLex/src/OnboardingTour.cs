@@ -197,7 +197,8 @@ internal sealed class OnboardingTour(IReadOnlyList<TourStep> steps, Action compl
 
 internal sealed class SpotlightOverlay : Canvas, IDisposable
 {
-    private readonly FrameworkElement _target;
+    private readonly IReadOnlyList<FrameworkElement> _targets;
+    private readonly SpotlightPlacement _placement;
     private readonly Border _card;
     private readonly TextBlock _description;
     private readonly TextBlock _progress;
@@ -211,8 +212,16 @@ internal sealed class SpotlightOverlay : Canvas, IDisposable
 
     internal SpotlightOverlay(FrameworkElement target, string description, int index,
         IReadOnlyList<string> topics, Action previous, Action next, Action skip, Action<int> jump)
+        : this([target], SpotlightPlacement.Right, description, index, topics, previous, next, skip, jump)
     {
-        _target = target;
+    }
+
+    /// <summary>The hole spans every target; placement is the side of it the card prefers.</summary>
+    internal SpotlightOverlay(IReadOnlyList<FrameworkElement> targets, SpotlightPlacement placement, string description, int index,
+        IReadOnlyList<string> topics, Action previous, Action next, Action skip, Action<int> jump)
+    {
+        _targets = targets;
+        _placement = placement;
         HorizontalAlignment = HorizontalAlignment.Stretch;
         VerticalAlignment = VerticalAlignment.Stretch;
         ClipToBounds = true;
@@ -301,7 +310,9 @@ internal sealed class SpotlightOverlay : Canvas, IDisposable
         if (Parent is not FrameworkElement root || root.ActualWidth < 1 || root.ActualHeight < 1) return;
         try
         {
-            var bounds = _target.TransformToAncestor(root).TransformBounds(new Rect(_target.RenderSize));
+            var bounds = Rect.Empty;
+            foreach (var target in _targets)
+                bounds.Union(target.TransformToVisual(root).TransformBounds(new Rect(target.RenderSize)));
             bounds.Inflate(5, 5);
             // The hole is 5 pixels larger than the target on each side and clipped to the root, so
             // a partly hidden target still gets a valid rectangle.
@@ -330,9 +341,11 @@ internal sealed class SpotlightOverlay : Canvas, IDisposable
         var size = new Size(double.IsFinite(constraint.Width) ? constraint.Width : 760, double.IsFinite(constraint.Height) ? constraint.Height : 520);
         var right = size.Width - (FocusBounds.Right + 28);
         var left = FocusBounds.Left - 28;
-        // The card prefers the side of the hole that has 240 pixels of room; otherwise it takes
-        // almost the full width, and it is never wider than 340.
-        var preferred = right >= 240 ? right : left >= 240 ? left : size.Width - 32;
+        // The card prefers a side of the hole that has 240 pixels of room, the placement's side
+        // first, then the right; otherwise it takes almost the full width, and it is never wider
+        // than 340.
+        var preferred = _placement == SpotlightPlacement.Left && left >= 240 ? left
+            : right >= 240 ? right : left >= 240 ? left : size.Width - 32;
         _card.Measure(new Size(Math.Min(340, preferred), Math.Max(150, size.Height - 32)));
         return size;
     }
@@ -341,8 +354,10 @@ internal sealed class SpotlightOverlay : Canvas, IDisposable
     {
         var width = Math.Min(_card.DesiredSize.Width, size.Width - 32);
         var height = Math.Min(_card.DesiredSize.Height, size.Height - 32);
-        var left = FocusBounds.Right + width + 28 <= size.Width ? FocusBounds.Right + 14
-            : FocusBounds.Left - width - 14 >= 16 ? FocusBounds.Left - width - 14 : size.Width - width - 16;
+        var fitsLeft = FocusBounds.Left - width - 14 >= 16;
+        var left = _placement == SpotlightPlacement.Left && fitsLeft ? FocusBounds.Left - width - 14
+            : FocusBounds.Right + width + 28 <= size.Width ? FocusBounds.Right + 14
+            : fitsLeft ? FocusBounds.Left - width - 14 : size.Width - width - 16;
         var top = Math.Clamp(FocusBounds.Top, 16, Math.Max(16, size.Height - height - 16));
         // If the card would still overlap the hole horizontally, it is moved below the hole, or
         // above it, when either fits.
