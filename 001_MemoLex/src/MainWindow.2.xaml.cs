@@ -57,13 +57,13 @@ public partial class MainWindow : Window
                             () => FlashcardProgressStore.Remove(
                                 _tokens.ProfileDirectory, scopeKey),
                             persist,
-                            scopeTitle: full.Title + " · 卡片自测",
-                            playSpellingAudio: (w, accent) => PlaySpeechAsync(w, accent),
+                            title: full.Title + " · 卡片自测",
+                            speak: (w, accent) => PlaySpeechAsync(w, accent),
                             getMnemonics: w => _mnemonics.Get(w, MnemonicAccountKey),
-                            mistakeStore: _mnemonics,
+                            mnemonicStore: _mnemonics,
                             preferences: _preferences,
-                            spellingMistakeStore: _spellingMistakes,
-                            contextSentenceStore: _contextSentences,
+                            spellingMistakes: _spellingMistakes,
+                            contextSentences: _contextSentences,
                             accountKey: MnemonicAccountKey,
                             mistakeBook: _mistakeBook).ShowDialog();
                         // ShowDialog blocks, so this runs only after the self-test window has
