@@ -44,7 +44,8 @@ public partial class MainWindow
             actions.ShowSpellingQuiz,
             actions.PickNotepadForMistakesAsync,
             padSource,
-            actions.activePad?.Title).ShowDialog();
+            actions.activePad?.Title,
+            actions.RunMistakeBookSentenceQuizAsync).ShowDialog();
         _mistakeBook.MarkViewed();
         UpdateContextReviewButtons();
     }

@@ -22,7 +22,8 @@ internal static class MistakeBookDialog
     /// category, or on all of its words when none is ticked. addToNotepad, when given, adds them
     /// to the notepad named padTitle; pickNotepadForMistakesAsync lets the user choose a notepad
     /// for them. Both return the message to show; a null message means the choice was cancelled.
-    /// loadWord runs after this dialog has closed.
+    /// loadWord runs after this dialog has closed. runSentenceQuizAsync, when given, runs the
+    /// four-choice quiz over the sentence mistakes and returns a message, or null on success.
     /// </summary>
     internal static Window Build(
         Window owner,
@@ -34,7 +35,8 @@ internal static class MistakeBookDialog
         Action<Window, IReadOnlyList<string>> showSpellingQuiz,
         Func<Window, IReadOnlyList<string>, Task<string?>> pickNotepadForMistakesAsync,
         Func<IReadOnlyList<string>, Task<string>>? addToNotepad,
-        string? padTitle)
+        string? padTitle,
+        Func<IReadOnlyList<MistakeBookItem>, Window, Task<string?>>? runSentenceQuizAsync = null)
     {
         var dialog = InputDialog.Shell(owner, "错题本", out _);
         dialog.Width = 720;
@@ -126,11 +128,14 @@ internal static class MistakeBookDialog
                 foreach (var item in items) ticked.Add(item.Word);
             Refresh();
         };
-        quizButton.Click += (_, _) =>
+        quizButton.Click += async (_, _) =>
         {
             var words = Targets();
             if (words.Count == 0) return;
-            showSpellingQuiz(dialog, words);
+            if (category == MistakeBookStore.CategorySentence && runSentenceQuizAsync is not null)
+                await RunAsync(_ => runSentenceQuizAsync(items.Where(item => words.Contains(item.Word)).ToArray(), dialog));
+            else
+                showSpellingQuiz(dialog, words);
             Refresh();
         };
         addButton.Click += async (_, _) =>
@@ -158,7 +163,10 @@ internal static class MistakeBookDialog
             ticked.IntersectWith(items.Select(item => item.Word));
             tickAll.IsChecked = items.Count > 0 && ticked.Count == items.Count;
             tickAll.IsEnabled = items.Count > 0;
-            quizButton.Visibility = category == MistakeBookStore.CategorySpelling ? Visibility.Visible : Visibility.Collapsed;
+            var sentenceQuiz = category == MistakeBookStore.CategorySentence && runSentenceQuizAsync is not null;
+            quizButton.Content = sentenceQuiz ? "四选一抽测" : "默写抽测";
+            quizButton.ToolTip = sentenceQuiz ? "按错题权重抽取例句做四选一" : "按错题权重抽取单词做拼写默写";
+            quizButton.Visibility = category == MistakeBookStore.CategorySpelling || sentenceQuiz ? Visibility.Visible : Visibility.Collapsed;
             quizButton.IsEnabled = addButton.IsEnabled = pickButton.IsEnabled = items.Count > 0 && !busy;
             var scope = ticked.Count > 0 ? $"已勾选 {ticked.Count} 个" : "未勾选时对本类全部单词操作";
             tickAll.Content = $"全选 · {scope}";
@@ -286,7 +294,7 @@ internal static class MistakeBookDialog
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                status.Text = "加入词本失败：" + exception.Message;
+                status.Text = "操作失败：" + exception.Message;
             }
             catch (OperationCanceledException)
             {
