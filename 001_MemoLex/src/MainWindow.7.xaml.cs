@@ -32,6 +32,19 @@ public partial class MainWindow : Window
         await UpdateSuggestionsAsync(SearchBox.Text);
     }
 
+    private async void SearchBox_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        // Tab is taken in PreviewKeyDown, before focus moves, so it looks the word up in recall
+        // mode instead of leaving the box.
+        if (e.Key == Key.Tab && Keyboard.Modifiers == ModifierKeys.None &&
+            TryResolveRecallTarget(out var recalledWord))
+        {
+            e.Handled = true;
+            SearchBox.Text = recalledWord;
+            await LoadWordAsync(recalledWord, true, recallMode: true);
+        }
+    }
+
     private async void SearchBox_KeyDown(object sender, KeyEventArgs e)
     {
         // Only a plain Enter searches. Enter with modifiers is left for the window shortcuts.

@@ -305,6 +305,49 @@ public partial class MainWindow
         if (ValidWord(_word)) EnterRecallMode(_word);
     }
 
+    /// <summary>
+    /// The recall target of Tab in the search box: the highlighted suggestion, else the typed
+    /// text when the dictionary has it, else the first suggestion, else the normalized input.
+    /// False for empty or Chinese input.
+    /// </summary>
+    private bool TryResolveRecallTarget(out string word)
+    {
+        word = "";
+        var raw = SearchBox.Text.Trim();
+        if (raw.Length == 0 || ChineseReverseSearch.ContainsChinese(raw)) return false;
+        if (SuggestionList.SelectedItem is WordSuggestionItem picked)
+        {
+            word = picked.Word;
+            return ValidWord(word);
+        }
+        var query = ExampleText.NormalizeLookup(raw).Trim();
+        if (ValidWord(query) && _dictionary.Lookup(query) != null)
+        {
+            word = query;
+            return true;
+        }
+        if (SuggestionList.Items.Count > 0 && SuggestionList.Items[0] is WordSuggestionItem first)
+        {
+            word = first.Word;
+            return ValidWord(word);
+        }
+        if (!ValidWord(query)) return false;
+        word = query;
+        return true;
+    }
+
+    /// <summary>The recall button at the end of a suggestion line: that word, looked up in recall mode.</summary>
+    private async void SuggestionRecallButton_Click(object sender, RoutedEventArgs e)
+    {
+        // Handled keeps the click from also selecting the suggestion line.
+        e.Handled = true;
+        if (sender is Button { Tag: string word } && ValidWord(word))
+        {
+            SearchBox.Text = word;
+            await LoadWordAsync(word, true, recallMode: true);
+        }
+    }
+
     private void SyncRecallModeToggle()
     {
         if (RecallModeToggle is null) return;
