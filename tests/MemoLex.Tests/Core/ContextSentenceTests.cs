@@ -37,6 +37,15 @@ public class ContextSentenceTests
     }
 
     [Fact]
+    public void AWordClickedInATranslationKeepsItsSentenceAndTheMatchingTranslation()
+    {
+        const string english = "Mr. Smith likes tea. She was running late.";
+        var sentence = ContextSentenceHelper.ExtractSentenceForWord(english, "run", "running");
+        Assert.Equal("She was running late.", sentence);
+        Assert.Equal("她快迟到了。", ContextSentenceHelper.ExtractTranslationHint(english, "史密斯先生喜欢茶。她快迟到了。", sentence));
+    }
+
+    [Fact]
     public void CloudSentencesAreSeenOnlyByTheirAccount()
     {
         using var temp = new TempFolder();
