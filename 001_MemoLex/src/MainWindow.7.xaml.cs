@@ -432,7 +432,8 @@ public partial class MainWindow : Window
         string accountId = (_tokens.ActiveAccount ?? _tokens.ExpiredAccount)?.Id ?? "default";
         FlashcardProgressSnapshot progress = FlashcardProgressStore.Load(_tokens.ProfileDirectory, accountId);
         LearningDashboardDialog.Build(this, _preferences, progress, _stubbornWords?.Total ?? 0,
-            w => _ = LoadWordAsync(w, true, true, null, false, false, true)).ShowDialog();
+            w => _ = LoadWordAsync(w, true, true, null, false, false, true), _contextSentences, _spellingMistakes,
+            () => _ = OpenContextSentenceReviewAsync(_contextSentences.List(accountKey: MnemonicAccountKey), null, true)).ShowDialog();
         UpdateContextReviewButtons();
     }
 
