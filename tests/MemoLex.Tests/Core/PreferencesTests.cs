@@ -62,4 +62,13 @@ public class PreferencesTests
         preferences.RecordLookup("   ");
         Assert.Equal(2, preferences.History.Count);
     }
+
+    [Fact]
+    public void WordsAddedToANotepadSkipThoseAlreadyThere()
+    {
+        // Batch-adding extracted words or mistakes merges them into the notepad's content.
+        Assert.Equal("# 第一章\r\napple\r\nbanana\r\ncherry",
+            NotepadContent.AddWords("# 第一章\r\napple", ["Apple", "banana", "BANANA", "cherry"]));
+        Assert.Equal("apple", NotepadContent.AddWords("apple", ["APPLE"]));
+    }
 }
