@@ -35,19 +35,8 @@ internal static class FlashcardProgressStore
     /// Counts every saved self-test progress in the profile, the sentence quizzes'
     /// (ContextQuizProgressStore) included, and their total size in bytes.
     /// </summary>
-    internal static (int Count, long Bytes) MeasureAll(string profile)
-    {
-        var files = ProgressFiles(profile);
-        long bytes = 0;
-        foreach (var file in files)
-        {
-            try { bytes += new FileInfo(file).Length; }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
-        }
-        return (files.Length, bytes);
-    }
+    internal static (int Count, long Bytes) MeasureAll(string profile) => StubbornWordCache.Measure(ProgressFiles(profile));
 
-    /// <summary>Removes every flashcard and sentence-quiz progress in the profile.</summary>
     internal static void RemoveAll(string profile)
     {
         foreach (var file in ProgressFiles(profile)) DeleteFile(file);
@@ -57,24 +46,8 @@ internal static class FlashcardProgressStore
     /// Only names PathFor makes are matched: one of the two prefixes, 64 hex characters, ".json".
     /// </summary>
     private static string[] ProgressFiles(string profile)
-    {
-        try
-        {
-            return new[] { Prefix, ContextQuizProgressStore.Prefix }
-                .SelectMany(prefix => Directory.GetFiles(profile, prefix + "*.json")
-                    .Where(file => Path.GetFileNameWithoutExtension(file)[prefix.Length..] is { Length: 64 } hash
-                        && hash.All(char.IsAsciiHexDigit)))
-                .ToArray();
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            return [];
-        }
-    }
+        => StubbornWordCache.ProfileFiles(profile, Prefix, ContextQuizProgressStore.Prefix);
 
-    /// <summary>
-    /// The key is hashed, so the file name is a fixed 64 hex characters whatever the key contains.
-    /// </summary>
     internal static string PathFor(string profile, string prefix, string key)
     {
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
@@ -120,14 +93,5 @@ internal static class FlashcardProgressStore
         }
     }
 
-    internal static void DeleteFile(string path)
-    {
-        try
-        {
-            File.Delete(path);
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-        }
-    }
+    internal static void DeleteFile(string path) => StubbornWordCache.DeleteFile(path);
 }

@@ -65,9 +65,13 @@ internal static class StubbornWordCache
     /// <summary>
     /// Counts the cached lists of every account in the profile and their total size in bytes.
     /// </summary>
-    internal static (int Count, long Bytes) MeasureAll(string profile)
+    internal static (int Count, long Bytes) MeasureAll(string profile) => Measure(CacheFiles(profile));
+
+    /// <summary>
+    /// The number of files and their total size in bytes; a file that cannot be read counts no bytes.
+    /// </summary>
+    internal static (int Count, long Bytes) Measure(string[] files)
     {
-        var files = CacheFiles(profile);
         long bytes = 0;
         foreach (var file in files)
         {
@@ -82,16 +86,20 @@ internal static class StubbornWordCache
         foreach (var file in CacheFiles(profile)) DeleteFile(file);
     }
 
+    private static string[] CacheFiles(string profile) => ProfileFiles(profile, "stubborn-");
+
     /// <summary>
-    /// Only names PathFor makes are matched: "stubborn-", 64 hex characters, ".json".
+    /// Only names of the shape PathFor makes are matched: one of the prefixes, 64 hex characters,
+    /// ".json".
     /// </summary>
-    private static string[] CacheFiles(string profile)
+    internal static string[] ProfileFiles(string profile, params string[] prefixes)
     {
         try
         {
-            return Directory.GetFiles(profile, "stubborn-*.json")
-                .Where(file => Path.GetFileNameWithoutExtension(file)["stubborn-".Length..] is { Length: 64 } hash
-                    && hash.All(char.IsAsciiHexDigit))
+            return prefixes
+                .SelectMany(prefix => Directory.GetFiles(profile, prefix + "*.json")
+                    .Where(file => Path.GetFileNameWithoutExtension(file)[prefix.Length..] is { Length: 64 } hash
+                        && hash.All(char.IsAsciiHexDigit)))
                 .ToArray();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -108,7 +116,7 @@ internal static class StubbornWordCache
         return Path.Combine(profile, "stubborn-" + hash + ".json");
     }
 
-    private static void DeleteFile(string path)
+    internal static void DeleteFile(string path)
     {
         try
         {
