@@ -144,7 +144,7 @@ internal static class InputDialog
     }
 
     // Cancel, then the accented ok button, on the right.
-    private static StackPanel Buttons(Window dialog, string cancel, Button ok)
+    internal static StackPanel Buttons(Window dialog, string cancel, Button ok)
     {
         var row = new StackPanel
         {

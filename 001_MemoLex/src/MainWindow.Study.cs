@@ -41,21 +41,11 @@ public partial class MainWindow
             };
             list.SelectedItem = pads.FirstOrDefault(pad => pad.Id == activePad?.Id) ?? pads[0];
             body.Children.Add(list);
-            var buttons = new StackPanel
-            {
-                Orientation = Orientation.Horizontal,
-                HorizontalAlignment = HorizontalAlignment.Right,
-                Margin = new Thickness(0, 16, 0, 0),
-            };
-            var cancel = new Button { Content = "取消", IsCancel = true, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(0, 0, 10, 0) };
             var add = new Button { Content = "加入", IsDefault = true, Padding = new Thickness(14, 6, 14, 6) };
-            if (Application.Current?.TryFindResource("AccentButton") is Style accent) add.Style = accent;
             add.Click += (_, _) => picker.DialogResult = true;
             list.MouseDoubleClick += (_, _) => { if (list.SelectedItem is CloudNotepad) picker.DialogResult = true; };
             list.SelectionChanged += (_, _) => add.IsEnabled = list.SelectedItem is CloudNotepad;
-            buttons.Children.Add(cancel);
-            buttons.Children.Add(add);
-            body.Children.Add(buttons);
+            body.Children.Add(InputDialog.Buttons(picker, "取消", add));
             if (picker.ShowDialog() != true || list.SelectedItem is not CloudNotepad chosen) return null;
 
             // A separate action set targets the chosen notepad, so the dialog's own notepad stays

@@ -31,16 +31,9 @@ internal static class CloseBehaviorDialog
         later.Margin = new Thickness(0, 10, 0, 0);
         body.Children.Add(later);
 
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0) };
-        var cancel = new Button { Content = "取消", IsCancel = true, Margin = new Thickness(0, 0, 10, 0), Padding = new Thickness(14, 6, 14, 6) };
-        if (Application.Current?.TryFindResource("PillButton") is Style pill) cancel.Style = pill;
-        cancel.Click += (_, _) => dialog.Close();
         var ok = new Button { Content = "确定", IsDefault = true };
-        if (Application.Current?.TryFindResource("AccentButton") is Style accent) ok.Style = accent;
         ok.Click += (_, _) => dialog.DialogResult = true;
-        buttons.Children.Add(cancel);
-        buttons.Children.Add(ok);
-        body.Children.Add(buttons);
+        body.Children.Add(InputDialog.Buttons(dialog, "取消", ok));
 
         return dialog.ShowDialog() == true
             ? new CloseChoice(tray.IsChecked == true, remember.IsChecked == true)
