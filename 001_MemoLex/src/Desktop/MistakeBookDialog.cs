@@ -148,7 +148,8 @@ internal static class MistakeBookDialog
 
         void Refresh()
         {
-            var counts = Tabs.Select(tab => listMistakes(tab.Category).Count).ToArray();
+            items = listMistakes(category);
+            var counts = Tabs.Select(tab => tab.Category == category ? items.Count : listMistakes(tab.Category).Count).ToArray();
             for (var tab = 0; tab < Tabs.Length; tab++)
             {
                 tabButtons[tab].Content = $"{Tabs[tab].Label}（{counts[tab]}）";
@@ -158,9 +159,22 @@ internal static class MistakeBookDialog
                 else
                     tabButtons[tab].ClearValue(Control.BackgroundProperty);
             }
-            items = listMistakes(category);
             // Words that left the list (removed, or cleared by a quiz) are no longer ticked.
             ticked.IntersectWith(items.Select(item => item.Word));
+            UpdateToolbar();
+
+            list.Children.Clear();
+            if (items.Count == 0)
+            {
+                list.Children.Add(InputDialog.Text(Tabs.First(tab => tab.Category == category).Empty, muted: true));
+                return;
+            }
+            foreach (var item in items) list.Children.Add(Row(item));
+        }
+
+        // Ticking a row or starting an action changes only the toolbar, not the rows.
+        void UpdateToolbar()
+        {
             tickAll.IsChecked = items.Count > 0 && ticked.Count == items.Count;
             tickAll.IsEnabled = items.Count > 0;
             var sentenceQuiz = category == MistakeBookStore.CategorySentence && runSentenceQuizAsync is not null;
@@ -170,14 +184,6 @@ internal static class MistakeBookDialog
             quizButton.IsEnabled = addButton.IsEnabled = pickButton.IsEnabled = items.Count > 0 && !busy;
             var scope = ticked.Count > 0 ? $"已勾选 {ticked.Count} 个" : "未勾选时对本类全部单词操作";
             tickAll.Content = $"全选 · {scope}";
-
-            list.Children.Clear();
-            if (items.Count == 0)
-            {
-                list.Children.Add(InputDialog.Text(Tabs.First(tab => tab.Category == category).Empty, muted: true));
-                return;
-            }
-            foreach (var item in items) list.Children.Add(Row(item));
         }
 
         UIElement Row(MistakeBookItem item)
@@ -199,7 +205,7 @@ internal static class MistakeBookDialog
             {
                 if (check.IsChecked == true) ticked.Add(word);
                 else ticked.Remove(word);
-                Refresh();
+                UpdateToolbar();
             };
             dock.Children.Add(check);
 
@@ -286,7 +292,7 @@ internal static class MistakeBookDialog
             var words = Targets();
             if (busy || words.Count == 0) return;
             busy = true;
-            Refresh();
+            UpdateToolbar();
             status.Text = $"正在处理 {words.Count} 个单词…";
             try
             {

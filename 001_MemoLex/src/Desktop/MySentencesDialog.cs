@@ -84,7 +84,19 @@ internal static class MySentencesDialog
         grid.Children.Add(status);
         InputDialog.SetBody(dialog, grid);
 
-        filter.TextChanged += (_, _) => Render();
+        // The cards are rebuilt once typing pauses, not on every key.
+        var typing = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        typing.Tick += (_, _) =>
+        {
+            typing.Stop();
+            Render();
+        };
+        dialog.Closed += (_, _) => typing.Stop();
+        filter.TextChanged += (_, _) =>
+        {
+            typing.Stop();
+            typing.Start();
+        };
         addButton.Click += (_, _) =>
         {
             edit(dialog, null);
