@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Shell;
 using MemoLex.Desktop;
@@ -64,14 +65,15 @@ internal static class InputDialog
         close.Click += (_, _) => dialog.Close();
         DockPanel.SetDock(close, Dock.Right);
         caption.Children.Add(close);
+        // The caption follows the window's Title, so a dialog that renames itself stays in step.
         var heading = new TextBlock
         {
-            Text = title,
             Margin = new Thickness(18, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = FontWeights.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
+        heading.SetBinding(TextBlock.TextProperty, new Binding(nameof(Window.Title)) { Source = dialog });
         heading.SetResourceReference(TextBlock.ForegroundProperty, "InkStrongBrush");
         caption.Children.Add(heading);
         DockPanel.SetDock(caption, Dock.Top);
