@@ -552,7 +552,7 @@ internal static class SettingsDialog
         dialog.RegisterName("SettingsHoverPage", Content("鼠标取词"));
 
         string[] detailPages = ["常规", "墨墨账号", "鼠标取词", "快捷键", "软件更新", "缓存", "反馈", "关于与赞助"];
-        pages = detailPages.Where(title => pages.Any(page => page.Key == title)).Select(title => pages.Single(page => page.Key == title)).ToList();
+        pages = detailPages.Where(title => title != "缓存" || cacheMaintenance is not null).Select(title => pages.Single(page => page.Key == title)).ToList();
         var iconTemplate = new FrameworkElementFactory(typeof(StackPanel));
         iconTemplate.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
         iconTemplate.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
