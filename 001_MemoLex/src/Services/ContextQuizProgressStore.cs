@@ -39,12 +39,12 @@ internal static class ContextQuizProgressStore
     }
 
     internal static void Save(string profileDir, string? accountKey, ContextQuizProgressSnapshot snap)
-        => FlashcardProgressStore.Write(profileDir, PathFor(profileDir, accountKey), snap with { UpdatedAt = DateTimeOffset.UtcNow });
+        => StubbornWordCache.Write(profileDir, PathFor(profileDir, accountKey), snap with { UpdatedAt = DateTimeOffset.UtcNow });
 
     internal static void Remove(string profileDir, string? accountKey)
-        => FlashcardProgressStore.DeleteFile(PathFor(profileDir, accountKey));
+        => StubbornWordCache.DeleteFile(PathFor(profileDir, accountKey));
 
     // Without an account the progress is kept under "local".
     private static string PathFor(string profileDir, string? accountKey)
-        => FlashcardProgressStore.PathFor(profileDir, Prefix, accountKey ?? "local");
+        => StubbornWordCache.PathFor(profileDir, Prefix, accountKey ?? "local");
 }

@@ -1,6 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using MemoLex.Core;
 
@@ -22,14 +20,14 @@ internal static class FlashcardProgressStore
     /// </summary>
     internal static FlashcardProgressSnapshot? Load(string profile, string accountId)
     {
-        var snapshot = Read<FlashcardProgressSnapshot>(PathFor(profile, Prefix, accountId));
+        var snapshot = Read<FlashcardProgressSnapshot>(StubbornWordCache.PathFor(profile, Prefix, accountId));
         return snapshot is { Words: not null, Queue: not null } ? snapshot : null;
     }
 
     internal static void Save(string profile, string accountId, FlashcardProgressSnapshot snapshot)
-        => Write(profile, PathFor(profile, Prefix, accountId), snapshot);
+        => StubbornWordCache.Write(profile, StubbornWordCache.PathFor(profile, Prefix, accountId), snapshot);
 
-    internal static void Remove(string profile, string accountId) => DeleteFile(PathFor(profile, Prefix, accountId));
+    internal static void Remove(string profile, string accountId) => StubbornWordCache.DeleteFile(StubbornWordCache.PathFor(profile, Prefix, accountId));
 
     /// <summary>
     /// Counts every saved self-test progress in the profile, the sentence quizzes'
@@ -39,7 +37,7 @@ internal static class FlashcardProgressStore
 
     internal static void RemoveAll(string profile)
     {
-        foreach (var file in ProgressFiles(profile)) DeleteFile(file);
+        foreach (var file in ProgressFiles(profile)) StubbornWordCache.DeleteFile(file);
     }
 
     /// <summary>
@@ -47,12 +45,6 @@ internal static class FlashcardProgressStore
     /// </summary>
     private static string[] ProgressFiles(string profile)
         => StubbornWordCache.ProfileFiles(profile, Prefix, ContextQuizProgressStore.Prefix);
-
-    internal static string PathFor(string profile, string prefix, string key)
-    {
-        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
-        return Path.Combine(profile, prefix + hash + ".json");
-    }
 
     internal static T? Read<T>(string path) where T : class
     {
@@ -67,31 +59,4 @@ internal static class FlashcardProgressStore
             return null;
         }
     }
-
-    /// <summary>
-    /// Written to a uniquely named temporary file and moved over the target, so a reader never
-    /// sees half a file. A failure leaves the previous progress in place.
-    /// </summary>
-    internal static void Write<T>(string profile, string path, T value)
-    {
-        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            Directory.CreateDirectory(profile);
-            using (var stream = File.Create(temporary))
-            {
-                JsonSerializer.Serialize(stream, value);
-            }
-            File.Move(temporary, path, true);
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-        }
-        finally
-        {
-            DeleteFile(temporary);
-        }
-    }
-
-    internal static void DeleteFile(string path) => StubbornWordCache.DeleteFile(path);
 }

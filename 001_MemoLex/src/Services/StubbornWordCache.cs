@@ -35,8 +35,11 @@ internal static class StubbornWordCache
     }
 
     internal static void Save(string profile, string accountId, StubbornWordList snapshot)
+        => Write(profile, PathFor(profile, accountId), snapshot);
+
+    /// <summary>Writes value as JSON to path in the profile folder; a disk error leaves the old file.</summary>
+    internal static void Write<T>(string profile, string path, T value)
     {
-        string path = PathFor(profile, accountId);
         // Writing to a uniquely named temporary file and then moving it over the target means
         // readers never see a half-written file.
         string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -45,7 +48,7 @@ internal static class StubbornWordCache
             Directory.CreateDirectory(profile);
             using (var stream = File.Create(temporary))
             {
-                JsonSerializer.Serialize(stream, snapshot);
+                JsonSerializer.Serialize(stream, value);
             }
             File.Move(temporary, path, true);
         }
@@ -108,12 +111,14 @@ internal static class StubbornWordCache
         }
     }
 
-    private static string PathFor(string profile, string accountId)
+    private static string PathFor(string profile, string accountId) => PathFor(profile, "stubborn-", accountId);
+
+    internal static string PathFor(string profile, string prefix, string key)
     {
-        // The account id is hashed, so the file name is a fixed 64 hex characters whatever the id
+        // The key is hashed, so the file name is a fixed 64 hex characters whatever the key
         // contains.
-        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(accountId)));
-        return Path.Combine(profile, "stubborn-" + hash + ".json");
+        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
+        return Path.Combine(profile, prefix + hash + ".json");
     }
 
     internal static void DeleteFile(string path)
