@@ -135,7 +135,8 @@ public static class ContextSentenceQuiz
         foreach (var synonym in relations.Synonyms.Take(1)) TryAdd(synonym.Word, "近义词", synonym.Meaning);
         foreach (var similar in relations.Similar.Skip(2)) TryAdd(similar.Word, "形近词", similar.Meaning);
         foreach (var synonym in relations.Synonyms.Skip(1)) TryAdd(synonym.Word, "近义词", synonym.Meaning);
-        foreach (var other in deckWords.OrderBy(_ => Random.Shared.Next())) TryAdd(other, "收藏词", null);
+        if (picked.Count < 3)
+            foreach (var other in deckWords.OrderBy(_ => Random.Shared.Next())) TryAdd(other, "收藏词", null);
         var rows = dictionary.SourceRowCount;
         for (var attempt = 0; picked.Count < 3 && rows > 0 && attempt < 60; attempt++)
             TryAdd(dictionary.SourceWord(Random.Shared.Next(rows)), "词典词", null);

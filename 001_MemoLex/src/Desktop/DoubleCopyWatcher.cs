@@ -69,10 +69,10 @@ internal sealed class DoubleCopyWatcher : IDisposable
             var info = Marshal.PtrToStructure<KbdLlHookStruct>(data);
             var key = (int)info.VkCode;
             var down = (int)message is WmKeyDown or WmSysKeyDown;
-            // The foreground window and the clipboard number only matter for C.
+            // The modifiers, the foreground window and the clipboard number only matter for C.
             var isC = key == KeyC;
-            var signal = _detector.Key(key, down, Held(VkControl),
-                Held(VkShift) || Held(VkMenu) || Held(VkLWin) || Held(VkRWin),
+            var signal = _detector.Key(key, down, isC && Held(VkControl),
+                isC && (Held(VkShift) || Held(VkMenu) || Held(VkLWin) || Held(VkRWin)),
                 (info.Flags & LlkhfInjected) != 0, Environment.TickCount64,
                 isC ? GetClipboardSequenceNumber() : 0, isC ? GetForegroundWindow() : nint.Zero);
             if (signal is not null)

@@ -96,13 +96,6 @@ internal sealed class HoverLookupController : IDisposable
         }
     }
 
-    /// <summary>Follows Preferences again: on or off, and the card's look.</summary>
-    internal void UpdateEnabled()
-    {
-        _window?.ApplyAppearance(_preferences);
-        Enabled = _preferences.HoverLookupEnabled;
-    }
-
     public void Dispose()
     {
         if (_disposed) return;
