@@ -104,7 +104,6 @@ public partial class MainWindow
         wordButtonTemplate.AddHandler(Button.ClickEvent, new RoutedEventHandler((button, args) =>
         {
             if (button is not Button { Tag: string row }) return;
-            if (_preferences.StubbornReadAloud) ReadStubbornWord(row);
             view.Choose(button, args);
         }));
         wordColumns.Columns.Add(new GridViewColumn { Header = "单词", Width = 190, CellTemplate = new DataTemplate { VisualTree = wordButtonTemplate } });
@@ -199,7 +198,11 @@ public partial class MainWindow
         }
         if (view.chosen is not null && accountVersion == _accountVersion
             && tokenAccount == _tokens.CredentialKey)
+        {
             await SearchAsync(view.chosen, true);
+            // Read after the lookup, which stops any playing pronunciation when it starts.
+            if (_preferences.StubbornReadAloud) ReadStubbornWord(view.chosen);
+        }
     }
 
     // The hash is the cloud identity; a display rename must not clear other

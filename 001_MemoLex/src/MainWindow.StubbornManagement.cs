@@ -24,7 +24,7 @@ public partial class MainWindow
         // hold-off ends, and a fresh list (under 15 minutes old) is kept unless forced.
         if (!_ready || !_allowCloud || !_tokens.HasToken) { UpdateStubbornCard(); return; }
         if (!forceFreshCertification && _stubbornRetryAt is { } retry && DateTimeOffset.UtcNow < retry) return;
-        if (!forceFreshCertification && _stubbornFetched is { } fetched && fetched != default &&
+        if (!forceFreshCertification && _stubbornFetched is { } fetched &&
             DateTimeOffset.UtcNow - fetched < TimeSpan.FromMinutes(15)) return;
         // The new source replaces the field without cancelling the previous one; cancelling it
         // from elsewhere stops this load, and Current() then rejects anything that still arrives.
@@ -124,95 +124,6 @@ public partial class MainWindow
         _accountAuthenticated = accepted;
         _accountRejected = !accepted;
         SetAccountStatus(accepted ? "已连接" : "登录失效");
-    }
-
-    private void FillRelatedWords(string word, StackPanel panel, ToggleButton toggle, string title,
-        IReadOnlyList<RelatedWord>? items)
-    {
-        // A null list means loading failed, so the toggle shows no count; an empty list still
-        // shows "· 0".
-        toggle.Content = items is null ? title : $"{title} · {items.Count}";
-        if (items is null || items.Count == 0)
-        {
-            panel.Children.Add(new TextBlock
-            {
-                Text = items is null ? "未能加载相关词，请重试。" : "暂无相关词。",
-                FontSize = 12,
-                Foreground = Brush("#91A7BA"),
-            });
-            return;
-        }
-        // The shared size scope lets every row's part-of-speech column take one common width,
-        // which lines up the meanings across all related words.
-        Grid.SetIsSharedSizeScope(panel, true);
-        for (var index = 0; index < items.Count; index++)
-        {
-            var item = items[index];
-            var row = new Grid();
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MaxWidth = 166 });
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2.25, GridUnitType.Star) });
-            var wordText = new TextBlock
-            {
-                TextWrapping = TextWrapping.Wrap,
-                MaxWidth = 165,
-                FontSize = 13,
-                LineHeight = 21,
-                Margin = new Thickness(0, 0, 16, 0),
-            };
-            var link = new Hyperlink(new Run(item.Word))
-            {
-                Foreground = Brush("#087FAF"),
-                TextDecorations = null,
-                FontWeight = FontWeights.SemiBold,
-                ToolTip = "查询 " + item.Word,
-                ContextMenu = HaiciWordMenu(item.Word),
-            };
-            // The word whose panel is being filled goes along with the clicked word, so the
-            // navigation knows where it came from.
-            link.Click += async (_, _) => await NavigateLinkedWordAsync(item.Word, word);
-            wordText.Inlines.Add(link);
-            row.Children.Add(wordText);
-            var senses = new StackPanel();
-            foreach (var (partOfSpeech, meaning) in item.Senses)
-            {
-                var line = new Grid();
-                line.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto, SharedSizeGroup = "PartOfSpeech" });
-                line.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                if (partOfSpeech.Length > 0)
-                {
-                    line.Children.Add(new TextBlock
-                    {
-                        Text = partOfSpeech,
-                        FontSize = 12,
-                        LineHeight = 21,
-                        Foreground = Brush("#627B90"),
-                        Margin = new Thickness(0, 0, 9, 0),
-                        MaxWidth = 73,
-                        TextWrapping = TextWrapping.Wrap,
-                    });
-                }
-                var meaningText = new TextBlock
-                {
-                    Text = meaning,
-                    TextWrapping = TextWrapping.Wrap,
-                    FontSize = 13,
-                    LineHeight = 21,
-                    Foreground = Brush("#355771"),
-                };
-                Grid.SetColumn(meaningText, 1);
-                line.Children.Add(meaningText);
-                senses.Children.Add(line);
-            }
-            Grid.SetColumn(senses, 1);
-            row.Children.Add(senses);
-            panel.Children.Add(new Border
-            {
-                Child = row,
-                Padding = new Thickness(0, 7, 0, 7),
-                BorderBrush = Brush("#E4EEF6"),
-                BorderThickness = new Thickness(0, 0, 0, index == items.Count - 1 ? 0 : 1),
-            });
-        }
     }
 
     private sealed class StubbornListDialog

@@ -8,8 +8,8 @@ namespace MemoLex;
 public partial class MainWindow
 {
     /// <summary>
-    /// Reads a word of the stubborn list aloud as it is picked; the word is then looked up once
-    /// the list has closed.
+    /// Reads the word picked in the stubborn list aloud, once the list has closed and the word has
+    /// been looked up.
     /// </summary>
     private void ReadStubbornWord(string word) => _ = PlaySpeechAsync(word, EnglishAccent.American);
 
