@@ -19,7 +19,7 @@ cp "$build/uninstall/MemoLex.dll" "$build/uninstall/Uninstall.exe" "$build/unins
 find "$out" -name '*.pdb' -delete
 cd "$out"
 {
-  printf '{"Schema":1,"ProductId":"MemoLex.Desktop.9A25DBAA-234C-48EA-96DC-1DE36D9872F7","Version":"1.0.0","Files":['
+  printf '{"Schema":1,"ProductId":"MemoLex.Desktop.9A25DBAA-234C-48EA-96DC-1DE36D9872F7","Version":"2.4.0","Files":['
   find . -type f ! -path ./app/package.json | sed 's|^\./||' | LC_ALL=C sort | while read -r file; do
     printf '%s{"Path":"%s","Sha256":"%s"}' "${sep:-}" "$file" "$(sha256sum "$file" | cut -c1-64)"
     sep=,

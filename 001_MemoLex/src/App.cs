@@ -32,6 +32,9 @@ public partial class App : Application
         base.OnStartup(e);
         if (e.Args.Contains("--smoke-test"))
         {
+            // The dependency probe's window is the only one; closing it must not end the run
+            // before the report is written and the exit code set.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             var result = new Dictionary<string, object?>();
             try
             {

@@ -504,9 +504,9 @@ public partial class MainWindow : Window
             _preferences.RecordLookup(resolvedWord);
             _preferences.Save();
             UpdateHistory();
-            // When the search box keeps its text, the suggestion list stays up, and its counts are
+            // The suggestion list was built before this lookup was recorded, so its counts are
             // patched in place. The fallback of 1 covers a missing history entry.
-            if (!updateSearchBox && SuggestionList.ItemsSource is IEnumerable<WordSuggestionItem> suggestions)
+            if (SuggestionList.ItemsSource is IEnumerable<WordSuggestionItem> suggestions)
             {
                 int lookupCount = _preferences.SearchHistory
                     .FirstOrDefault(h => h.Word.Equals(resolvedWord, StringComparison.OrdinalIgnoreCase))?.LookupCount ?? 1;

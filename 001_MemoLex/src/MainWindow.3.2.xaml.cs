@@ -386,7 +386,7 @@ public partial class MainWindow
             case "screenshot":
                 await StartScreenshotTranslationAsync(); break;
             case "translate" when _viewTarget == ViewTarget.Translation:
-                await TranslateParagraphAsync(); break;
+                TranslateButton_Click(this, new RoutedEventArgs()); break;
             case "translate":
                 TranslationModeButton_Click(this, new RoutedEventArgs()); break;
         }

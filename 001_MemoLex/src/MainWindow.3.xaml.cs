@@ -383,7 +383,7 @@ public partial class MainWindow
     {
         // Captured before the await so the word spoken is the one shown when clicked.
         var word = _word;
-        if (_viewTarget != ViewTarget.Word || !ValidWord(word)) return;
+        if (_viewTarget is not (ViewTarget.Word or ViewTarget.Examples) || !ValidWord(word)) return;
         var accent = sender == SpeakBritishButton
             ? EnglishAccent.British
             : EnglishAccent.American;

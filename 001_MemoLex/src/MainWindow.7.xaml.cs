@@ -45,6 +45,18 @@ public partial class MainWindow : Window
         }
     }
 
+    private async void SuggestionList_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        // Tab in the suggestion list looks the highlighted suggestion up in recall mode.
+        if (e.Key == Key.Tab && Keyboard.Modifiers == ModifierKeys.None &&
+            SuggestionList.SelectedItem is WordSuggestionItem picked)
+        {
+            e.Handled = true;
+            SearchBox.Text = picked.Word;
+            await LoadWordAsync(picked.Word, true, recallMode: true);
+        }
+    }
+
     private async void SearchBox_KeyDown(object sender, KeyEventArgs e)
     {
         // Only a plain Enter searches. Enter with modifiers is left for the window shortcuts.
@@ -487,7 +499,7 @@ public partial class MainWindow : Window
     private void UpdateRepeatedWordBanner()
     {
         if (RepeatedWordBanner == null) return;
-        if (_recallModeActive || _viewTarget != ViewTarget.Word || !ValidWord(_word))
+        if (_recallModeActive || _viewTarget is not (ViewTarget.Word or ViewTarget.Examples) || !ValidWord(_word))
         {
             RepeatedWordBanner.Visibility = Visibility.Collapsed;
             return;
@@ -541,7 +553,7 @@ public partial class MainWindow : Window
 
         // Enter and Space reveal the answer only when the search box does not have focus, so
         // typing a space there still works. Held-key repeats are swallowed but reveal only once.
-        if (_recallModeActive && _viewTarget == ViewTarget.Word && !SearchBox.IsKeyboardFocusWithin
+        if (_recallModeActive && (_viewTarget is ViewTarget.Word or ViewTarget.Examples) && !SearchBox.IsKeyboardFocusWithin
             && Keyboard.Modifiers == ModifierKeys.None)
         {
             if (key == Key.Enter || key == Key.Space)
@@ -627,14 +639,7 @@ public partial class MainWindow : Window
                     RestoreWindow();
                     // If a dialog owned by this window is visible, the last such dialog gets focus
                     // and the clipboard is not read.
-                    Window? owned = OwnedWindows.Cast<Window>().LastOrDefault(window => window.IsVisible);
-                    if (owned != null)
-                    {
-                        owned.Activate();
-                        if (_desktopIntegration)
-                            new ForegroundWindow(null).Activate(new WindowInteropHelper(owned).Handle, owned.Topmost);
-                        return;
-                    }
+                    if (ActivateOwnedDialog()) return;
                     try
                     {
                         // Another process may hold the clipboard open, and then reading it throws

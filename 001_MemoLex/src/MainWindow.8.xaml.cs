@@ -132,7 +132,7 @@ public partial class MainWindow : Window
     private void RestoreAndLoadWord(string word)
     {
         RestoreWindow();
-        LoadWordAsync(word, true, true);
+        SearchAsync(word, true);
     }
     private string GetMnemonicAccountKey() => MnemonicAccountKey;
 

@@ -327,13 +327,11 @@ internal static class SettingsDialog
         var shortcutsPage = Page("快捷键", "点击输入框后按下组合键，按 Delete 清除。");
         var shortcutInputs = new Dictionary<string, TextBox>();
         var shortcutRows = new UniformGrid { Columns = 2 };
-        shortcutsPage.Children.Add(new Border
+        shortcutsPage.Children.Add(ThemeManager.SoftCard(new Border
         {
             Child = shortcutRows, Padding = new Thickness(14, 12, 2, 6), Margin = new Thickness(0, 0, 0, 10),
-            CornerRadius = new CornerRadius(11),
-            Background = new SolidColorBrush(Color.FromRgb(248, 252, 255)),
-            BorderBrush = new SolidColorBrush(Color.FromRgb(222, 236, 246)), BorderThickness = new Thickness(1)
-        });
+            CornerRadius = new CornerRadius(11), BorderThickness = new Thickness(1)
+        }));
         shortcutRows.SizeChanged += (_, _) => shortcutRows.Columns = shortcutRows.ActualWidth >= 540 ? 2 : 1;
         foreach (var shortcut in ShortcutDefinitions.All)
         {
@@ -386,15 +384,13 @@ internal static class SettingsDialog
             button.Click += (_, _) => action();
             actions.Children.Add(button);
             dialog.RegisterName(name, button);
-            feedback.Children.Add(new Border
+            feedback.Children.Add(ThemeManager.SoftCard(new Border
             {
                 Child = grid,
-                Background = new SolidColorBrush(Color.FromRgb(248, 252, 255)),
-                BorderBrush = new SolidColorBrush(Color.FromRgb(225, 237, 247)),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
                 Margin = new Thickness(0, 0, 0, 10)
-            });
+            }));
             return actions;
         }
         var emailRow = Feedback("反馈邮箱", "通过邮件反馈问题与建议。", FeedbackEmail,
@@ -458,9 +454,9 @@ internal static class SettingsDialog
             Child = disclaimer2,
             Padding = new Thickness(8),
             Margin = new Thickness(0, 0, 0, 8),
-            Background = new SolidColorBrush(Color.FromRgb(239, 248, 255)),
             CornerRadius = new CornerRadius(8)
         };
+        noticeHost.SetResourceReference(Border.BackgroundProperty, "AccentWashBrush");
         aboutNotice.Children.Add(noticeHost);
         dialog.RegisterName("ProjectDisclaimer", disclaimer2);
         aboutNotice.Children.Add(InputDialog.Text("如果觉得好用，欢迎为开发者发电，支持后续维护。"));
@@ -517,10 +513,9 @@ internal static class SettingsDialog
                 Padding = new Thickness(12),
                 Margin = new Thickness(paymentIndex == 0 ? 0 : 7, 0, paymentIndex == 0 ? 7 : 0, 0),
                 CornerRadius = new CornerRadius(12),
-                Background = Brushes.White,
-                BorderBrush = new SolidColorBrush(Color.FromRgb(222, 236, 246)),
                 BorderThickness = new Thickness(1)
             };
+            ThemeManager.SoftCard(cardHost);
             Grid.SetColumn(cardHost, paymentIndex++);
             paymentCards.Children.Add(cardHost);
             dialog.RegisterName(name + "PaymentImage", image);

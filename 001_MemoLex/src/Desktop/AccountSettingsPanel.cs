@@ -37,7 +37,7 @@ static class AccountSettingsPanel
         header.Children.Add(edit);
         var status = InputDialog.Text("", true); status.Margin = new Thickness(0, 6, 0, 2); header.Children.Add(status);
         var note = InputDialog.Text("登录信息加密保存在本机，过期后请重新登录。", false); note.FontSize = 11.5; header.Children.Add(note);
-        root.Children.Add(new Border { Child = header, Padding = new Thickness(16, 14, 16, 14), Margin = new Thickness(0, 0, 0, 12), CornerRadius = new CornerRadius(11), Background = new SolidColorBrush(Color.FromRgb(248, 252, 255)), BorderBrush = new SolidColorBrush(Color.FromRgb(222, 236, 246)), BorderThickness = new Thickness(1) });
+        root.Children.Add(ThemeManager.SoftCard(new Border { Child = header, Padding = new Thickness(16, 14, 16, 14), Margin = new Thickness(0, 0, 0, 12), CornerRadius = new CornerRadius(11), BorderThickness = new Thickness(1) }));
 
         var advanced = new StackPanel();
         advanced.Children.Add(InputDialog.Text("可从墨墨 App 的「开放 API」复制授权，在你自己的电脑上分别导入同一份有效授权。", false));

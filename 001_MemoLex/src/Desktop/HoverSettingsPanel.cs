@@ -12,12 +12,11 @@ internal static class HoverSettingsPanel
 {
     internal static FrameworkElement Build(Window dialog, Preferences preferences, out Func<string?> apply)
     {
-        Border Card(UIElement child) => new()
+        Border Card(UIElement child) => ThemeManager.SoftCard(new()
         {
             Child = child, Padding = new Thickness(15, 13, 15, 13), Margin = new Thickness(0, 0, 0, 12),
-            CornerRadius = new CornerRadius(11), Background = new SolidColorBrush(Color.FromRgb(248, 252, 255)),
-            BorderBrush = new SolidColorBrush(Color.FromRgb(222, 236, 246)), BorderThickness = new Thickness(1),
-        };
+            CornerRadius = new CornerRadius(11), BorderThickness = new Thickness(1),
+        });
 
         var stack = new StackPanel();
         var options = new Grid();

@@ -13,12 +13,11 @@ internal sealed partial class UpdateManager
     /// </summary>
     internal UIElement BuildPanel(Window owner)
     {
-        Border Card(UIElement child) => new()
+        Border Card(UIElement child) => ThemeManager.SoftCard(new()
         {
             Child = child, Padding = new Thickness(15, 13, 15, 13), Margin = new Thickness(0, 0, 0, 12),
-            CornerRadius = new CornerRadius(11), Background = new SolidColorBrush(Color.FromRgb(248, 252, 255)),
-            BorderBrush = new SolidColorBrush(Color.FromRgb(222, 236, 246)), BorderThickness = new Thickness(1),
-        };
+            CornerRadius = new CornerRadius(11), BorderThickness = new Thickness(1),
+        });
         Button Pill(string text)
         {
             var button = new Button { Content = text, Margin = new Thickness(0, 0, 8, 0) };

@@ -152,7 +152,10 @@ namespace MemoLex.Packaging {
           if (process.Id == Process.GetCurrentProcess().Id || process.SessionId != Process.GetCurrentProcess().SessionId) continue;
           if (!Paths.Within(executable, root) && !(allCopies && FileVersionInfo.GetVersionInfo(executable).ProductName == "墨墨搜词 MemoLex")) continue;
         } catch { continue; }
-        PostMessage(process.MainWindowHandle, RegisterWindowMessage("MemoLex.Maintenance.Exit.v1"), IntPtr.Zero, IntPtr.Zero);
+        // A window hidden in the tray has no MainWindowHandle, so the request goes to every
+        // top-level window (0xffff, HWND_BROADCAST) as the app's activate message does; only the
+        // app's window reacts to it, and a session runs one instance.
+        PostMessage(new IntPtr(0xffff), RegisterWindowMessage("MemoLex.Maintenance.Exit.v1"), IntPtr.Zero, IntPtr.Zero);
         if (process.WaitForExit(3000)) continue;
         try {
           // Start time and executable are checked again before Kill, so a process whose id was
