@@ -1,9 +1,10 @@
 // Stand-in for the Tesseract NuGet package (OCR through libtesseract), which the package registry
-// here does not serve. It has only the members Desktop/ScreenTextReader.cs calls. There is no OCR
-// engine behind it: the engine checks its language data as the real one does, the image is decoded
-// and checked, and a page reports no text with zero confidence, which ScreenTextReader treats as
-// "nothing recognised".
-using System.Drawing;
+// here does not serve: a thin adapter that keeps only the members Desktop/ScreenTextReader.cs calls
+// and hands the recognition on to RapidOcrNet, which does the real OCR with the PP-OCRv5 latin models
+// its package copies to models/v5 beside the app. The engine's data path and language go unused, as
+// the models ship with the package; confidence is on Tesseract's 0 to 1 scale.
+using RapidOcrNet;
+using SkiaSharp;
 
 namespace Tesseract;
 
@@ -17,36 +18,48 @@ public enum PageSegMode
     Auto = 3
 }
 
-public sealed class TesseractException : Exception
-{
-    public TesseractException(string message) : base(message) { }
-}
-
 public sealed class TesseractEngine : IDisposable
 {
+    private readonly RapidOcr _ocr = new();
     private bool _disposed;
 
     /// <summary>
-    /// Like the real engine, fails when dataPath holds no "{language}.traineddata".
+    /// Loads the bundled models from models/v5 under the app's base directory, not the working
+    /// directory that RapidOcrNet's own paths are relative to.
     /// </summary>
     public TesseractEngine(string dataPath, string language, EngineMode engineMode)
     {
-        if (!File.Exists(Path.Combine(dataPath, language + ".traineddata")))
-            throw new TesseractException("Failed to initialise tesseract engine: no " + language + ".traineddata in " + dataPath);
+        var models = RapidOcrModelSet.PPOCRv5Latin;
+        _ocr.InitModels(models with
+        {
+            DetModelPath = Path.Combine(AppContext.BaseDirectory, models.DetModelPath),
+            ClsModelPath = Path.Combine(AppContext.BaseDirectory, models.ClsModelPath),
+            RecModelPath = Path.Combine(AppContext.BaseDirectory, models.RecModelPath),
+            KeysPath = Path.Combine(AppContext.BaseDirectory, models.KeysPath)
+        });
     }
 
     public Page Process(Pix image, PageSegMode pageSegMode)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         ObjectDisposedException.ThrowIf(image.Disposed, image);
-        return new Page();
+        var result = _ocr.Detect(image.Bitmap, RapidOcrOptions.Default);
+        return new Page(string.Join("\n", result.TextBlocks.Select(block => block.Text)),
+            result.TextBlocks.SelectMany(block => block.CharScores ?? []).DefaultIfEmpty().Average());
     }
 
-    public void Dispose() => _disposed = true;
+    public void Dispose()
+    {
+        _disposed = true;
+        _ocr.Dispose();
+    }
 }
 
 public sealed class Pix : IDisposable
 {
+    private Pix(SKBitmap bitmap) => Bitmap = bitmap;
+
+    internal SKBitmap Bitmap { get; }
     internal bool Disposed { get; private set; }
 
     /// <summary>
@@ -56,9 +69,7 @@ public sealed class Pix : IDisposable
     {
         try
         {
-            using var stream = new MemoryStream(bytes);
-            using var bitmap = new Bitmap(stream);
-            return new Pix();
+            return new Pix(SKBitmap.Decode(bytes) ?? throw new ArgumentException("The image could not be decoded."));
         }
         catch (ArgumentException error)
         {
@@ -66,25 +77,36 @@ public sealed class Pix : IDisposable
         }
     }
 
-    public void Dispose() => Disposed = true;
+    public void Dispose()
+    {
+        Disposed = true;
+        Bitmap.Dispose();
+    }
 }
 
 public sealed class Page : IDisposable
 {
+    private readonly string _text;
+    private readonly float _confidence;
     private bool _disposed;
 
-    /// <summary>No recogniser stands behind this stand-in, so a page holds no text.</summary>
+    internal Page(string text, float confidence) => (_text, _confidence) = (text, confidence);
+
+    /// <summary>The recognised lines, one a line, top to bottom.</summary>
     public string GetText()
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        return "";
+        return _text;
     }
 
-    /// <summary>0 to 1, as in the real package; with no text recognised it is 0.</summary>
+    /// <summary>
+    /// 0 to 1, as in the real package: the mean of RapidOcrNet's per-character scores; with no
+    /// text recognised it is 0.
+    /// </summary>
     public float GetMeanConfidence()
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        return 0f;
+        return _confidence;
     }
 
     public void Dispose() => _disposed = true;
