@@ -291,9 +291,9 @@ public partial class MainWindow : Window
             if (IsAccountTokenCurrent(ref accountScope))
             {
                 _pendingNotepadWords.Remove(key);
-                // Membership is refreshed only if the combo still shows the same notepad. The user
-                // may have switched notepads during the await.
-                if ((NotepadCombo.SelectedItem as CloudNotepad)?.Id == pad.Id)
+                // Membership is refreshed if the combo still shows the same notepad, or another one
+                // after this one was deleted. The user may have switched notepads during the await.
+                if ((NotepadCombo.SelectedItem as CloudNotepad)?.Id == pad.Id || _deletedNotepads.Contains(pad.Id))
                     await UpdateMembershipAsync(false);
             }
         }
