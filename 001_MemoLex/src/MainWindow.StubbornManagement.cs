@@ -40,6 +40,7 @@ public partial class MainWindow
         bool Current() => !token.IsCancellationRequested &&
             version == _stubbornVersion && account == _accountVersion && key == _tokens.CredentialKey;
         _stubbornLoading = true;
+        _stubbornError = null;
         _stubbornLoaded = _stubbornTotal = 0;
         await LoadAsync();
 
