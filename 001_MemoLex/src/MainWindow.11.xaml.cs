@@ -35,7 +35,7 @@ public partial class MainWindow : Window {
                     ? Owner._vocabulary
                     : await Owner._api.ResolveWordAsync(word, CancellationToken.None);
                 if (vocabulary == null)
-                    throw new MaiMemoException("墨墨尚未收录这个单词。");
+                    throw new MaiMemoException("墨墨尚未收录这个单词。", HttpStatusCode.NotFound);
                 var cloud = await Owner._api.SaveNoteAsync(vocabulary.Id,
                     note.AccountKey == accountKey ? note.CloudId : null,
                     type, text, Owner._accountCts.Token);

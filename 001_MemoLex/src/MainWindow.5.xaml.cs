@@ -158,7 +158,7 @@ public partial class MainWindow
             // A word the service does not know is reported through the general error path below.
             if (vocabulary == null)
             {
-                throw new MaiMemoException("墨墨未收录这个单词，请检查拼写。");
+                throw new MaiMemoException("墨墨未收录这个单词，请检查拼写。", System.Net.HttpStatusCode.NotFound);
             }
 
             var saved = await _api.AddToTodayAsync(vocabulary, verifyOnly, token);

@@ -111,7 +111,7 @@ public partial class MainWindow
                     var target = _vocabulary?.Spelling.Equals(targetWord, StringComparison.OrdinalIgnoreCase) == true
                         ? _vocabulary
                         : await _api.ResolveWordAsync(targetWord, _accountCts.Token);
-                    if (target is null) throw new MaiMemoException("墨墨暂未收录这个单词。");
+                    if (target is null) throw new MaiMemoException("墨墨暂未收录这个单词。", System.Net.HttpStatusCode.NotFound);
                     var remote = await _api.SavePhraseAsync(target.Id, existingCloudId, localSaved.Sentence, localSaved.Translation, localSaved.Tags, localSaved.Source, _accountCts.Token);
                     // The local record is overwritten with the server's text and id so both copies
                     // match.
