@@ -286,7 +286,7 @@ public sealed partial class MaiMemoClient : IDisposable
                 null, cancellationToken), "phrases")
             .Select(item => new MemoPhrase(
                 Text(item, "id"), Text(item, "phrase"), Text(item, "interpretation"),
-                Text(item, "origin"), Text(item, "status")))
+                Text(item, "origin"), Text(item, "status"), Strings(item, "tags")))
             .Where(item => item.Status != "DELETED")
             .ToList();
     }

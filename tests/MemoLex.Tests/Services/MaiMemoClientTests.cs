@@ -45,6 +45,7 @@ public class MaiMemoClientTests
         var saved = await client.SavePhraseAsync(id, null, "An apple a day.", "一天一苹果。", ["diet", "diet"], "自建例句");
         Assert.Equal(("An apple a day.", "一天一苹果。", "自建例句"), (saved.Text, saved.Interpretation, saved.Origin));
         Assert.Equal(["diet"], saved.Tags!);
+        Assert.Equal(["diet"], Assert.Single(await client.GetPhrasesAsync(id)).Tags!);
         var edited = await client.SavePhraseAsync(id, saved.Id, "Apples are red.", "", null, "自建例句");
         Assert.Equal(saved.Id, edited.Id);
         Assert.Equal("Apples are red.", Assert.Single(await client.GetPhrasesAsync(id)).Text);
