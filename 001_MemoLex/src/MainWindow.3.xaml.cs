@@ -62,7 +62,7 @@ public partial class MainWindow
             _mnemonics,
             word => _dictionary.Lookup(word)?.DisplayMeaning,
             word => _ = LoadWordAsync(word, recordHistory: true),
-            (form, meaning) => OpenMorphemePractice(form, meaning, ValidWord(_word) ? _word : "")
+            (form, meaning) => OpenMorphemePractice(form, meaning, "")
         ,
             focusEntryId).ShowDialog();
     }
