@@ -233,7 +233,8 @@ public partial class MainWindow
             _mistakeBook, savedProgress, persistProgress,
             actions.SaveProgress,
             actions.RemoveProgress,
-            actions.BuildQuizQuestionsAsync,
+            // A saved quiz reads the sentences again for each round; a mistake quiz keeps its deck.
+            persistProgress ? actions.BuildQuizQuestionsAsync : () => ContextSentenceQuiz.BuildQuestionsAsync(actions.orderedItems, _dictionary, _related, _mnemonics, actions.accountKey),
             title).ShowDialog();
         UpdateContextReviewButtons();
         if (ValidWord(_word)) RenderSavedContexts(_word);
