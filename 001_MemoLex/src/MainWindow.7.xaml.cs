@@ -446,7 +446,7 @@ public partial class MainWindow : Window
         FlashcardProgressSnapshot progress = FlashcardProgressStore.Load(_tokens.ProfileDirectory, accountId);
         LearningDashboardDialog.Build(this, _preferences, progress, _stubbornWords?.Total ?? 0,
             w => _ = LoadWordAsync(w, true, true, null, false, false, true), _contextSentences, _spellingMistakes,
-            () => _ = OpenContextSentenceReviewAsync(_contextSentences.List(accountKey: MnemonicAccountKey), null, true)).ShowDialog();
+            () => _ = OpenContextSentenceReviewAsync(_contextSentences.List(accountKey: MnemonicAccountKey), null, true), MnemonicAccountKey).ShowDialog();
         UpdateContextReviewButtons();
     }
 

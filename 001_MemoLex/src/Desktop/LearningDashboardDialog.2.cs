@@ -10,7 +10,7 @@ namespace MemoLex.Desktop;
 
 internal static class LearningDashboardDialog
 {
-    internal static Window Build(Window owner, Preferences preferences, FlashcardProgressSnapshot stubbornProgress, int stubbornTotal, Action<string> lookupWord, MemoLex.Core.ContextSentenceStore? contextSentences = null, MemoLex.Core.SpellingMistakeStore? spellingMistakes = null, Action? startContextReview = null)
+    internal static Window Build(Window owner, Preferences preferences, FlashcardProgressSnapshot stubbornProgress, int stubbornTotal, Action<string> lookupWord, MemoLex.Core.ContextSentenceStore? contextSentences = null, MemoLex.Core.SpellingMistakeStore? spellingMistakes = null, Action? startContextReview = null, string? accountKey = null)
     {
         var dialog = InputDialog.Shell(owner, "学习统计看板", out var panel);
         dialog.Width = 660;
@@ -192,7 +192,7 @@ internal static class LearningDashboardDialog
         // ── 原句与拼写错点 ────────────────────────────────────────────────────
         if (contextSentences is not null || spellingMistakes is not null)
         {
-            var sentences = contextSentences?.List() ?? Array.Empty<MemoLex.Core.ContextSentenceItem>();
+            var sentences = contextSentences?.List(accountKey: accountKey) ?? Array.Empty<MemoLex.Core.ContextSentenceItem>();
             var mistakes = spellingMistakes?.ListActive() ?? Array.Empty<MemoLex.Core.SpellingMistakeRecord>();
             var learningCard = new Border
             {
