@@ -558,7 +558,9 @@ public sealed partial class MnemonicStore
     {
         lock (_gate)
         {
-            var notes = (_saved.GetValueOrDefault(word.Trim()) ?? Array.Empty<StoredMnemonic>()).ToList();
+            // Starts from the saved notes and those the word shows, the bundled ones when the user
+            // has none of their own.
+            var notes = (_saved.GetValueOrDefault(word.Trim()) ?? Array.Empty<StoredMnemonic>()).Union(Get(word, accountKey)).ToList();
             // Removes same-Id local notes and this account's same-Id cloud note; other accounts'
             // notes with that Id stay. The note is added without stamping.
             notes.RemoveAll(n => n.Id == note.Id && (n.Origin != "cloud" || n.AccountKey == accountKey));

@@ -70,6 +70,16 @@ public class MnemonicTests
     }
 
     [Fact]
+    public async Task EditingOneBundledNoteKeepsTheOthers()
+    {
+        using var temp = new TempFolder();
+        var store = new MnemonicStore(temp.File("mnemonics.user.json"));
+        await store.LoadAsync();
+        store.SaveEdit("taste", store.Get("taste", "alice")[0] with { Text = "edited", Origin = "user" }, "alice");
+        Assert.Equal(2, store.Get("taste", "alice").Count);
+    }
+
+    [Fact]
     public async Task CloudNotesAreSeenOnlyByTheirAccount()
     {
         using var temp = new TempFolder();
