@@ -303,9 +303,9 @@ public partial class MainWindow : Window
             if (IsAccountTokenCurrent(ref accountScope))
             {
                 _pendingNotepadWords.Remove(key);
-                // Membership is refreshed only if the combo still shows the same notepad. The user
-                // may have switched notepads during the await.
-                if ((NotepadCombo.SelectedItem as CloudNotepad)?.Id == pad.Id)
+                // Membership is refreshed if the combo still shows the same notepad, or another one
+                // after this one was deleted. The user may have switched notepads during the await.
+                if ((NotepadCombo.SelectedItem as CloudNotepad)?.Id == pad.Id || _deletedNotepads.Contains(pad.Id))
                     await UpdateMembershipAsync(false);
             }
         }
@@ -458,7 +458,7 @@ public partial class MainWindow : Window
         FlashcardProgressSnapshot progress = FlashcardProgressStore.Load(_tokens.ProfileDirectory, accountId);
         LearningDashboardDialog.Build(this, _preferences, progress, _stubbornWords?.Total ?? 0,
             w => _ = LoadWordAsync(w, true, true, null, false, false, true), _contextSentences, _spellingMistakes,
-            () => _ = OpenContextSentenceReviewAsync(_contextSentences.List(accountKey: MnemonicAccountKey), null, true)).ShowDialog();
+            () => _ = OpenContextSentenceReviewAsync(_contextSentences.List(accountKey: MnemonicAccountKey), null, true), MnemonicAccountKey).ShowDialog();
         UpdateContextReviewButtons();
     }
 
