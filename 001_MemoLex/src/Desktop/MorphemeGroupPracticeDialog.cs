@@ -183,9 +183,7 @@ internal static class MorphemeGroupPracticeDialog
             Padding = new Thickness(16, 10, 16, 12),
             Margin = new Thickness(0, 10, 0, 0),
         };
-        border.SetResourceReference(Border.BackgroundProperty, "CardSoftBrush");
-        border.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
-        parent.Children.Add(border);
+        parent.Children.Add(ThemeManager.SoftCard(border));
         return content;
     }
 

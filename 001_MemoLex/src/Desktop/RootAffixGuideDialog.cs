@@ -332,9 +332,7 @@ internal static class RootAffixGuideDialog
             Padding = new Thickness(16, 12, 16, 14),
             Margin = new Thickness(0, 0, 0, 10),
         };
-        border.SetResourceReference(Border.BackgroundProperty, "CardSoftBrush");
-        border.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
-        parent.Children.Add(border);
+        parent.Children.Add(ThemeManager.SoftCard(border));
         return content;
     }
 
