@@ -350,7 +350,7 @@ internal static class ContextSentenceEditor
                 status.Text = original!.IsCloud ? "正在删除例句…" : "正在移除例句…";
                 // A false result from delete is reported as a cancelled deletion and the dialog
                 // stays open.
-                if (await delete()) dialog.Close();
+                if (await delete()) { busy = false; dialog.Close(); }
                 else status.Text = "已取消删除。";
             });
         }
@@ -408,6 +408,7 @@ internal static class ContextSentenceEditor
             {
                 status.Text = sync ? "正在保存并同步到墨墨…" : "正在保存到本地…";
                 await save(draft, sync);
+                busy = false;
                 dialog.Close();
             });
         }
