@@ -110,7 +110,7 @@ public static partial class ContextSentenceHelper
 
         // Aligns by position only when both sides have more than one sentence and the counts are
         // equal; 3 source vs 2 translated sentences falls back to the whole paragraph.
-        if (srcSentences.Count > 1 && transSentences.Count == srcSentences.Count)
+        if (srcSentences.Count > 1 && transSentences.Count == srcSentences.Count && !string.IsNullOrWhiteSpace(selectedSentence))
         {
             // The Contains check allows selectedSentence to be a truncated TrimSentence result or
             // part of a merged sentence.

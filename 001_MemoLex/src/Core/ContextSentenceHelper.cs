@@ -99,7 +99,7 @@ public static partial class ContextSentenceHelper
 
         // Alignment only happens when the English has several sentences and both sides split into
         // exactly the same count. Otherwise the whole translation is returned, shortened.
-        if (enSentences.Count > 1 && zhSentences.Count == enSentences.Count)
+        if (enSentences.Count > 1 && zhSentences.Count == enSentences.Count && !string.IsNullOrWhiteSpace(selectedSentence))
         {
             // The first sentence that equals the selection once trimmed, or that contains it,
             // supplies the index.
