@@ -145,13 +145,13 @@ public sealed class ContextSentenceStore(string? path = null)
     private void EnsureLoaded()
     {
         if (_loaded) return;
-        // The flag is set before reading, so a missing or unreadable file is not retried and the
-        // store starts empty.
-        _loaded = true;
+        // The flag is set only once the file has been read or found missing. A file that cannot be
+        // read is retried on the next access, and nothing is written over it meanwhile.
         try
         {
-            if (!File.Exists(_path)) return;
+            if (!File.Exists(_path)) { _loaded = true; return; }
             var loaded = JsonSerializer.Deserialize<List<ContextSentenceItem>>(File.ReadAllText(_path), JsonOptions);
+            _loaded = true;
             if (loaded is null) return;
             // Entries without an Id, Word or Sentence are dropped. Take keeps the first MaxItems
             // in file order, which is newest first.
@@ -159,7 +159,20 @@ public sealed class ContextSentenceStore(string? path = null)
                     !string.IsNullOrWhiteSpace(item.Word) && !string.IsNullOrWhiteSpace(item.Sentence))
                 .Take(MaxItems).ToList();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (JsonException)
+        {
+            _items = [];
+            // An unparsable file is copied aside before the store starts empty.
+            try
+            {
+                File.Copy(_path, _path + "." + Guid.NewGuid().ToString("N")[..8] + ".bad", false);
+                _loaded = true;
+            }
+            catch (Exception copyEx) when (copyEx is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             _items = [];
         }
@@ -167,6 +180,7 @@ public sealed class ContextSentenceStore(string? path = null)
 
     private void PersistLocked()
     {
+        if (!_loaded) return;
         try
         {
             var directory = Path.GetDirectoryName(Path.GetFullPath(_path));

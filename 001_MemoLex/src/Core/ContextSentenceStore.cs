@@ -84,11 +84,12 @@ public sealed class ContextSentenceStore
     {
         lock (_gate)
         {
-            // Loading before clearing sets _loaded, so a file whose deletion fails is never lazily
-            // read back into memory afterwards.
+            // Clearing marks the store loaded, so a file whose deletion fails is never lazily read
+            // back into memory afterwards.
             EnsureLoaded();
             var removed = _items.Count;
             _items.Clear();
+            _loaded = true;
             try
             {
                 if (File.Exists(_path))
@@ -606,17 +607,18 @@ public sealed class ContextSentenceStore
             return;
         }
 
-        // Set before reading, so a failed or corrupt read is not retried and the store starts
-        // empty.
-        _loaded = true;
+        // The flag is set only once the file has been read or found missing. A file that cannot be
+        // read is retried on the next access, and nothing is written over it meanwhile.
         try
         {
             if (!File.Exists(_path))
             {
+                _loaded = true;
                 return;
             }
 
             var items = JsonSerializer.Deserialize<List<ContextSentenceItem>>(File.ReadAllText(_path), JsonOptions);
+            _loaded = true;
             if (items is null)
             {
                 return;
@@ -633,7 +635,20 @@ public sealed class ContextSentenceStore
                 .Take(MaxItems)
                 .ToList();
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        catch (JsonException)
+        {
+            _items = new List<ContextSentenceItem>();
+            // An unparsable file is copied aside before the store starts empty.
+            try
+            {
+                File.Copy(_path, $"{_path}.{Guid.NewGuid():N}".Substring(0, _path.Length + 9) + ".bad", overwrite: false);
+                _loaded = true;
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             _items = new List<ContextSentenceItem>();
         }
@@ -649,6 +664,11 @@ public sealed class ContextSentenceStore
 
     private void PersistLocked()
     {
+        if (!_loaded)
+        {
+            return;
+        }
+
         try
         {
             var directory = Path.GetDirectoryName(Path.GetFullPath(_path));

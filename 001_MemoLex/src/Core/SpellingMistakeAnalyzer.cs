@@ -429,9 +429,10 @@ public sealed class SpellingMistakeStore
     {
         lock (_gate)
         {
-            // Loading first sets _loaded, so a file whose deletion fails is not read back later.
+            // Clearing marks the store loaded, so a file whose deletion fails is not read back later.
             EnsureLoaded();
             _records.Clear();
+            _loaded = true;
             try { if (File.Exists(_path)) File.Delete(_path); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
@@ -453,15 +454,14 @@ public sealed class SpellingMistakeStore
     private void EnsureLoaded()
     {
         if (_loaded) return;
-        // The flag is set before reading, so a missing or unreadable file is tried only once per
-        // instance. Later calls keep working in memory.
-        _loaded = true;
-
+        // The flag is set only once the file has been read or found missing. A file that cannot be
+        // read is retried on the next access, and nothing is written over it meanwhile.
         try
         {
-            if (!File.Exists(_path)) return;
+            if (!File.Exists(_path)) { _loaded = true; return; }
             string json = File.ReadAllText(_path);
             var records = JsonSerializer.Deserialize<List<SpellingMistakeRecord>>(json, JsonOptions);
+            _loaded = true;
             if (records is null) return;
 
             _records = new Dictionary<string, SpellingMistakeRecord>(StringComparer.OrdinalIgnoreCase);
@@ -477,16 +477,29 @@ public sealed class SpellingMistakeStore
                 }
             }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (JsonException)
         {
-            // A damaged cache should not block study. Start clean and let the
-            // next successful mistake write a fresh ledger.
+            // A damaged cache should not block study. It is copied aside, then the store starts
+            // clean and the next successful mistake writes a fresh ledger.
+            _records = new Dictionary<string, SpellingMistakeRecord>(StringComparer.OrdinalIgnoreCase);
+            try
+            {
+                File.Copy(_path, _path + "." + Guid.NewGuid().ToString("N")[..8] + ".bad", false);
+                _loaded = true;
+            }
+            catch (Exception copyEx) when (copyEx is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
             _records = new Dictionary<string, SpellingMistakeRecord>(StringComparer.OrdinalIgnoreCase);
         }
     }
 
     private void PersistLocked()
     {
+        if (!_loaded) return;
         try
         {
             string? directory = Path.GetDirectoryName(Path.GetFullPath(_path));

@@ -79,4 +79,23 @@ public class ContextSentenceTests
         Assert.Equal(2, store.Count);
         Assert.Empty(store.List("taste", "bob"));
     }
+
+    [Fact]
+    public void AFileThatCannotBeReadIsNotWrittenOver()
+    {
+        using var temp = new TempFolder();
+        var path = temp.File("c.json");
+        new ContextSentenceStore(path).Save("taste", "A matter of taste.");
+        var saved = File.ReadAllText(path);
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            new ContextSentenceStore(path).Save("bitter", "It was bitter.");
+        Assert.Equal(saved, File.ReadAllText(path));
+
+        var malformed = "[" + saved[1..^1] + ",5]";
+        File.WriteAllText(path, malformed);
+        var store = new ContextSentenceStore(path);
+        store.Save("bitter", "It was bitter.");
+        Assert.Equal(1, store.Count);
+        Assert.Equal(malformed, File.ReadAllText(Assert.Single(Directory.GetFiles(temp.Path, "*.bad"))));
+    }
 }

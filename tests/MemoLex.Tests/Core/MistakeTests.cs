@@ -122,5 +122,17 @@ public class MistakeTests
         Assert.Equal(0, store.ActiveCount);
         Assert.NotNull(store.RecordMistake("receive", "recieve"));
         Assert.Single(new SpellingMistakeStore(path).ListActive());
+        Assert.Equal("[{broken", File.ReadAllText(Assert.Single(Directory.GetFiles(temp.Path, "*.bad"))));
+    }
+
+    [Fact]
+    public void ALedgerThatCannotBeReadIsNotWrittenOver()
+    {
+        using var temp = new TempFolder();
+        var path = temp.File("spelling-mistakes.json");
+        new SpellingMistakeStore(path).RecordMistake("receive", "recieve");
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            new SpellingMistakeStore(path).RecordMistake("believe", "beleive");
+        Assert.Equal("receive", Assert.Single(new SpellingMistakeStore(path).ListActive()).Word);
     }
 }
