@@ -14,14 +14,14 @@ public sealed record MnemonicAnalysis(
 public static partial class MnemonicParts
 {
     [GeneratedRegex(
-        @"^(?<form>-?[a-z]+(?:\([a-z]+(?:→[a-z]+)?\))?[a-z]*-?)" +
+        @"^(?<form>-?(?:[a-z]+(?:\([a-z]+(?:→[a-z]+)?\))?|\([a-z]+(?:→[a-z]+)?\)[a-z])[a-z]*-?)" +
         @"(?:\s*(?:（(?<meaning>[^。！？\r\n]+)）|\((?<meaning>[^。！？\r\n]+)\))" +
         @"|(?:\s+|\s*[：:]\s*)(?<meaning>[\p{IsCJKUnifiedIdeographs}][^。！？\r\n]*))$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex LabeledPart();
 
     // Allows an optional bracketed `(x→y)` transition inside a part.
-    [GeneratedRegex(@"^-?[a-z]+(?:\([a-z]+(?:→[a-z]+)?\))?[a-z]*-?$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^-?(?:[a-z]+(?:\([a-z]+(?:→[a-z]+)?\))?|\([a-z]+(?:→[a-z]+)?\)[a-z])[a-z]*-?$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex UnlabeledPart();
 
     /// <summary>

@@ -10,13 +10,13 @@ public static partial class MnemonicParts
     /// short spelling-change note. Otherwise it follows whitespace or a colon and begins with a CJK
     /// ideograph.
     /// </summary>
-    [GeneratedRegex(@"^(?<form>-?[a-z]+(?:\([a-z]+(?:→[a-z]+)?\))?[a-z]*-?)(?:\s*(?:（(?<meaning>[^。！？\r\n]+)）|\((?<meaning>[^。！？\r\n]+)\))(?:\s*(?:(?:的?词干)?(?:变为|变成|缩为|扩为|改为|改作)\s*[a-z-]+|的词干\s+[a-z-]+|变\s*[a-z]+\s*为\s*[a-z]+|[，,]\s*(?:历史拼写中|接后缀时|去掉|合并)[^＋+→=。！？\r\n]{2,18})\s*[，,]?)?|(?:\s+|\s*[：:]\s*)(?<meaning>[\p{IsCJKUnifiedIdeographs}][^。！？\r\n]*))$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^(?<form>-?(?:[a-z]+(?:\([a-z]+(?:→[a-z]+)?\))?|\([a-z]+(?:→[a-z]+)?\)[a-z])[a-z]*-?)(?:\s*(?:（(?<meaning>[^。！？\r\n]+)）|\((?<meaning>[^。！？\r\n]+)\))(?:\s*(?:(?:的?词干)?(?:变为|变成|缩为|扩为|改为|改作)\s*[a-z-]+|的词干\s+[a-z-]+|变\s*[a-z]+\s*为\s*[a-z]+|[，,]\s*(?:历史拼写中|接后缀时|去掉|合并)[^＋+→=。！？\r\n]{2,18})\s*[，,]?)?|(?:\s+|\s*[：:]\s*)(?<meaning>[\p{IsCJKUnifiedIdeographs}][^。！？\r\n]*))$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex LabeledPart();
 
     /// <summary>
     /// Same form shape as LabeledPart, with no meaning.
     /// </summary>
-    [GeneratedRegex(@"^-?[a-z]+(?:\([a-z]+(?:→[a-z]+)?\))?[a-z]*-?$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^-?(?:[a-z]+(?:\([a-z]+(?:→[a-z]+)?\))?|\([a-z]+(?:→[a-z]+)?\)[a-z])[a-z]*-?$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex UnlabeledPart();
 
     private static readonly HashSet<string> PureNounSuffixes = new(StringComparer.OrdinalIgnoreCase)

@@ -155,6 +155,8 @@ public class MnemonicTests
         Assert.Equal(["in", "sight"], breakdown.Parts.Select(part => part.Form));
         Assert.Equal(["向内", "看"], breakdown.Parts.Select(part => part.Meaning));
         Assert.Equal("看到事物内部。", analysis.RemainingText);
+        var suffix = Assert.Single(MnemonicParts.Analyze("nation", "词根", "nat(出生)+-(a)tion(名词后缀)→nation").Breakdowns);
+        Assert.Equal(["nat", "-(a)tion"], suffix.Parts.Select(part => part.Form));
         Assert.Empty(MnemonicParts.Analyze("apple", "谐音", "a+b→c").Breakdowns);
         Assert.Empty(MnemonicParts.Analyze("apple", "词根词缀", "a+b=c").Breakdowns);
     }
