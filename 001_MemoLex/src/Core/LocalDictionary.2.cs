@@ -80,6 +80,7 @@ public sealed class RelatedWords : IDisposable
         // The data file stays open until Dispose, and Read seeks in it for each lookup.
         _data = File.Open(dataPath, FileMode.Open, FileAccess.Read, FileShare.Read);
         var spellingPath = Path.Combine(_directory, "similar-words.tsv");
+        var spellings = new List<(string Word, int Rank)>();
         if (File.Exists(spellingPath))
         {
             foreach (var line in File.ReadLines(spellingPath))
@@ -87,9 +88,13 @@ public sealed class RelatedWords : IDisposable
                 var fields = line.Split('\t');
                 if (fields.Length == 2 && int.TryParse(fields[1], out var rank))
                 {
-                    _spellings.Add((fields[0], rank));
+                    spellings.Add((fields[0], rank));
                 }
             }
+        }
+        lock (_gate)
+        {
+            _spellings.AddRange(spellings);
         }
     });
 
@@ -163,7 +168,12 @@ public sealed class RelatedWords : IDisposable
         // other input gets no spelling neighbours.
         if (word.Length is >= 3 and <= 24 && word.All(char.IsAsciiLetter))
         {
-            foreach (var (spelling, spellingRank) in _spellings)
+            (string Word, int Rank)[] spellings;
+            lock (_gate)
+            {
+                spellings = _spellings.ToArray();
+            }
+            foreach (var (spelling, spellingRank) in spellings)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // The length gap is checked here as well so most of the list is skipped before any

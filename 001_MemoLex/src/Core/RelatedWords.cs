@@ -120,13 +120,16 @@ namespace MemoLex.Core
                 _data = File.Open(dataPath, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 string spellingsPath = Path.Combine(_directory, "similar-words.tsv");
+                var spellings = new List<(string Spelling, int Frequency)>();
                 if (File.Exists(spellingsPath))
                     foreach (string line in File.ReadLines(spellingsPath))
                     {
                         string[] cells = line.Split('\t');
                         if (cells.Length == 2 && int.TryParse(cells[1], out int frequency))
-                            _spellings.Add((cells[0], frequency));
+                            spellings.Add((cells[0], frequency));
                     }
+                lock (_gate)
+                    _spellings.AddRange(spellings);
             });
         }
 
@@ -225,7 +228,9 @@ namespace MemoLex.Core
                     // Words of five letters or more allow three edits and the two looser passes;
                     // shorter words allow two edits only.
                     int maximumDistance = longEnoughForRearrangement ? 3 : 2;
-                    foreach (var candidate in _spellings)
+                    (string Spelling, int Frequency)[] spellings;
+                    lock (_gate) spellings = _spellings.ToArray();
+                    foreach (var candidate in spellings)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         if (deduplicationWords.Contains(candidate.Spelling) ||
