@@ -300,7 +300,7 @@ internal sealed class OfficialLoginWindow
             Result = _store.SaveAccountToken(authorization.Token, _identity, expiresAt: authorization.ExpiresAt, replacingId: _target?.Id);
             _window.DialogResult = true;
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_cancel.IsCancellationRequested) { }
         catch (Exception exception)
         {
             if (!_closed)
