@@ -9,9 +9,9 @@ out=$(realpath -m "${1:-package}")
 rm -rf "$out"
 build=$(mktemp -d)
 trap 'rm -rf "$build"' EXIT
-dotnet build 002_MemoLexEntry/Launcher/MemoLex.Launcher.csproj -c Release -o "$build/launcher" -nologo -v q
-dotnet build 002_MemoLexEntry/Uninstall/Uninstall.csproj -c Release -o "$build/uninstall" -nologo -v q
-dotnet publish 001_MemoLex/MemoLex.csproj -c Release -r win-x64 --self-contained false -o "$out/app" -nologo -v q
+dotnet build MemoLex.Entry/Launcher/MemoLex.Launcher.csproj -c Release -o "$build/launcher" -nologo -v q
+dotnet build MemoLex.Entry/Uninstall/Uninstall.csproj -c Release -o "$build/uninstall" -nologo -v q
+dotnet publish MemoLex/MemoLex.csproj -c Release -r win-x64 --self-contained false -o "$out/app" -nologo -v q
 # Two assemblies cannot both be named MemoLex: the launcher is built as MemoLex.Launcher and renamed here.
 cp "$build/launcher/MemoLex.Launcher.exe" "$out/MemoLex.exe"
 cp "$build/launcher/MemoLex.Launcher.exe.config" "$out/MemoLex.exe.config"
