@@ -1,6 +1,6 @@
 namespace MemoLex.Services;
 
-/// 账号切换/管理的单项（设计.md §4：只管理搜词插件自己的账号）。
+/// 账号切换/管理的单项（只管理搜词插件自己的账号）。
 public sealed record SavedAccount(
     string Id,
     string Name,
