@@ -102,8 +102,8 @@ public sealed class TranslationClient : IDisposable
             {
                 try
                 {
-                    var texts2 = await TranslateDeepLAsync(texts, pair, secret, cancellationToken).ConfigureAwait(false);
-                    return Remember(primary, new TranslationBatchResult(texts2, DeepL));
+                    var deepLTexts = await TranslateDeepLAsync(texts, pair, secret, cancellationToken).ConfigureAwait(false);
+                    return Remember(primary, new TranslationBatchResult(deepLTexts, DeepL));
                 }
                 catch (DeepLUnavailable unavailable)
                 {
