@@ -109,8 +109,8 @@ internal static partial class OfficialLoginProtocol
         }
         // expires_in is used only when expires_at gave nothing, e.g. 3600 means now plus one hour.
         if (expiry is null && value.TryGetProperty("expires_in", out var duration)
-            && duration.ValueKind == JsonValueKind.Number && duration.TryGetInt32(out var seconds2)
-            && seconds2 > 0 && seconds2 <= 31_536_000) expiry = now.AddSeconds(seconds2);
+            && duration.ValueKind == JsonValueKind.Number && duration.TryGetInt32(out var lifetimeSeconds)
+            && lifetimeSeconds > 0 && lifetimeSeconds <= 31_536_000) expiry = now.AddSeconds(lifetimeSeconds);
 
         // Direct token fields win over nested ones, checked in this order.
         foreach (var name in new[] { "openapi_token", "api_token", "access_token", "token" })
