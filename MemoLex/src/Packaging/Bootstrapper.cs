@@ -23,14 +23,14 @@ namespace MemoLex.Packaging
                     {
                         // In helper mode this process is the temporary copy, and args[1] is the
                         // install folder.
-                        string updateDirectory = Path.GetFullPath(args[1]);
-                        PackageManifest manifest = PackageManifest.Read(updateDirectory);
+                        string installDirectory = Path.GetFullPath(args[1]);
+                        PackageManifest manifest = PackageManifest.Read(installDirectory);
                         // If the installed MemoLex.dll no longer hashes the same as this copy, the
                         // install changed after the copy was made, so the run stops.
-                        if (!PackageManifest.Hash(Path.Combine(updateDirectory, "MemoLex.dll"))
+                        if (!PackageManifest.Hash(Path.Combine(installDirectory, "MemoLex.dll"))
                             .Equals(PackageManifest.Hash(Assembly.GetExecutingAssembly().Location), StringComparison.OrdinalIgnoreCase))
                             throw new IOException("软件已更新，请重新打开卸载程序。");
-                        Application.Run(new UninstallWindow(updateDirectory, manifest));
+                        Application.Run(new UninstallWindow(installDirectory, manifest));
                         return 0;
                     }
 
