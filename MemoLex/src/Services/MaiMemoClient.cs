@@ -70,8 +70,8 @@ public sealed partial class MaiMemoClient : IDisposable
         CancellationToken cancellation, bool retryRead)
     {
         // Verification returns true, false or null (undetermined). A false result already throws
-        // 401 inside RecheckCredentialAsync, so reaching line 69 means the state could not be
-        // determined.
+        // 401 inside RecheckCredentialAsync, so reaching the last throw means the state could not
+        // be determined.
         if (await RecheckCredentialAsync(token, credential, cancellation) is true)
         {
             // Returning lets SendAsync's loop resend the request. This is allowed only for the
