@@ -330,9 +330,8 @@ namespace MemoLex.Packaging {
       FormBorderStyle = FormBorderStyle.FixedDialog;
       MaximizeBox = false; MinimizeBox = false;
       StartPosition = FormStartPosition.CenterScreen;
-      var title = new Label { Text = "卸载墨墨搜词", Font = new Font(Font.FontFamily, 18f, FontStyle.Bold),
-        ForeColor = Color.FromArgb(31, 63, 86), AutoSize = true, Location = new Point(28, 24) };
-      Controls.Add(title);
+      Controls.Add(new Label { Text = "卸载墨墨搜词", Font = new Font(Font.FontFamily, 18f, FontStyle.Bold),
+        ForeColor = Color.FromArgb(31, 63, 86), AutoSize = true, Location = new Point(28, 24) });
       Controls.Add(new Label { Text = "软件位置：" + root, ForeColor = Color.FromArgb(100, 122, 140),
         AutoEllipsis = true, Location = new Point(28, 76), Size = new Size(504, 42) });
       KeepUserData = new RoundedCheckBox { Text = "保留用户资料", Checked = false, AutoSize = true,
