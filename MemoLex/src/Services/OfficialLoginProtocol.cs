@@ -60,8 +60,7 @@ internal static partial class OfficialLoginProtocol
         if (!text.Contains("tokenText", StringComparison.Ordinal)
             || !text.Contains("tokenBox", StringComparison.Ordinal))
             return null;
-        var spans = TokenSpan().Matches(text);
-        var values = spans.Select(m => System.Net.WebUtility.HtmlDecode(m.Groups["value"].Value).Trim())
+        var values = TokenSpan().Matches(text).Select(m => System.Net.WebUtility.HtmlDecode(m.Groups["value"].Value).Trim())
             .Concat(TokenLiteral().Matches(text).Select(m => m.Groups["value"].Value))
             .Where(v => TokenText().IsMatch(v)).Distinct(StringComparer.Ordinal).ToArray();
         // Zero or several distinct candidates from the span and script literal give no result
