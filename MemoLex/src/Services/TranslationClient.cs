@@ -57,8 +57,7 @@ public sealed class TranslationClient : IDisposable
         _deepLKey = keyProvider ?? (() => null);
         _deepLTimeout = deepLTimeout ?? TimeSpan.FromSeconds(6);
         _retryCooldown = retryCooldown ?? TimeSpan.FromSeconds(25);
-        var version = typeof(TranslationClient).Assembly.GetName().Version?.ToString(3);
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd($"MemoLex/{version}");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd($"MemoLex/{typeof(TranslationClient).Assembly.GetName().Version?.ToString(3)}");
     }
 
     public async Task<TranslationResult> TranslateAsync(string text, string pair = "en|zh-CN", CancellationToken cancellationToken = default)
