@@ -422,7 +422,7 @@ internal static class SettingsDialog
             mainColumn.Children.Add(child);
         }
         ((FrameworkElement)mainColumn.Children[1]).Margin = new Thickness(0, 4, 0, 10);
-        var linkLinés = new WrapPanel
+        var linkButtons = new WrapPanel
         {
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Top
@@ -437,12 +437,12 @@ internal static class SettingsDialog
         {
             var button = new Button { Content = label, Margin = new Thickness(6, 0, 0, 0), Tag = url, Style = pill };
             button.Click += (_, _) => OpenUrl(url, "");
-            linkLinés.Children.Add(button);
+            linkButtons.Children.Add(button);
             dialog.RegisterName(name, button);
         }
         var aboutHeader = new DockPanel();
-        DockPanel.SetDock(linkLinés, Dock.Right);
-        aboutHeader.Children.Add(linkLinés);
+        DockPanel.SetDock(linkButtons, Dock.Right);
+        aboutHeader.Children.Add(linkButtons);
         aboutHeader.Children.Add(mainColumn);
         aboutLayout.Children.Add(aboutHeader);
         var aboutNotice = new StackPanel();
