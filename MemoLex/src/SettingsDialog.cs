@@ -448,17 +448,17 @@ internal static class SettingsDialog
         var aboutNotice = new StackPanel();
         Grid.SetRow(aboutNotice, 1);
         aboutLayout.Children.Add(aboutNotice);
-        var disclaimer2 = InputDialog.Text(IndependenceNotice);
+        var aboutDisclaimer = InputDialog.Text(IndependenceNotice);
         var noticeHost = new Border
         {
-            Child = disclaimer2,
+            Child = aboutDisclaimer,
             Padding = new Thickness(8),
             Margin = new Thickness(0, 0, 0, 8),
             CornerRadius = new CornerRadius(8)
         };
         noticeHost.SetResourceReference(Border.BackgroundProperty, "AccentWashBrush");
         aboutNotice.Children.Add(noticeHost);
-        dialog.RegisterName("ProjectDisclaimer", disclaimer2);
+        dialog.RegisterName("ProjectDisclaimer", aboutDisclaimer);
         aboutNotice.Children.Add(InputDialog.Text("如果觉得好用，欢迎为开发者发电，支持后续维护。"));
         var paymentCards = new Grid { Margin = new Thickness(0, 12, 0, 0) };
         paymentCards.ColumnDefinitions.Add(new ColumnDefinition());
