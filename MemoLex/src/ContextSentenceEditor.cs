@@ -210,9 +210,8 @@ internal static class ContextSentenceEditor
         sourceRow.Children.Add(sourceBox);
         dialog.RegisterName("ContextSourceText", sourceBox);
         var sourcePanel = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
-        foreach (var s in QuickSources)
+        foreach (var value in QuickSources)
         {
-            var value = s;
             var add = new Button { Content = value, FontSize = 11, Padding = new Thickness(8, 2.5, 8, 2.5), Margin = new Thickness(0, 2, 5, 2) };
             if (pillStyle is not null) add.Style = pillStyle;
             // A quick source replaces the whole source text rather than appending to it.
@@ -251,9 +250,8 @@ internal static class ContextSentenceEditor
         tagsRow.Children.Add(tagsBox);
         dialog.RegisterName("ContextTagsText", tagsBox);
         var tagsPanel = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
-        foreach (var t in QuickTags)
+        foreach (var tagValue in QuickTags)
         {
-            var tagValue = t;
             var add = new Button { Content = tagValue, FontSize = 11, Padding = new Thickness(8, 2.5, 8, 2.5), Margin = new Thickness(0, 2, 5, 2) };
             if (pillStyle is not null) add.Style = pillStyle;
             add.Click += (_, _) =>
