@@ -422,7 +422,7 @@ internal static class SettingsDialog
             mainColumn.Children.Add(child);
         }
         ((FrameworkElement)mainColumn.Children[1]).Margin = new Thickness(0, 4, 0, 10);
-        var linkLinés = new WrapPanel
+        var linkButtons = new WrapPanel
         {
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Top
@@ -437,28 +437,28 @@ internal static class SettingsDialog
         {
             var button = new Button { Content = label, Margin = new Thickness(6, 0, 0, 0), Tag = url, Style = pill };
             button.Click += (_, _) => OpenUrl(url, "");
-            linkLinés.Children.Add(button);
+            linkButtons.Children.Add(button);
             dialog.RegisterName(name, button);
         }
         var aboutHeader = new DockPanel();
-        DockPanel.SetDock(linkLinés, Dock.Right);
-        aboutHeader.Children.Add(linkLinés);
+        DockPanel.SetDock(linkButtons, Dock.Right);
+        aboutHeader.Children.Add(linkButtons);
         aboutHeader.Children.Add(mainColumn);
         aboutLayout.Children.Add(aboutHeader);
         var aboutNotice = new StackPanel();
         Grid.SetRow(aboutNotice, 1);
         aboutLayout.Children.Add(aboutNotice);
-        var disclaimer2 = InputDialog.Text(IndependenceNotice);
+        var aboutDisclaimer = InputDialog.Text(IndependenceNotice);
         var noticeHost = new Border
         {
-            Child = disclaimer2,
+            Child = aboutDisclaimer,
             Padding = new Thickness(8),
             Margin = new Thickness(0, 0, 0, 8),
             CornerRadius = new CornerRadius(8)
         };
         noticeHost.SetResourceReference(Border.BackgroundProperty, "AccentWashBrush");
         aboutNotice.Children.Add(noticeHost);
-        dialog.RegisterName("ProjectDisclaimer", disclaimer2);
+        dialog.RegisterName("ProjectDisclaimer", aboutDisclaimer);
         aboutNotice.Children.Add(InputDialog.Text("如果觉得好用，欢迎为开发者发电，支持后续维护。"));
         var paymentCards = new Grid { Margin = new Thickness(0, 12, 0, 0) };
         paymentCards.ColumnDefinitions.Add(new ColumnDefinition());
