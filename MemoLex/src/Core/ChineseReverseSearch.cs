@@ -363,7 +363,7 @@ public sealed class ChineseReverseSearch : IDisposable
                 var exactSense = senses.FirstOrDefault(sense =>
                     sense.Literal == literalQuery
                     || (!literalQuery.EndsWith('的') && sense.Normalized == query));
-                var bestMeaning = false;
+                var negatedMention = false;
                 var matchedMeaning = false;
                 foreach (var variant in variants)
                     foreach (var sense in senses)
@@ -371,7 +371,7 @@ public sealed class ChineseReverseSearch : IDisposable
                         var innerStart = sense.Normalized.IndexOf(
                             variant.Text, StringComparison.Ordinal);
                         if (innerStart > 0 && NegativePrefix.IsMatch(
-                                sense.Normalized[..innerStart])) bestMeaning = true;
+                                sense.Normalized[..innerStart])) negatedMention = true;
                         var senseScore = MeaningScore(sense, variant.Text) * variant.Weight;
                         // Adjective senses are pushed down for words whose English definitions
                         // have no adjective meaning.
@@ -385,7 +385,7 @@ public sealed class ChineseReverseSearch : IDisposable
                     }
                 // A negated mention without any positive sense match is not
                 // evidence that this row expresses the queried meaning.
-                if (bestMeaning && !matchedMeaning) continue;
+                if (negatedMention && !matchedMeaning) continue;
                 // A row found only through bigrams or synonym ids, with no sense actually
                 // matching, loses 110 points.
                 if (!matchedMeaning && score > 0) score -= 110;
