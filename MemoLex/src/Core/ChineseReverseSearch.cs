@@ -418,8 +418,8 @@ public sealed class ChineseReverseSearch : IDisposable
                 if (fullBase is not null)
                 {
                     var baseWord = fullBase[2..];
-                    var base0 = _dictionary.Lookup(baseWord);
-                    if (entry.HasAdjectiveDefinition && base0?.HasAdjectiveDefinition != true)
+                    var baseEntry = _dictionary.Lookup(baseWord);
+                    if (entry.HasAdjectiveDefinition && baseEntry?.HasAdjectiveDefinition != true)
                         bases[entry.word] = baseWord;
                 }
                 results.Add(new(entry.word, entry.translation, bestSense, reason, score + familiar + contained)
