@@ -196,7 +196,7 @@ public sealed class MistakeBookStore
         {
             EnsureLoaded();
             if (cat != null)
-                return _items.TryGetValue(KeyOf(cat, key), out var cat1) ? cat1 : null;
+                return _items.TryGetValue(KeyOf(cat, key), out var match) ? match : null;
             // Without a category, a spelling entry wins over a sentence entry for the same word.
             if (_items.TryGetValue(KeyOf(CategorySpelling, key), out var spelling)) return spelling;
             if (_items.TryGetValue(KeyOf(CategorySentence, key), out var sentence)) return sentence;
