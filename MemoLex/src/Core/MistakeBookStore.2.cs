@@ -305,13 +305,13 @@ public sealed class MistakeBookStore
         if (translation != null && translation.Length > 400) translation = translation[..397] + "…";
         var itemId = string.IsNullOrWhiteSpace(contextItemId) ? null : contextItemId.Trim();
 
-        var key2 = KeyOf(category, key);
+        var itemKey = KeyOf(category, key);
         var now = DateTimeOffset.UtcNow;
         lock (_gate)
         {
             EnsureLoaded();
             MistakeBookItem item;
-            if (_items.TryGetValue(key2, out var cur))
+            if (_items.TryGetValue(itemKey, out var cur))
             {
                 item = cur with
                 {
@@ -332,7 +332,7 @@ public sealed class MistakeBookStore
             }
             // 存的是每个条目的 UpdatedAt（真实记录更正时刻），排序用它。
             // 不变量：_lastWrongAt 必须保持严格递增（记录新条目时牢牢推进），哪怕系统时钟不向前走。
-            _items[key2] = item;
+            _items[itemKey] = item;
             // _lastWrongAt must strictly increase even if the system clock stalls or steps back,
             // so every recorded mistake moves it forward by at least one tick.
             _lastWrongAt = now >= _lastWrongAt ? now : _lastWrongAt.AddTicks(1);
@@ -354,21 +354,21 @@ public sealed class MistakeBookStore
         var key = word.Trim();
         // A null or unknown category looks only in spelling. Get and Remove check both categories
         // instead.
-        var key2 = KeyOf(NormalizeCategory(category) ?? CategorySpelling, key);
+        var itemKey = KeyOf(NormalizeCategory(category) ?? CategorySpelling, key);
         lock (_gate)
         {
             EnsureLoaded();
-            if (!_items.TryGetValue(key2, out var cur)) return new MistakeRightResult(false, 0, false);
+            if (!_items.TryGetValue(itemKey, out var cur)) return new MistakeRightResult(false, 0, false);
             var next = cur.Weight - RightDelta;
             // One mistake adds 3, so three correct answers remove it. On removal RightCount is not
             // incremented.
             if (next <= 0)
             {
-                _items.Remove(key2);
+                _items.Remove(itemKey);
                 PersistLocked();
                 return new MistakeRightResult(true, 0, true);
             }
-            _items[key2] = cur with { Weight = next, RightCount = cur.RightCount + 1, UpdatedAt = DateTimeOffset.UtcNow };
+            _items[itemKey] = cur with { Weight = next, RightCount = cur.RightCount + 1, UpdatedAt = DateTimeOffset.UtcNow };
             // 删除/新增集合不算「已看」：_lastViewedAt 保持不变
             PersistLocked();
             return new MistakeRightResult(true, next, false);
