@@ -444,7 +444,7 @@ public sealed partial class MnemonicStore
                     continue;
                 }
                 var same = false;
-                var romanized = new List<StoredMnemonic>();
+                var rebuilt = new List<StoredMnemonic>();
                 // The first generated note is replaced by the whole shared bundled set, later
                 // generated notes are dropped, and personal notes keep their relative order.
                 // Example: [gen A, mine B, gen C] with shared bundle [A', C'] becomes [A', C', B].
@@ -452,19 +452,19 @@ public sealed partial class MnemonicStore
                 {
                     if (IsKnownGenerated(note))
                     {
-                        if (!same) romanized.AddRange(sharedBundled);
+                        if (!same) rebuilt.AddRange(sharedBundled);
                         same = true;
                         continue;
                     }
-                    romanized.Add(note);
+                    rebuilt.Add(note);
                 }
-                if (same && !entries.SequenceEqual(romanized))
+                if (same && !entries.SequenceEqual(rebuilt))
                 {
-                    migrated[word] = romanized.ToArray();
+                    migrated[word] = rebuilt.ToArray();
                     changed = true;
                     // Notes are compared with NoteType blanked, so a backup is made only when
                     // text, Id or order changed. A type-only update is rewritten without a backup.
-                    if (!entries.Select(n => n with { NoteType = "" }).SequenceEqual(romanized.Select(n => n with { NoteType = "" })))
+                    if (!entries.Select(n => n with { NoteType = "" }).SequenceEqual(rebuilt.Select(n => n with { NoteType = "" })))
                         forceChanged = true;
                 }
             }
