@@ -443,7 +443,7 @@ public sealed partial class MnemonicStore
                     changed = true;
                     continue;
                 }
-                var same = false;
+                var foundGenerated = false;
                 var rebuilt = new List<StoredMnemonic>();
                 // The first generated note is replaced by the whole shared bundled set, later
                 // generated notes are dropped, and personal notes keep their relative order.
@@ -452,13 +452,13 @@ public sealed partial class MnemonicStore
                 {
                     if (IsKnownGenerated(note))
                     {
-                        if (!same) rebuilt.AddRange(sharedBundled);
-                        same = true;
+                        if (!foundGenerated) rebuilt.AddRange(sharedBundled);
+                        foundGenerated = true;
                         continue;
                     }
                     rebuilt.Add(note);
                 }
-                if (same && !entries.SequenceEqual(rebuilt))
+                if (foundGenerated && !entries.SequenceEqual(rebuilt))
                 {
                     migrated[word] = rebuilt.ToArray();
                     changed = true;
