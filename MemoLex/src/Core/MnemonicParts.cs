@@ -773,7 +773,7 @@ public static partial class MnemonicParts
             return false;
         }
 
-        var modeA = new List<(string form, string meaning)>(formsRaw.Length);
+        var extracted = new List<(string form, string meaning)>(formsRaw.Length);
         foreach (string raw in formsRaw)
         {
             Match m = LabeledPart().Match(raw);
@@ -785,14 +785,14 @@ public static partial class MnemonicParts
                 // retried as a bare form.
                 if (meaning.Length > 0 && HasBalancedParens(meaning))
                 {
-                    modeA.Add((m.Groups["form"].Value, meaning));
+                    extracted.Add((m.Groups["form"].Value, meaning));
                     continue;
                 }
             }
 
             if (UnlabeledPart().IsMatch(raw))
             {
-                modeA.Add((raw, ""));
+                extracted.Add((raw, ""));
                 continue;
             }
 
@@ -802,7 +802,7 @@ public static partial class MnemonicParts
 
         // At least two parts must carry a meaning, so a bare "a + b = c" line stays in the
         // narrative.
-        if (modeA.Count(part => part.meaning.Length > 0) < 2)
+        if (extracted.Count(part => part.meaning.Length > 0) < 2)
         {
             return false;
         }
@@ -830,11 +830,11 @@ public static partial class MnemonicParts
         // The word's part-of-speech hint applies only to the first parsed line; later lines may
         // describe other words.
         string? wordPos = isPrimary ? wordPrimaryPos : null;
-        var parts = new List<MnemonicPart>(modeA.Count);
-        for (int i = 0; i < modeA.Count; i++)
+        var parts = new List<MnemonicPart>(extracted.Count);
+        for (int i = 0; i < extracted.Count; i++)
         {
-            var (form, meaning) = modeA[i];
-            string role = ClassifyRole(form, meaning, i, modeA.Count, wordPos);
+            var (form, meaning) = extracted[i];
+            string role = ClassifyRole(form, meaning, i, extracted.Count, wordPos);
             var g = RootAffixGuide.FindByForm(form, meaning, role);
             IReadOnlyList<string> examples = meaning.Length > 0 && findExamples != null
                 ? findExamples(form, meaning, word)
