@@ -835,16 +835,16 @@ public static partial class MnemonicParts
         {
             var (form, meaning) = extracted[i];
             string role = ClassifyRole(form, meaning, i, extracted.Count, wordPos);
-            var g = RootAffixGuide.FindByForm(form, meaning, role);
+            var guideEntry = RootAffixGuide.FindByForm(form, meaning, role);
             IReadOnlyList<string> examples = meaning.Length > 0 && findExamples != null
                 ? findExamples(form, meaning, word)
                 : Array.Empty<string>();
             string? focus = meaning.Length > 0 ? BuildFocusExplanation(form, meaning, role, examples) : null;
             // A variant line appears only when the guide lists more than one form, and never for
             // pre-multi or root-tele.
-            string? variants = g is { Variants.Count: > 1 and var n } && n > 0 &&
-                               g.Id != "pre-multi" && g.Id != "root-tele"
-                ? string.Join(" / ", g.Variants)
+            string? variants = guideEntry is { Variants.Count: > 1 and var n } && n > 0 &&
+                               guideEntry.Id != "pre-multi" && guideEntry.Id != "root-tele"
+                ? string.Join(" / ", guideEntry.Variants)
                 : null;
             string roleTip = RootAffixGuide.RoleBeginnerNote(role);
             parts.Add(new MnemonicPart(
@@ -853,8 +853,8 @@ public static partial class MnemonicParts
                 role,
                 examples,
                 focus,
-                g?.BeginnerTip,
-                g?.Id,
+                guideEntry?.BeginnerTip,
+                guideEntry?.Id,
                 variants,
                 roleTip));
         }
