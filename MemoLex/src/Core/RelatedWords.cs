@@ -940,7 +940,7 @@ namespace MemoLex.Core
             // maximum. A length gap larger than the limit already forces that answer.
             if (Math.Abs(a.Length - b.Length) > maximum) return maximum + 1;
             var previous = Enumerable.Range(0, b.Length + 1).ToArray();
-            var later = (int[])previous.Clone();
+            var beforePrevious = (int[])previous.Clone();
             var current = new int[b.Length + 1];
             for (int i = 1; i <= a.Length; i++)
             {
@@ -955,17 +955,17 @@ namespace MemoLex.Core
                     current[j] = Math.Min(previous[j] + 1,
                         Math.Min(current[j - 1] + 1,
                             previous[j - 1] + (a[i - 1] == b[j - 1] ? 0 : 1)));
-                    // later holds row i - 2 here, so the transposition step reads two rows back.
+                    // beforePrevious holds row i - 2 here, so the transposition step reads two rows back.
                     if (i > 1 && j > 1 && a[i - 1] == b[j - 2] && a[i - 2] == b[j - 1])
-                        current[j] = Math.Min(current[j], later[j - 2] + 1);
+                        current[j] = Math.Min(current[j], beforePrevious[j - 2] + 1);
                     rowMinimum = Math.Min(rowMinimum, current[j]);
                 }
                 // No later row can drop below this row's minimum, so a row entirely over the limit
                 // ends the search. The two swaps after this keep the finished row in previous and
-                // row i - 1 in later, reusing the third buffer.
+                // row i - 1 in beforePrevious, reusing the third buffer.
                 if (rowMinimum > maximum) return maximum + 1;
                 (previous, current) = (current, previous);
-                (later, current) = (current, later);
+                (beforePrevious, current) = (current, beforePrevious);
             }
             // The last cell lies inside the band because the length gap was checked on entry.
             return previous[b.Length];
