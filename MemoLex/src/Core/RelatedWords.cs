@@ -189,7 +189,7 @@ namespace MemoLex.Core
             var (record, similar, derivatives, phrases) = await Task.Run(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var relatedWord = Read(word);
+                var relatedRecord = Read(word);
                 var entry = _dictionary.Lookup(word);
                 // 确定性形近词优先于拼写编辑距离。其次插入释义真实的词典近形词，修复仅靠
                 // 编辑距离找到错误词的情况：restruction（真解释为现在式）应先指向
@@ -212,8 +212,8 @@ namespace MemoLex.Core
                     }
                 // Derivatives have their own section, so they stay out of the look-alike list
                 // unless they are also confusion siblings.
-                if (relatedWord?.derivatives != null)
-                    foreach (string derivative in relatedWord.derivatives)
+                if (relatedRecord?.derivatives != null)
+                    foreach (string derivative in relatedRecord.derivatives)
                         if (!confusionSet.Contains(derivative)) deduplicationWords.Add(derivative);
 
                 var candidates = new List<(string Spelling, int Tier, int Distance, int Frequency)>();
@@ -352,8 +352,8 @@ namespace MemoLex.Core
                     if (similar.Count >= 12) break;
                 }
 
-                return (relatedWord, similar, DescribeWords(word,
-                    relatedWord?.derivatives ?? Array.Empty<string>(),
+                return (relatedRecord, similar, DescribeWords(word,
+                    relatedRecord?.derivatives ?? Array.Empty<string>(),
                     supplementPartOfSpeech: true, preferFrequency: true),
                     _phrases.Lookup(word, cancellationToken));
             }, cancellationToken);
