@@ -765,13 +765,13 @@ namespace MemoLex.Core
                 // The returned notes carry the bank's own spelling of each word, not the caller's
                 // casing or spacing. Display code should read Word from the notes rather than echo
                 // the input.
-                var click = group.Members.FirstOrDefault(m =>
+                var target = group.Members.FirstOrDefault(m =>
                     m.Word.Equals(targetWord.Trim(), StringComparison.OrdinalIgnoreCase));
-                if (click is null)
+                if (target is null)
                     continue;
-                // If the candidate equals the target (ignoring case and surrounding spaces), Click
+                // If the candidate equals the target (ignoring case and surrounding spaces), Target
                 // and Candidate are the same note.
-                return (group, click, candidate);
+                return (group, target, candidate);
             }
 
             return null;
