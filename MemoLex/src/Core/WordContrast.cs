@@ -475,9 +475,9 @@ public static partial class WordContrast
             if (tPart is { Length: > 0 } && cPart is { Length: > 0 }
                 && !tPart.Equals(cPart, StringComparison.OrdinalIgnoreCase))
             {
-                var cp = CommonPrefixLen(target, candidate);
-                var first = BuildCuratedSpan(target, tPart, cp);
-                var second = BuildCuratedSpan(candidate, cPart, cp);
+                var commonPrefix = CommonPrefixLen(target, candidate);
+                var first = BuildCuratedSpan(target, tPart, commonPrefix);
+                var second = BuildCuratedSpan(candidate, cPart, commonPrefix);
                 // A curated highlight is used only when both sides split cleanly and the text
                 // outside the highlights is identical. In any other case the method falls through
                 // to the computed prefix/difference/suffix split.
