@@ -683,8 +683,8 @@ public static partial class WordContrast
         var groups = new HashSet<string>(StringComparer.Ordinal);
         foreach (var raw in ExtractAllPosLabels(displayMeaning))
         {
-            var g = NormalizePosBucket(raw);
-            if (g.Length > 0) groups.Add(g);
+            var group = NormalizePosBucket(raw);
+            if (group.Length > 0) groups.Add(group);
         }
         return groups;
     }
