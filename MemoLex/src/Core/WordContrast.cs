@@ -451,11 +451,11 @@ public static partial class WordContrast
         }
 
         // Reached when no sense is shared, whatever the parts of speech are.
-        var tCompact2 = targetReg.Label + "，核心义为「" + targetCore + "」";
-        var cCompact2 = candReg.Label + "，核心义为「" + candCore + "」";
+        var targetCoreCompact = targetReg.Label + "，核心义为「" + targetCore + "」";
+        var candCoreCompact = candReg.Label + "，核心义为「" + candCore + "」";
         var diffExplain = $"{targetWord}（{targetCore}）与 {candWord}（{candCore}）在具体语境、修辞引申或搭配方向上有所不同，"
             + "注意避免直接互换。";
-        return (diffExplain, tCompact2, cCompact2);
+        return (diffExplain, targetCoreCompact, candCoreCompact);
     }
 
     public static (LetterSpan[] First, LetterSpan[] Second, string Identical) BuildPairwiseSpellingComparison(
