@@ -671,7 +671,7 @@ public static partial class WordContrast
         if (string.IsNullOrWhiteSpace(displayMeaning)) return Array.Empty<string>();
         return displayMeaning
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(line => DictionaryEntry.SplitDisplaySense(line).Item1.Trim())
+            .Select(line => DictionaryEntry.SplitDisplaySense(line).Pos.Trim())
             .Where(p => p.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
