@@ -207,10 +207,10 @@ public sealed class LocalDictionary(string? directory = null) : IDisposable
         // not blocked by it.
         if (word.Length <= 4 && (MnemonicEditBefore.IsMatch(before) || MnemonicEditAfter.IsMatch(after)))
             return false;
-        var e = Lookup(word);
-        if (e is null || string.IsNullOrWhiteSpace(e.translation))
+        var entry = Lookup(word);
+        if (entry is null || string.IsNullOrWhiteSpace(entry.translation))
             return false;
-        var definition = e.translation.TrimStart();
+        var definition = entry.translation.TrimStart();
         // Entries whose meaning starts with an abbreviation or affix label are not linked, even
         // when they exist.
         if (definition.StartsWith("abbr.", StringComparison.OrdinalIgnoreCase) ||
@@ -219,17 +219,17 @@ public sealed class LocalDictionary(string? directory = null) : IDisposable
             definition.StartsWith("comb.", StringComparison.OrdinalIgnoreCase))
             return false;
         // Qualify against any standard frequency list across dictionaries.
-        if (!string.IsNullOrWhiteSpace(e.tag))
+        if (!string.IsNullOrWhiteSpace(entry.tag))
             return true;
-        if (e.oxford == "1")
+        if (entry.oxford == "1")
             return true;
-        if (int.TryParse(e.collins, NumberStyles.Integer, CultureInfo.InvariantCulture, out var count) && count > 0)
+        if (int.TryParse(entry.collins, NumberStyles.Integer, CultureInfo.InvariantCulture, out var count) && count > 0)
             return true;
         // BNC and frq ranks count only from 1 to 35000. A missing, zero or larger rank does not
         // qualify the word.
-        if (int.TryParse(e.bnc, NumberStyles.Integer, CultureInfo.InvariantCulture, out var rank) && rank is > 0 and <= 35000)
+        if (int.TryParse(entry.bnc, NumberStyles.Integer, CultureInfo.InvariantCulture, out var rank) && rank is > 0 and <= 35000)
             return true;
-        if (int.TryParse(e.frq, NumberStyles.Integer, CultureInfo.InvariantCulture, out var contemporary) && contemporary is > 0 and <= 35000)
+        if (int.TryParse(entry.frq, NumberStyles.Integer, CultureInfo.InvariantCulture, out var contemporary) && contemporary is > 0 and <= 35000)
             return true;
         return false;
     }
