@@ -195,17 +195,15 @@ public sealed class LocalDictionary(string? directory = null) : IDisposable
         if (!string.IsNullOrEmpty(currentWord) &&
             word.Equals(currentWord.Trim(), StringComparison.OrdinalIgnoreCase))
             return false;
-        var before = prevText;
-        var after = nextText;
         // A hyphen right beside the token marks it as an affix, as in "-ment" or "re-", not a word
         // to link.
-        if (before.TrimEnd().EndsWith('-') || after.TrimStart().StartsWith('-'))
+        if (prevText.TrimEnd().EndsWith('-') || nextText.TrimStart().StartsWith('-'))
             return false;
-        if (MnemonicAffixBefore.IsMatch(before) || MnemonicAffixAfter.IsMatch(after))
+        if (MnemonicAffixBefore.IsMatch(prevText) || MnemonicAffixAfter.IsMatch(nextText))
             return false;
         // Edit notation such as "去掉「e」" mostly applies to short fragments, so longer tokens are
         // not blocked by it.
-        if (word.Length <= 4 && (MnemonicEditBefore.IsMatch(before) || MnemonicEditAfter.IsMatch(after)))
+        if (word.Length <= 4 && (MnemonicEditBefore.IsMatch(prevText) || MnemonicEditAfter.IsMatch(nextText)))
             return false;
         var entry = Lookup(word);
         if (entry is null || string.IsNullOrWhiteSpace(entry.translation))
