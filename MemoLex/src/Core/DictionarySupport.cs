@@ -262,14 +262,13 @@ public sealed class LocalDictionary(string? directory = null) : IDisposable
         // A second call after a successful load does nothing. _data is only assigned at the end,
         // so a failed load can be retried.
         if (_data is not null) return;
-        var directory = _directory;
-        var dataPath = Path.Combine(directory, "dictionary.data");
+        var dataPath = Path.Combine(_directory, "dictionary.data");
         using (var scan = new FileStream(dataPath, FileMode.Open, FileAccess.Read,
             FileShare.Read, 65_536, FileOptions.SequentialScan))
         {
             var dataLength = scan.Length;
             var buffer = new byte[1024];
-            foreach (var line in File.ReadLines(Path.Combine(directory, "dictionary.index.tsv")))
+            foreach (var line in File.ReadLines(Path.Combine(_directory, "dictionary.index.tsv")))
             {
                 var fields = line.Split('\t');
                 if (fields.Length != 3 ||
