@@ -341,8 +341,7 @@ public sealed class ChineseReverseSearch : IDisposable
                     {
                         // A synonym-map hit starts at 1010 times the variant weight, above the 640
                         // keep threshold, so such rows survive even when no sense matches.
-                        var weighted = 1_010 * variant.Weight;
-                        Add(id, weighted);
+                        Add(id, 1_010 * variant.Weight);
                     }
             }
 
