@@ -859,9 +859,7 @@ public static partial class MnemonicParts
                 roleTip));
         }
 
-        string? resultExpected = ResolveResultWord(word, parts, isPrimary);
-
-        breakdown = new MnemonicBreakdown(parts, tail, resultExpected);
+        breakdown = new MnemonicBreakdown(parts, tail, ResolveResultWord(word, parts, isPrimary));
         return true;
     }
 
