@@ -190,10 +190,8 @@ public static partial class ContextSentenceHelper
 
     static List<string> SplitEnglishSentences(string text)
     {
-        string[] split = SentenceSplitPattern().Split(text);
-
         // Collapse whitespace and drop empty pieces.
-        List<string> list = split
+        List<string> list = SentenceSplitPattern().Split(text)
             .Select(s => Regex.Replace(s.Trim(), @"\s+", " "))
             .Where(s => s.Length > 0)
             .ToList();
@@ -226,8 +224,7 @@ public static partial class ContextSentenceHelper
     {
         // The ASCII period is not a break here, so decimals and English abbreviations in a
         // translation stay in one piece.
-        string[] split = Regex.Split(text, @"(?<=[。！？!?])\s*|\r?\n+");
-        return split
+        return Regex.Split(text, @"(?<=[。！？!?])\s*|\r?\n+")
             .Select(s => s.Trim())
             .Where(s => s.Length > 0)
             .ToList();
