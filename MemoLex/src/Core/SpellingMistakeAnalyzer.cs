@@ -444,11 +444,10 @@ public sealed class SpellingMistakeStore
         // counts are high.
         if (_records.Count <= MaxWords) return;
 
-        var trimmed = _records.Values
+        _records = _records.Values
             .OrderByDescending(r => r.UpdatedAt)
             .Take(MaxWords)
             .ToDictionary(r => r.Word, r => r, StringComparer.OrdinalIgnoreCase);
-        _records = trimmed;
     }
 
     private void EnsureLoaded()
@@ -459,8 +458,7 @@ public sealed class SpellingMistakeStore
         try
         {
             if (!File.Exists(_path)) { _loaded = true; return; }
-            string json = File.ReadAllText(_path);
-            var records = JsonSerializer.Deserialize<List<SpellingMistakeRecord>>(json, JsonOptions);
+            var records = JsonSerializer.Deserialize<List<SpellingMistakeRecord>>(File.ReadAllText(_path), JsonOptions);
             _loaded = true;
             if (records is null) return;
 
@@ -509,8 +507,7 @@ public sealed class SpellingMistakeStore
             // replaces the ledger in one step, so readers see either the old file or the new one,
             // never a half-written file.
             string tempPath = _path + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
-            SpellingMistakeRecord[] items = _records.Values.ToArray();
-            File.WriteAllText(tempPath, JsonSerializer.Serialize(items, JsonOptions));
+            File.WriteAllText(tempPath, JsonSerializer.Serialize(_records.Values.ToArray(), JsonOptions));
             File.Move(tempPath, _path, overwrite: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
