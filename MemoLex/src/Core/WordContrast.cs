@@ -435,8 +435,7 @@ public static partial class WordContrast
                 return (explain, targetCompact, candCompact);
             }
 
-            var both = targetUnique.Length > 0 || candUnique.Length > 0;
-            if (both)
+            if (targetUnique.Length > 0 || candUnique.Length > 0)
             {
                 var tPart = targetUnique.Length > 0 ? "兼有「" + string.Join("、", targetUnique.Take(2)) + "」方向" : "语义更聚焦于「" + sharedSummary + "」";
                 var cPart = candUnique.Length > 0 ? "兼有「" + string.Join("、", candUnique.Take(2)) + "」方向" : "语义更聚焦于「" + sharedSummary + "」";
@@ -539,9 +538,7 @@ public static partial class WordContrast
         static string ContextOf(LetterSpan[] spans)
             => string.Concat(spans.Select(s => s.Highlight ? "|" : s.Text.ToLowerInvariant()));
 
-        var a = ContextOf(first);
-        var b = ContextOf(second);
-        if (!string.Equals(a, b, StringComparison.Ordinal)) return false;
+        if (!string.Equals(ContextOf(first), ContextOf(second), StringComparison.Ordinal)) return false;
         return true;
     }
 
