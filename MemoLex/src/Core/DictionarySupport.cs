@@ -195,22 +195,20 @@ public sealed class LocalDictionary(string? directory = null) : IDisposable
         if (!string.IsNullOrEmpty(currentWord) &&
             word.Equals(currentWord.Trim(), StringComparison.OrdinalIgnoreCase))
             return false;
-        var before = prevText;
-        var after = nextText;
         // A hyphen right beside the token marks it as an affix, as in "-ment" or "re-", not a word
         // to link.
-        if (before.TrimEnd().EndsWith('-') || after.TrimStart().StartsWith('-'))
+        if (prevText.TrimEnd().EndsWith('-') || nextText.TrimStart().StartsWith('-'))
             return false;
-        if (MnemonicAffixBefore.IsMatch(before) || MnemonicAffixAfter.IsMatch(after))
+        if (MnemonicAffixBefore.IsMatch(prevText) || MnemonicAffixAfter.IsMatch(nextText))
             return false;
         // Edit notation such as "去掉「e」" mostly applies to short fragments, so longer tokens are
         // not blocked by it.
-        if (word.Length <= 4 && (MnemonicEditBefore.IsMatch(before) || MnemonicEditAfter.IsMatch(after)))
+        if (word.Length <= 4 && (MnemonicEditBefore.IsMatch(prevText) || MnemonicEditAfter.IsMatch(nextText)))
             return false;
-        var e = Lookup(word);
-        if (e is null || string.IsNullOrWhiteSpace(e.translation))
+        var entry = Lookup(word);
+        if (entry is null || string.IsNullOrWhiteSpace(entry.translation))
             return false;
-        var definition = e.translation.TrimStart();
+        var definition = entry.translation.TrimStart();
         // Entries whose meaning starts with an abbreviation or affix label are not linked, even
         // when they exist.
         if (definition.StartsWith("abbr.", StringComparison.OrdinalIgnoreCase) ||
@@ -219,17 +217,17 @@ public sealed class LocalDictionary(string? directory = null) : IDisposable
             definition.StartsWith("comb.", StringComparison.OrdinalIgnoreCase))
             return false;
         // Qualify against any standard frequency list across dictionaries.
-        if (!string.IsNullOrWhiteSpace(e.tag))
+        if (!string.IsNullOrWhiteSpace(entry.tag))
             return true;
-        if (e.oxford == "1")
+        if (entry.oxford == "1")
             return true;
-        if (int.TryParse(e.collins, NumberStyles.Integer, CultureInfo.InvariantCulture, out var count) && count > 0)
+        if (int.TryParse(entry.collins, NumberStyles.Integer, CultureInfo.InvariantCulture, out var count) && count > 0)
             return true;
         // BNC and frq ranks count only from 1 to 35000. A missing, zero or larger rank does not
         // qualify the word.
-        if (int.TryParse(e.bnc, NumberStyles.Integer, CultureInfo.InvariantCulture, out var rank) && rank is > 0 and <= 35000)
+        if (int.TryParse(entry.bnc, NumberStyles.Integer, CultureInfo.InvariantCulture, out var rank) && rank is > 0 and <= 35000)
             return true;
-        if (int.TryParse(e.frq, NumberStyles.Integer, CultureInfo.InvariantCulture, out var contemporary) && contemporary is > 0 and <= 35000)
+        if (int.TryParse(entry.frq, NumberStyles.Integer, CultureInfo.InvariantCulture, out var contemporary) && contemporary is > 0 and <= 35000)
             return true;
         return false;
     }
@@ -264,14 +262,13 @@ public sealed class LocalDictionary(string? directory = null) : IDisposable
         // A second call after a successful load does nothing. _data is only assigned at the end,
         // so a failed load can be retried.
         if (_data is not null) return;
-        var directory = _directory;
-        var dataPath = Path.Combine(directory, "dictionary.data");
+        var dataPath = Path.Combine(_directory, "dictionary.data");
         using (var scan = new FileStream(dataPath, FileMode.Open, FileAccess.Read,
             FileShare.Read, 65_536, FileOptions.SequentialScan))
         {
             var dataLength = scan.Length;
             var buffer = new byte[1024];
-            foreach (var line in File.ReadLines(Path.Combine(directory, "dictionary.index.tsv")))
+            foreach (var line in File.ReadLines(Path.Combine(_directory, "dictionary.index.tsv")))
             {
                 var fields = line.Split('\t');
                 if (fields.Length != 3 ||

@@ -435,8 +435,7 @@ public static partial class WordContrast
                 return (explain, targetCompact, candCompact);
             }
 
-            var both = targetUnique.Length > 0 || candUnique.Length > 0;
-            if (both)
+            if (targetUnique.Length > 0 || candUnique.Length > 0)
             {
                 var tPart = targetUnique.Length > 0 ? "兼有「" + string.Join("、", targetUnique.Take(2)) + "」方向" : "语义更聚焦于「" + sharedSummary + "」";
                 var cPart = candUnique.Length > 0 ? "兼有「" + string.Join("、", candUnique.Take(2)) + "」方向" : "语义更聚焦于「" + sharedSummary + "」";
@@ -451,11 +450,11 @@ public static partial class WordContrast
         }
 
         // Reached when no sense is shared, whatever the parts of speech are.
-        var tCompact2 = targetReg.Label + "，核心义为「" + targetCore + "」";
-        var cCompact2 = candReg.Label + "，核心义为「" + candCore + "」";
+        var targetCoreCompact = targetReg.Label + "，核心义为「" + targetCore + "」";
+        var candCoreCompact = candReg.Label + "，核心义为「" + candCore + "」";
         var diffExplain = $"{targetWord}（{targetCore}）与 {candWord}（{candCore}）在具体语境、修辞引申或搭配方向上有所不同，"
             + "注意避免直接互换。";
-        return (diffExplain, tCompact2, cCompact2);
+        return (diffExplain, targetCoreCompact, candCoreCompact);
     }
 
     public static (LetterSpan[] First, LetterSpan[] Second, string Identical) BuildPairwiseSpellingComparison(
@@ -475,9 +474,9 @@ public static partial class WordContrast
             if (tPart is { Length: > 0 } && cPart is { Length: > 0 }
                 && !tPart.Equals(cPart, StringComparison.OrdinalIgnoreCase))
             {
-                var cp = CommonPrefixLen(target, candidate);
-                var first = BuildCuratedSpan(target, tPart, cp);
-                var second = BuildCuratedSpan(candidate, cPart, cp);
+                var commonPrefix = CommonPrefixLen(target, candidate);
+                var first = BuildCuratedSpan(target, tPart, commonPrefix);
+                var second = BuildCuratedSpan(candidate, cPart, commonPrefix);
                 // A curated highlight is used only when both sides split cleanly and the text
                 // outside the highlights is identical. In any other case the method falls through
                 // to the computed prefix/difference/suffix split.
@@ -539,9 +538,7 @@ public static partial class WordContrast
         static string ContextOf(LetterSpan[] spans)
             => string.Concat(spans.Select(s => s.Highlight ? "|" : s.Text.ToLowerInvariant()));
 
-        var a = ContextOf(first);
-        var b = ContextOf(second);
-        if (!string.Equals(a, b, StringComparison.Ordinal)) return false;
+        if (!string.Equals(ContextOf(first), ContextOf(second), StringComparison.Ordinal)) return false;
         return true;
     }
 
@@ -671,7 +668,7 @@ public static partial class WordContrast
         if (string.IsNullOrWhiteSpace(displayMeaning)) return Array.Empty<string>();
         return displayMeaning
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(line => DictionaryEntry.SplitDisplaySense(line).Item1.Trim())
+            .Select(line => DictionaryEntry.SplitDisplaySense(line).Pos.Trim())
             .Where(p => p.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
@@ -683,8 +680,8 @@ public static partial class WordContrast
         var groups = new HashSet<string>(StringComparer.Ordinal);
         foreach (var raw in ExtractAllPosLabels(displayMeaning))
         {
-            var g = NormalizePosBucket(raw);
-            if (g.Length > 0) groups.Add(g);
+            var group = NormalizePosBucket(raw);
+            if (group.Length > 0) groups.Add(group);
         }
         return groups;
     }
