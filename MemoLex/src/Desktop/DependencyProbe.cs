@@ -2,10 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using VisualPoint = System.Windows.Point;
-using VisualRect = System.Windows.Rect;
-using SystemColor = System.Windows.Media.Color;
-using SystemPixelFormats = System.Windows.Media.PixelFormats;
 using MemoLex.Core;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -79,12 +75,12 @@ internal static class DependencyProbe
         var visual = new DrawingVisual();
         using (var context = visual.RenderOpen())
         {
-            context.DrawRectangle(System.Windows.Media.Brushes.White, null, new VisualRect(0, 0, 600, 100));
+            context.DrawRectangle(System.Windows.Media.Brushes.White, null, new Rect(0, 0, 600, 100));
             context.DrawText(new FormattedText(text, System.Globalization.CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight, new Typeface(font), 44, System.Windows.Media.Brushes.Black, 1),
-                new VisualPoint(24, 16));
+                new Point(24, 16));
         }
-        var bitmap = new RenderTargetBitmap(600, 100, 96, 96, SystemPixelFormats.Pbgra32);
+        var bitmap = new RenderTargetBitmap(600, 100, 96, 96, PixelFormats.Pbgra32);
         bitmap.Render(visual);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
