@@ -374,10 +374,10 @@ internal static class WordContrastDialog
 
         // Prefers the memory hook and falls back to the plain mnemonic only when the hook is
         // blank. The same rule is applied to the candidate below.
-        var targetMemexpl = !string.IsNullOrWhiteSpace(report.TargetMemoryHook)
+        var targetMemoryHint = !string.IsNullOrWhiteSpace(report.TargetMemoryHook)
             ? report.TargetMemoryHook
             : report.TargetMnemonic;
-        var candidateMemexpl = !string.IsNullOrWhiteSpace(item.MemoryHook)
+        var candidateMemoryHint = !string.IsNullOrWhiteSpace(item.MemoryHook)
             ? item.MemoryHook
             : item.CandidateMnemonic;
 
@@ -388,7 +388,7 @@ internal static class WordContrastDialog
             primaryText: report.TargetMeaning,
             fullMeaning: null,
             phrases: [],
-            mnemonic: targetMemexpl,
+            mnemonic: targetMemoryHint,
             mnemonicLabel: "巧记：",
             isDark: isDark,
             isTarget: true);
@@ -400,7 +400,7 @@ internal static class WordContrastDialog
             primaryText: item.Meaning,
             fullMeaning: null,
             phrases: [],
-            mnemonic: candidateMemexpl,
+            mnemonic: candidateMemoryHint,
             mnemonicLabel: "巧记：",
             isDark: isDark,
             isTarget: false);
@@ -765,7 +765,7 @@ internal static class WordContrastDialog
         // Mnemonic
         if (!string.IsNullOrWhiteSpace(mnemonic))
         {
-            var memexplTB = new TextBlock
+            var mnemonicTB = new TextBlock
             {
                 Text = mnemonicLabel + mnemonic,
                 FontSize = 11.5,
@@ -774,7 +774,7 @@ internal static class WordContrastDialog
                 Margin = new Thickness(0, 6, 0, 0),
                 Foreground = ThemeManager.Hex(isDark ? "#94A3B8" : "#475569")
             };
-            panel.Children.Add(memexplTB);
+            panel.Children.Add(mnemonicTB);
         }
 
         var border = new Border
