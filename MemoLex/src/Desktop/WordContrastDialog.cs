@@ -109,7 +109,7 @@ internal static class WordContrastDialog
         titlePanel.Children.Add(titleTB);
         if (!string.IsNullOrWhiteSpace(report.TargetPhonetic))
         {
-            var ph = new TextBlock
+            var phonetic = new TextBlock
             {
                 Text = report.TargetPhonetic,
                 FontFamily = new FontFamily("Segoe UI"),
@@ -117,8 +117,8 @@ internal static class WordContrastDialog
                 Margin = new Thickness(0, 0, 8, 0),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            ph.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-            titlePanel.Children.Add(ph);
+            phonetic.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
+            titlePanel.Children.Add(phonetic);
         }
         if (!string.IsNullOrWhiteSpace(report.TargetMeaning))
         {
@@ -491,7 +491,7 @@ internal static class WordContrastDialog
 
         if (!string.IsNullOrWhiteSpace(item.Phonetic))
         {
-            var ph = new TextBlock
+            var phonetic = new TextBlock
             {
                 Text = item.Phonetic,
                 FontFamily = new FontFamily("Segoe UI"),
@@ -499,8 +499,8 @@ internal static class WordContrastDialog
                 Margin = new Thickness(0, 0, 7, 0),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            ph.SetResourceReference(TextBlock.ForegroundProperty, "SubtleBrush");
-            wordPanel.Children.Add(ph);
+            phonetic.SetResourceReference(TextBlock.ForegroundProperty, "SubtleBrush");
+            wordPanel.Children.Add(phonetic);
         }
 
         if (isFocused)
@@ -757,8 +757,8 @@ internal static class WordContrastDialog
         if (phrases.Length > 0)
         {
             var phWrap = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-            foreach (var ph in phrases)
-                phWrap.Children.Add(MakeSoftPill(ph, false));
+            foreach (var phrase in phrases)
+                phWrap.Children.Add(MakeSoftPill(phrase, false));
             panel.Children.Add(phWrap);
         }
 
