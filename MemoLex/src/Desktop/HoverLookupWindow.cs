@@ -176,13 +176,12 @@ internal sealed class HoverLookupWindow : Window
                 SetHint(message ?? (current.Saved ? $"已收藏到「{current.Title}」" : ""));
         };
 
-        Border shell = new() { Child = root, CornerRadius = new CornerRadius(14),
+        _shell = new() { Child = root, CornerRadius = new CornerRadius(14),
             Background = Brushes.White,
             BorderBrush = new SolidColorBrush(Color.FromRgb(0x9D, 0xD5, 0xF7)),
             BorderThickness = new Thickness(1), Margin = new Thickness(10, 8, 10, 14),
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 22, ShadowDepth = 6,
                 Opacity = 0.16, Color = Color.FromRgb(0x0E, 0x48, 0x70) } };
-        _shell = shell;
         Content = _shell;
 
         // The extended styles need a native handle, which first exists at SourceInitialized,

@@ -425,8 +425,7 @@ internal sealed class QuickLookupBar : Window
             var message = wParam.ToInt32();
             if (message is WmLButtonDown or WmRButtonDown or WmMButtonDown or WmXButtonDown)
             {
-                var hookStruct = Marshal.PtrToStructure<MsllHookStruct>(lParam);
-                var pt = hookStruct.Pt;
+                var pt = Marshal.PtrToStructure<MsllHookStruct>(lParam).Pt;
 
                 // Skip clicks that land inside the card. Clicks on the transparent margin around
                 // the shadow still count as outside.

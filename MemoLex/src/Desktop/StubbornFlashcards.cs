@@ -1971,9 +1971,7 @@ internal static class StubbornFlashcards
         var i = 0;
         while (i < length)
         {
-            var a = target[i];
-            var b = typed[i];
-            if (char.ToLowerInvariant(a) != char.ToLowerInvariant(b))
+            if (char.ToLowerInvariant(target[i]) != char.ToLowerInvariant(typed[i]))
                 break;
             i++;
         }

@@ -299,8 +299,7 @@ internal static class WordContrastDialog
         var cardStack = new StackPanel();
 
         // Card header: the similar word + speak button
-        var headerRow = BuildCardHeader(item, isDark, isFocused, pillStyle, onLookup, speakWord);
-        cardStack.Children.Add(headerRow);
+        cardStack.Children.Add(BuildCardHeader(item, isDark, isFocused, pillStyle, onLookup, speakWord));
 
         // Word pair: target vs. candidate with highlighted differences
         var pairGrid = new Grid();
@@ -581,8 +580,7 @@ internal static class WordContrastDialog
         var cardStack = new StackPanel();
 
         // Header: word + pos pill + speak button
-        var headerRow = BuildCardHeader(item, isDark, isFocused, pillStyle, onLookup, speakWord);
-        cardStack.Children.Add(headerRow);
+        cardStack.Children.Add(BuildCardHeader(item, isDark, isFocused, pillStyle, onLookup, speakWord));
 
         // Key distinction line
         if (!string.IsNullOrWhiteSpace(item.Verdict))
