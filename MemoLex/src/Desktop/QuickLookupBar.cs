@@ -573,20 +573,20 @@ internal sealed class QuickLookupBar : Window
         int count = 0;
         foreach (var word in words)
         {
-            var b = new Button { Content = word, FontSize = 12, Padding = new Thickness(11, 4, 11, 4), Margin = new Thickness(0, 0, 7, 5) };
+            var pill = new Button { Content = word, FontSize = 12, Padding = new Thickness(11, 4, 11, 4), Margin = new Thickness(0, 0, 7, 5) };
             if (pillStyle != null)
             {
-                b.Style = pillStyle;
+                pill.Style = pillStyle;
             }
 
-            b.Click += (_, _) =>
+            pill.Click += (_, _) =>
             {
                 // Setting the text raises TextChanged, which reruns the lookup. The caret is then
                 // moved to the end of the word.
                 _input.Text = word;
                 _input.CaretIndex = word.Length;
             };
-            _suggestionsPanel.Children.Add(b);
+            _suggestionsPanel.Children.Add(pill);
             count++;
         }
 
