@@ -426,7 +426,7 @@ internal static class StubbornFlashcards
             var pos = MnemonicParts.ExtractPrimaryPos(dictionary.Lookup(word)?.DisplayMeaning);
             cachedMnemonicAnalysis = stored is not null && mnemonicStore is not null
                 ? MnemonicParts.Analyze(word, stored.NoteType, stored.Text,
-                    (f, m, c) => mnemonicStore.FindMorphemeExamples(f, m, c, 3), pos)
+                    (form, meaning, excludeWord) => mnemonicStore.FindMorphemeExamples(form, meaning, excludeWord, 3), pos)
                 : MnemonicParts.Analyze(word, "词根词缀", text, null, pos);
         }
 
