@@ -1341,8 +1341,8 @@ internal static class StubbornFlashcards
             };
 
             var checkButton = new Button { Content = "核对拼写", Padding = new Thickness(16, 6, 16, 6), Margin = new Thickness(0, 0, 8, 0) };
-            if (Application.Current.TryFindResource("AccentButton") is Style pillSpell)
-                checkButton.Style = pillSpell;
+            if (Application.Current.TryFindResource("AccentButton") is Style accentStyle)
+                checkButton.Style = accentStyle;
             var hintButton = new Button { Content = "提示字母", Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(0, 0, 8, 0) };
             var skipButton = new Button { Content = "直接看答案", Padding = new Thickness(12, 6, 12, 6) };
             checkButton.Click += (_, e) => { e.Handled = true; CheckSpelling(); };
