@@ -1000,7 +1000,7 @@ internal static class StubbornFlashcards
                     // Copies the loop index so that each button's closure keeps its own option
                     // number.
                     var idx = oi;
-                    var word2 = activeMicroChoices[oi];
+                    var spelling = activeMicroChoices[oi];
                     var optContent = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                     var optNumberBadge = new Border
                     {
@@ -1022,7 +1022,7 @@ internal static class StubbornFlashcards
                     optContent.Children.Add(optNumberBadge);
                     optContent.Children.Add(new TextBlock
                     {
-                        Text = word2,
+                        Text = spelling,
                         FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI"),
                         FontSize = 19,
                         FontWeight = FontWeights.Bold,
