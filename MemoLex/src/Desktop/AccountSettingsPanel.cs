@@ -48,9 +48,9 @@ static class AccountSettingsPanel
         root.Children.Add(new Expander { Header = "导入已有的 API 授权", Content = advanced, Margin = new Thickness(0, 2, 0, 0) });
 
         // busy blocks overlapping mutations, logins and imports; refreshing marks selection
-        // changes made by Refresh so they never trigger a switch; current holds the last account
+        // changes made by Refresh so they never trigger a switch; lastSnapshot holds the last account
         // snapshot so the timer only rebuilds the list when something changed.
-        var busy = false; var current = ""; bool refreshing = false;
+        var busy = false; var lastSnapshot = ""; bool refreshing = false;
         accounts.SelectionChanged += async (_, _) =>
         {
             name.Text = ((SavedAccount?)accounts.SelectedItem)?.Name ?? "";
@@ -136,9 +136,9 @@ static class AccountSettingsPanel
                 // forces a rebuild; an unchanged list keeps the user's current selection.
                 var snapshot = string.Join(";", list.Select(a => $"{a.Id}:{a.Name}:{a.Active}:{a.NeedsLogin}"));
                 var active = list.FirstOrDefault(a => a.Active);
-                if (force || current != snapshot)
+                if (force || lastSnapshot != snapshot)
                 {
-                    var prior = Current()?.Id; current = snapshot;
+                    var prior = Current()?.Id; lastSnapshot = snapshot;
                     // Set before replacing ItemsSource, because that also raises SelectionChanged.
                     refreshing = true;
                     try
