@@ -204,7 +204,7 @@ internal static class LearningDashboardDialog
             learningCard.SetResourceReference(Border.BackgroundProperty, "CardSoftBrush");
             learningCard.SetResourceReference(Border.BorderBrushProperty, "PillBorderBrush");
 
-            var learningGrid = new DockPanel();
+            var learningRow = new DockPanel();
             // The self-test button exists only when a callback is supplied. It is disabled when no
             // sentences are saved, so the callback never starts with an empty set.
             if (startContextReview is not null)
@@ -215,7 +215,7 @@ internal static class LearningDashboardDialog
                 // The button is docked right and added before the text, so the text, added last,
                 // fills the remaining width of the DockPanel.
                 DockPanel.SetDock(contextButton, Dock.Right);
-                learningGrid.Children.Add(contextButton);
+                learningRow.Children.Add(contextButton);
             }
             var learningText = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             var learningTitle = new TextBlock { Text = "原句复习 & 拼写错点记忆", FontSize = 13, FontWeight = FontWeights.SemiBold };
@@ -233,8 +233,8 @@ internal static class LearningDashboardDialog
             var detailText = new TextBlock { Text = string.Join(" · ", detail), FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
             detailText.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
             learningText.Children.Add(detailText);
-            learningGrid.Children.Add(learningText);
-            learningCard.Child = learningGrid;
+            learningRow.Children.Add(learningText);
+            learningCard.Child = learningRow;
             panel.Children.Add(learningCard);
         }
 
@@ -252,7 +252,7 @@ internal static class LearningDashboardDialog
                 Background = ThemeManager.Res("WarnBgBrush", "#FFF7E6", "#332614"),
                 BorderBrush = ThemeManager.Res("WarnBorderBrush", "#F4CF86", "#6E4F1D"),
             };
-            var examGrid = new DockPanel();
+            var examRow = new DockPanel();
             var countText = new TextBlock
             {
                 Text = $"还剩 {daysLeft} 天",
@@ -264,8 +264,8 @@ internal static class LearningDashboardDialog
             // As with the learning card, the count is docked right and added first so the exam
             // title fills the rest.
             DockPanel.SetDock(countText, Dock.Right);
-            examGrid.Children.Add(countText);
-            examGrid.Children.Add(new TextBlock
+            examRow.Children.Add(countText);
+            examRow.Children.Add(new TextBlock
             {
                 Text = $"目标考试：{preferences.ExamName}（{examDate:yyyy-MM-dd}）",
                 FontSize = 12.5,
@@ -273,7 +273,7 @@ internal static class LearningDashboardDialog
                 Foreground = ThemeManager.Res("WarnFgBrush", "#9A5207", "#F8C76A"),
                 VerticalAlignment = VerticalAlignment.Center,
             });
-            examCard.Child = examGrid;
+            examCard.Child = examRow;
             panel.Children.Add(examCard);
         }
 
