@@ -426,7 +426,7 @@ internal static class StubbornFlashcards
             var pos = MnemonicParts.ExtractPrimaryPos(dictionary.Lookup(word)?.DisplayMeaning);
             cachedMnemonicAnalysis = stored is not null && mnemonicStore is not null
                 ? MnemonicParts.Analyze(word, stored.NoteType, stored.Text,
-                    (f, m, c) => mnemonicStore.FindMorphemeExamples(f, m, c, 3), pos)
+                    (form, meaning, excludeWord) => mnemonicStore.FindMorphemeExamples(form, meaning, excludeWord, 3), pos)
                 : MnemonicParts.Analyze(word, "词根词缀", text, null, pos);
         }
 
@@ -1000,7 +1000,7 @@ internal static class StubbornFlashcards
                     // Copies the loop index so that each button's closure keeps its own option
                     // number.
                     var idx = oi;
-                    var word2 = activeMicroChoices[oi];
+                    var spelling = activeMicroChoices[oi];
                     var optContent = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                     var optNumberBadge = new Border
                     {
@@ -1022,7 +1022,7 @@ internal static class StubbornFlashcards
                     optContent.Children.Add(optNumberBadge);
                     optContent.Children.Add(new TextBlock
                     {
-                        Text = word2,
+                        Text = spelling,
                         FontFamily = new FontFamily("Segoe UI, Microsoft YaHei UI"),
                         FontSize = 19,
                         FontWeight = FontWeights.Bold,
@@ -1341,8 +1341,8 @@ internal static class StubbornFlashcards
             };
 
             var checkButton = new Button { Content = "核对拼写", Padding = new Thickness(16, 6, 16, 6), Margin = new Thickness(0, 0, 8, 0) };
-            if (Application.Current.TryFindResource("AccentButton") is Style pillSpell)
-                checkButton.Style = pillSpell;
+            if (Application.Current.TryFindResource("AccentButton") is Style accentStyle)
+                checkButton.Style = accentStyle;
             var hintButton = new Button { Content = "提示字母", Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(0, 0, 8, 0) };
             var skipButton = new Button { Content = "直接看答案", Padding = new Thickness(12, 6, 12, 6) };
             checkButton.Click += (_, e) => { e.Handled = true; CheckSpelling(); };
@@ -1971,9 +1971,7 @@ internal static class StubbornFlashcards
         var i = 0;
         while (i < length)
         {
-            var a = target[i];
-            var b = typed[i];
-            if (char.ToLowerInvariant(a) != char.ToLowerInvariant(b))
+            if (char.ToLowerInvariant(target[i]) != char.ToLowerInvariant(typed[i]))
                 break;
             i++;
         }

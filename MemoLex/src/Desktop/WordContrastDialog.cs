@@ -109,7 +109,7 @@ internal static class WordContrastDialog
         titlePanel.Children.Add(titleTB);
         if (!string.IsNullOrWhiteSpace(report.TargetPhonetic))
         {
-            var ph = new TextBlock
+            var phonetic = new TextBlock
             {
                 Text = report.TargetPhonetic,
                 FontFamily = new FontFamily("Segoe UI"),
@@ -117,8 +117,8 @@ internal static class WordContrastDialog
                 Margin = new Thickness(0, 0, 8, 0),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            ph.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-            titlePanel.Children.Add(ph);
+            phonetic.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
+            titlePanel.Children.Add(phonetic);
         }
         if (!string.IsNullOrWhiteSpace(report.TargetMeaning))
         {
@@ -299,8 +299,7 @@ internal static class WordContrastDialog
         var cardStack = new StackPanel();
 
         // Card header: the similar word + speak button
-        var headerRow = BuildCardHeader(item, isDark, isFocused, pillStyle, onLookup, speakWord);
-        cardStack.Children.Add(headerRow);
+        cardStack.Children.Add(BuildCardHeader(item, isDark, isFocused, pillStyle, onLookup, speakWord));
 
         // Word pair: target vs. candidate with highlighted differences
         var pairGrid = new Grid();
@@ -374,10 +373,10 @@ internal static class WordContrastDialog
 
         // Prefers the memory hook and falls back to the plain mnemonic only when the hook is
         // blank. The same rule is applied to the candidate below.
-        var targetMemexpl = !string.IsNullOrWhiteSpace(report.TargetMemoryHook)
+        var targetMemoryHint = !string.IsNullOrWhiteSpace(report.TargetMemoryHook)
             ? report.TargetMemoryHook
             : report.TargetMnemonic;
-        var candidateMemexpl = !string.IsNullOrWhiteSpace(item.MemoryHook)
+        var candidateMemoryHint = !string.IsNullOrWhiteSpace(item.MemoryHook)
             ? item.MemoryHook
             : item.CandidateMnemonic;
 
@@ -388,7 +387,7 @@ internal static class WordContrastDialog
             primaryText: report.TargetMeaning,
             fullMeaning: null,
             phrases: [],
-            mnemonic: targetMemexpl,
+            mnemonic: targetMemoryHint,
             mnemonicLabel: "巧记：",
             isDark: isDark,
             isTarget: true);
@@ -400,7 +399,7 @@ internal static class WordContrastDialog
             primaryText: item.Meaning,
             fullMeaning: null,
             phrases: [],
-            mnemonic: candidateMemexpl,
+            mnemonic: candidateMemoryHint,
             mnemonicLabel: "巧记：",
             isDark: isDark,
             isTarget: false);
@@ -491,7 +490,7 @@ internal static class WordContrastDialog
 
         if (!string.IsNullOrWhiteSpace(item.Phonetic))
         {
-            var ph = new TextBlock
+            var phonetic = new TextBlock
             {
                 Text = item.Phonetic,
                 FontFamily = new FontFamily("Segoe UI"),
@@ -499,8 +498,8 @@ internal static class WordContrastDialog
                 Margin = new Thickness(0, 0, 7, 0),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            ph.SetResourceReference(TextBlock.ForegroundProperty, "SubtleBrush");
-            wordPanel.Children.Add(ph);
+            phonetic.SetResourceReference(TextBlock.ForegroundProperty, "SubtleBrush");
+            wordPanel.Children.Add(phonetic);
         }
 
         if (isFocused)
@@ -581,8 +580,7 @@ internal static class WordContrastDialog
         var cardStack = new StackPanel();
 
         // Header: word + pos pill + speak button
-        var headerRow = BuildCardHeader(item, isDark, isFocused, pillStyle, onLookup, speakWord);
-        cardStack.Children.Add(headerRow);
+        cardStack.Children.Add(BuildCardHeader(item, isDark, isFocused, pillStyle, onLookup, speakWord));
 
         // Key distinction line
         if (!string.IsNullOrWhiteSpace(item.Verdict))
@@ -757,15 +755,15 @@ internal static class WordContrastDialog
         if (phrases.Length > 0)
         {
             var phWrap = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-            foreach (var ph in phrases)
-                phWrap.Children.Add(MakeSoftPill(ph, false));
+            foreach (var phrase in phrases)
+                phWrap.Children.Add(MakeSoftPill(phrase, false));
             panel.Children.Add(phWrap);
         }
 
         // Mnemonic
         if (!string.IsNullOrWhiteSpace(mnemonic))
         {
-            var memexplTB = new TextBlock
+            var mnemonicTB = new TextBlock
             {
                 Text = mnemonicLabel + mnemonic,
                 FontSize = 11.5,
@@ -774,7 +772,7 @@ internal static class WordContrastDialog
                 Margin = new Thickness(0, 6, 0, 0),
                 Foreground = ThemeManager.Hex(isDark ? "#94A3B8" : "#475569")
             };
-            panel.Children.Add(memexplTB);
+            panel.Children.Add(mnemonicTB);
         }
 
         var border = new Border
