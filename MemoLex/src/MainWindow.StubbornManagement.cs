@@ -329,7 +329,7 @@ public partial class MainWindow
         public string? loadedPad;
         public CancellationTokenSource? session;
         // Delegates made once per dialog and reused on every later call.
-        public Func<Task>? SyncAction;
+        public Func<Task>? CheckInputAction;
         public Func<Vocabulary, bool>? EligibilityFilter;
         public Action? ResetAction;
         public Func<string, string>? WordNormalizer;

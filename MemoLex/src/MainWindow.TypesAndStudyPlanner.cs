@@ -41,7 +41,7 @@ public partial class MainWindow : System.Windows.Window
         internal void FocusChoices() => choices.Focus();
         internal async void CheckInputClick(object sender, RoutedEventArgs e)
         {
-            await RunPendingAction("正在核对输入的单词…", SyncAction ??= RunBackgroundSync, false);
+            await RunPendingAction("正在核对输入的单词…", CheckInputAction ??= CheckInputWords, false);
         }
         internal async void ConfirmAndAddAsync(object sender, RoutedEventArgs e)
         {
@@ -60,7 +60,7 @@ public partial class MainWindow : System.Windows.Window
             if (writing && !cancellation.IsCancellationRequested) args.Cancel = true;
         }
         internal void CancelSession(object sender, EventArgs e) => session.Cancel();
-        internal async Task RunBackgroundSync()
+        internal async Task CheckInputWords()
         {
             TodayStudyCandidates result = await Host._api.GetTodayCandidatesAsync(null, input.Text, cancellation);
             HashSet<string> ids = SelectedIds().ToHashSet(StringComparer.Ordinal);
