@@ -331,7 +331,7 @@ public partial class MainWindow
         // Delegates made once per dialog and reused on every later call.
         public Func<Task>? CheckInputAction;
         public Func<Vocabulary, bool>? EligibilityFilter;
-        public Action? ResetAction;
+        public Action? FocusChoicesAction;
         public Func<string, string>? WordNormalizer;
 
         /// <summary>

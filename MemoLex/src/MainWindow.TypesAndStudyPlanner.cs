@@ -75,7 +75,7 @@ public partial class MainWindow : System.Windows.Window
             ClearSearches(); await RefreshCandidates(ids); input.Clear(); manualRow.Visibility = Visibility.Collapsed; manualButton.Content = "手动输入";
             // Focus is queued at Input priority rather than set directly, so it runs after the
             // handler has finished changing the rows.
-            Host.Dispatcher.BeginInvoke(ResetAction ??= () => choices.Focus(), DispatcherPriority.Input);
+            Host.Dispatcher.BeginInvoke(FocusChoicesAction ??= () => choices.Focus(), DispatcherPriority.Input);
             status.Text = $"找到 {result.Words.Count} 个可选新词 · {result.Excluded} 个已在计划或未被墨墨收录";
         }
         internal async Task RunPendingAction(string pending, Func<Task> action, bool write = false)
