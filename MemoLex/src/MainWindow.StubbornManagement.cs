@@ -332,7 +332,7 @@ public partial class MainWindow
         public Func<Task>? CheckInputAction;
         public Func<Vocabulary, bool>? EligibilityFilter;
         public Action? FocusChoicesAction;
-        public Func<string, string>? WordNormalizer;
+        public Func<string, string>? MeaningLookup;
 
         /// <summary>
         /// Closing is deferred to the dispatcher and skipped if the dialog has already been closed

@@ -116,7 +116,7 @@ public partial class MainWindow : System.Windows.Window
         /// each lookup.
         /// </summary>
         internal Dictionary<string, string> BuildMeaningDictionary() =>
-            missing.ToDictionary(word => word, Window.WordNormalizer ??= word =>
+            missing.ToDictionary(word => word, Window.MeaningLookup ??= word =>
             {
                 Window.cancellation.ThrowIfCancellationRequested();
                 return Window.Host._dictionary.Lookup(word)?.DisplayMeaning ?? "";
