@@ -70,7 +70,7 @@ public partial class MainWindow
             // Only words without a cached meaning are fetched, compared case-insensitively so "Word"
             // and "word" cost one lookup.
             var missing = words.Distinct(StringComparer.OrdinalIgnoreCase).Where(word => !meanings.ContainsKey(word)).ToArray();
-            foreach (var item in await Task.Run(() => new MeaningLookupContext { missing = missing, Window = this }.BuildMeaningDictionary(), cancellation)) meanings[item.Key] = item.Value;
+            foreach (var item in await Task.Run(() => new MeaningLookupContext { missing = missing, Planner = this }.BuildMeaningDictionary(), cancellation)) meanings[item.Key] = item.Value;
         }
 
         internal WordListRow Row(string id, string word, string kind = "") => new(word, meanings.GetValueOrDefault(word, ""), Host._onlineDictionary, false, conceal.IsChecked == true) { Id = id, Kind = kind };
@@ -80,7 +80,7 @@ public partial class MainWindow
             var entries = eligible.Values.OrderBy(item => item.Spelling, StringComparer.OrdinalIgnoreCase).ToArray();
             await FetchMeanings(entries.Select(item => item.Spelling));
             var existing = candidateRows.ToDictionary(row => row.Id, StringComparer.Ordinal);
-            candidateRows = entries.Select(new CandidateRowsContext { existing = existing, Window = this }.GetOrCreateRow).ToArray();
+            candidateRows = entries.Select(new CandidateRowsContext { existing = existing, Planner = this }.GetOrCreateRow).ToArray();
             RefreshChoices(selected);
         }
 

@@ -45,7 +45,7 @@ public partial class MainWindow : System.Windows.Window
         }
         internal async void ConfirmAndAddAsync(object sender, RoutedEventArgs e)
         {
-            TodayBatchContext batch = new() { Window = this };
+            TodayBatchContext batch = new() { Planner = this };
             batch.ids = SelectedIds();
             // If no plan has been loaded, the batch falls back to today's plan day.
             batch.day = plan?.Day ?? MaiMemoClient.TodayPlanDay();
@@ -109,54 +109,54 @@ public partial class MainWindow : System.Windows.Window
     private sealed class MeaningLookupContext
     {
         public string[] missing;
-        public StudyPlannerPanel Window;
+        public StudyPlannerPanel Planner;
         /// <summary>
         /// Keys are compared case-insensitively, so two missing words differing only in case make
         /// ToDictionary throw. A word without a meaning maps to "". Cancellation is checked before
         /// each lookup.
         /// </summary>
         internal Dictionary<string, string> BuildMeaningDictionary() =>
-            missing.ToDictionary(word => word, Window.MeaningLookup ??= word =>
+            missing.ToDictionary(word => word, Planner.MeaningLookup ??= word =>
             {
-                Window.cancellation.ThrowIfCancellationRequested();
-                return Window.Host._dictionary.Lookup(word)?.DisplayMeaning ?? "";
+                Planner.cancellation.ThrowIfCancellationRequested();
+                return Planner.Host._dictionary.Lookup(word)?.DisplayMeaning ?? "";
             }, StringComparer.OrdinalIgnoreCase);
     }
     private sealed class CandidateRowsContext
     {
         public Dictionary<string, WordListRow> existing;
-        public StudyPlannerPanel Window;
-        internal WordListRow GetOrCreateRow(Vocabulary item) => existing.GetValueOrDefault(item.Id) ?? Window.Row(item.Id, item.Spelling, "");
+        public StudyPlannerPanel Planner;
+        internal WordListRow GetOrCreateRow(Vocabulary item) => existing.GetValueOrDefault(item.Id) ?? Planner.Row(item.Id, item.Spelling, "");
     }
     private sealed class TodayBatchContext
     {
         public string[] ids;
         public string day;
-        public StudyPlannerPanel Window;
+        public StudyPlannerPanel Planner;
         internal async Task RunBatchAsync()
         {
-            TodayStudyBatch result = await Window.Host._api.AddTodayBatchAsync(ids, day, Window.cancellation);
+            TodayStudyBatch result = await Planner.Host._api.AddTodayBatchAsync(ids, day, Planner.cancellation);
             // Submitted ids move out of the cloud and eligible sets. This keeps later checks and
             // the candidate list from offering them again.
-            Window.submitted.UnionWith(ids); Window.cloudIds.ExceptWith(ids);
-            foreach (var id in ids) Window.eligible.Remove(id);
+            Planner.submitted.UnionWith(ids); Planner.cloudIds.ExceptWith(ids);
+            foreach (var id in ids) Planner.eligible.Remove(id);
             // Passing an empty set clears the selection.
-            await Window.RefreshCandidates(new HashSet<string>());
-            Window.status.Text = result.Summary;
+            await Planner.RefreshCandidates(new HashSet<string>());
+            Planner.status.Text = result.Summary;
             try
             {
-                await Window.RefreshToday();
+                await Planner.RefreshToday();
             }
             catch (MaiMemoException)
             {
-                Window.status.Text = $"{result.Summary} · 今日学习暂未刷新";
+                Planner.status.Text = $"{result.Summary} · 今日学习暂未刷新";
             }
-            if (Window.Host._word.Length > 0)
+            if (Planner.Host._word.Length > 0)
             {
                 // The cached status is dropped first, so the retry fetches fresh state for the
                 // displayed word.
-                Window.Host._todayStudyStates.Remove(Window.Host._word);
-                Window.Host.RetryTodayStudyStatusAsync(Window.Host._word);
+                Planner.Host._todayStudyStates.Remove(Planner.Host._word);
+                Planner.Host.RetryTodayStudyStatusAsync(Planner.Host._word);
             }
         }
     }
