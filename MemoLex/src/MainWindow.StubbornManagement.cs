@@ -15,16 +15,16 @@ using System.Windows.Documents;
 namespace MemoLex;
 public partial class MainWindow
 {
-    private async Task RefreshStubbornWordsAsync(bool forceFreshCertification = false)
+    private async Task RefreshStubbornWordsAsync(bool forceRefresh = false)
     {
         // A refresh that is already running wins; a second call returns at once instead of
-        // queueing, so the forceFreshCertification flag of that call has no effect.
+        // queueing, so the forceRefresh flag of that call has no effect.
         if (_stubbornLoading) return;
         // Without the cloud there is nothing to load; a failed load is not retried before its
         // hold-off ends, and a fresh list (under 15 minutes old) is kept unless forced.
         if (!_ready || !_allowCloud || !_tokens.HasToken) { UpdateStubbornCard(); return; }
-        if (!forceFreshCertification && _stubbornRetryAt is { } retry && DateTimeOffset.UtcNow < retry) return;
-        if (!forceFreshCertification && _stubbornFetched is { } fetched &&
+        if (!forceRefresh && _stubbornRetryAt is { } retry && DateTimeOffset.UtcNow < retry) return;
+        if (!forceRefresh && _stubbornFetched is { } fetched &&
             DateTimeOffset.UtcNow - fetched < TimeSpan.FromMinutes(15)) return;
         // The new source replaces the field without cancelling the previous one; cancelling it
         // from elsewhere stops this load, and Current() then rejects anything that still arrives.
