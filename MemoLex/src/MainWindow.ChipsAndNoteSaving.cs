@@ -167,7 +167,7 @@ namespace MemoLex
                             cognatesRow.Children.Add(familyBtn);
                             // The same non-null check as in the all-active row, so "练这组" appears
                             // only for a group that can be built with six as the limit passed in.
-                            if (MorphemeGroupPractice.Build(Owner._mnemonics, primary.Form, primary.Meaning, currentWord, LookupDisplayMeaning2, Owner.BuildPriorityWordSet(), 6) != null)
+                            if (MorphemeGroupPractice.Build(Owner._mnemonics, primary.Form, primary.Meaning, currentWord, LookupMeaningForPractice, Owner.BuildPriorityWordSet(), 6) != null)
                             {
                                 var practiceBtn = new Button
                                 {
@@ -231,7 +231,7 @@ namespace MemoLex
 
             internal MnemonicPart GetPart(int i) => buttons[i].Item2;
 
-            internal string? LookupDisplayMeaning2(string w) => Owner._dictionary.Lookup(w)?.DisplayMeaning;
+            internal string? LookupMeaningForPractice(string w) => Owner._dictionary.Lookup(w)?.DisplayMeaning;
 
             internal void ToggleChoice(int choice, Button clickedChip)
             {
