@@ -260,16 +260,16 @@ namespace MemoLex
         {
             // The English side is the output when translating zh-CN→en and the input otherwise.
             // Sentences are taken from English and the hint from the other side.
-            var translated = TranslationPair == "zh-CN|en" ? _translatedText : _translatedSource;
-            var source = TranslationPair == "zh-CN|en" ? _translatedSource : _translatedText;
-            if (string.IsNullOrWhiteSpace(translated)) return null;
+            var english = TranslationPair == "zh-CN|en" ? _translatedText : _translatedSource;
+            var chinese = TranslationPair == "zh-CN|en" ? _translatedSource : _translatedText;
+            if (string.IsNullOrWhiteSpace(english)) return null;
             var sentence = ContextSentenceHelper.ExtractSentenceForWord(
-                translated, resolvedWord, rawWord);
+                english, resolvedWord, rawWord);
             // Sentences shorter than 3 characters are treated as no context.
             if (string.IsNullOrWhiteSpace(sentence) || sentence.Length < 3)
                 return null;
             var hint = ContextSentenceHelper.ExtractTranslationHint(
-                translated, source, sentence);
+                english, chinese, sentence);
             return new PendingWordContext(
                 resolvedWord, rawWord, sentence, hint, _lastTranslationSourceLabel);
         }
@@ -311,13 +311,13 @@ namespace MemoLex
             TranslationExtractedPanel.Children.Clear();
             TranslationExtractedStatus.Visibility = Visibility.Collapsed;
             TranslationExtractedStatus.Text = "";
-            var translated = TranslationPair == "zh-CN|en" ? _translatedText : _translatedSource;
-            if (string.IsNullOrWhiteSpace(translated))
+            var english = TranslationPair == "zh-CN|en" ? _translatedText : _translatedSource;
+            if (string.IsNullOrWhiteSpace(english))
             {
                 TranslationExtractedCard.Visibility = Visibility.Collapsed;
                 return;
             }
-            var items = VocabularyExtractor.Extract(translated, _dictionary, 24);
+            var items = VocabularyExtractor.Extract(english, _dictionary, 24);
             if (items.Count == 0)
             {
                 TranslationExtractedCard.Visibility = Visibility.Collapsed;
