@@ -554,7 +554,7 @@ public partial class MainWindow
             }
             meta.Children.Add(cloudBadge);
 
-            var dayBadge = new Border
+            var sourceBadge = new Border
             {
                 CornerRadius = new CornerRadius(9),
                 BorderThickness = new Thickness(1),
@@ -571,10 +571,10 @@ public partial class MainWindow
                     FontWeight = FontWeights.SemiBold
                 }
             };
-            dayBadge.SetResourceReference(Border.BackgroundProperty, "PillBgBrush");
-            dayBadge.SetResourceReference(Border.BorderBrushProperty, "PillBorderBrush");
-            ((TextBlock)dayBadge.Child).SetResourceReference(TextBlock.ForegroundProperty, "AccentDeepBrush");
-            meta.Children.Add(dayBadge);
+            sourceBadge.SetResourceReference(Border.BackgroundProperty, "PillBgBrush");
+            sourceBadge.SetResourceReference(Border.BorderBrushProperty, "PillBorderBrush");
+            ((TextBlock)sourceBadge.Child).SetResourceReference(TextBlock.ForegroundProperty, "AccentDeepBrush");
+            meta.Children.Add(sourceBadge);
 
             if (item.Tags is { Count: > 0 })
             {
