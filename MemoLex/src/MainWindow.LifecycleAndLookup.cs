@@ -473,8 +473,8 @@ public partial class MainWindow : Window
         HaiciButton.IsEnabled = true;
         WordText.ContextMenu = HaiciWordMenu(word);
         var local = _dictionary.Lookup(word);
-        string local_meaning = local?.DisplayMeaning ?? "";
-        bool localDefinition = local_meaning.Length > 0;
+        string localMeaning = local?.DisplayMeaning ?? "";
+        bool localDefinition = localMeaning.Length > 0;
         // Online lookup happens only when the local entry has no meaning and cloud access is
         // allowed.
         bool onlineDefinition = !localDefinition && _allowCloud;
@@ -482,7 +482,7 @@ public partial class MainWindow : Window
         // Slashes are trimmed and re-added, so "/ə/" and "ə" both show as "/ə/".
         PhoneticText.Text = string.IsNullOrWhiteSpace(local?.phonetic) ? "" : "/" + local!.phonetic.Trim('/') + "/";
         FillWordLinks(DefinitionText,
-            localDefinition ? local_meaning : (onlineDefinition ? "正在查找释义…" : "暂无释义。"),
+            localDefinition ? localMeaning : (onlineDefinition ? "正在查找释义…" : "暂无释义。"),
             EmptyMatches, word);
         RenderExchange(local?.exchange, word);
         WordMetaText.Text = localDefinition ? "内置词库" : "";
