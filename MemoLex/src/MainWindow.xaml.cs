@@ -32,7 +32,7 @@ public partial class MainWindow
         UpdateContextReviewButtons();
         actions.activePad = NotepadCombo.SelectedItem as CloudNotepad;
         // Without cloud access or a selected notepad, the dialog gets no add-to-notepad callback.
-        var padSource = _allowCloud && _tokens.HasToken && actions.activePad is not null
+        var addToNotepad = _allowCloud && _tokens.HasToken && actions.activePad is not null
             ? new Func<IReadOnlyList<string>, Task<string>>(actions.AddWordsToNotepadAsync)
             : null;
         MistakeBookDialog.Build(this,
@@ -43,7 +43,7 @@ public partial class MainWindow
             actions.RemoveMistake,
             actions.ShowSpellingQuiz,
             actions.PickNotepadForMistakesAsync,
-            padSource,
+            addToNotepad,
             actions.activePad?.Title,
             actions.RunMistakeBookSentenceQuizAsync).ShowDialog();
         _mistakeBook.MarkViewed();
