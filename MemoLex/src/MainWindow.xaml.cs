@@ -133,10 +133,10 @@ public partial class MainWindow
 
     private async Task<bool> DeleteContextSentenceAsync(ContextSentenceItem item, bool rethrowOnError = false, Window? dialogOwner = null)
     {
-        var account = MnemonicAccountKey;
+        var accountKey = MnemonicAccountKey;
         // A cloud id from another account does not count, so that item is deleted only locally and
         // without asking.
-        var hasCloudCopy = !string.IsNullOrWhiteSpace(item.CloudId) && item.AccountKey == account;
+        var hasCloudCopy = !string.IsNullOrWhiteSpace(item.CloudId) && item.AccountKey == accountKey;
         if (hasCloudCopy)
         {
             if (!InputDialog.Confirm(dialogOwner ?? this, "删除云端例句", "这条例句已同步到墨墨云端。确认后将同时从本机和墨墨云端删除，手机端也会同步移除。", "确认删除", "取消"))
