@@ -24,7 +24,7 @@ public partial class MainWindow
         // Only one instance is kept; a second click brings the open one to the front.
         if (_stubbornDialog != null) { _stubbornDialog.Activate(); return; }
         var accountVersion = _accountVersion;
-        var tokenAccount = _accountCredentialKey;
+        var credentialKey = _accountCredentialKey;
 
         var dialog = InputDialog.Shell(this, "顽固单词", out _);
         _stubbornDialog = dialog;
@@ -197,7 +197,7 @@ public partial class MainWindow
             { RefreshGlobalShortcut(); RefreshDoubleCopy(); RefreshHoverLookup(); }
         }
         if (view.chosen is not null && accountVersion == _accountVersion
-            && tokenAccount == _tokens.CredentialKey)
+            && credentialKey == _tokens.CredentialKey)
         {
             await SearchAsync(view.chosen, true);
             // Read after the lookup, which stops any playing pronunciation when it starts.
