@@ -77,9 +77,9 @@ public partial class MainWindow : Window
             }
 
             // A blank Source falls back to the same label that the chip below shows.
-            var quality = string.IsNullOrWhiteSpace(sentence.Source) ? "真题例句" : sentence.Source;
+            var sourceLabel = string.IsNullOrWhiteSpace(sentence.Source) ? "真题例句" : sentence.Source;
             // FirstOrDefault passes null when the sentence has no matched words.
-            _contextSentences.Save(sourceWord, sentence.English, sentence.Translation, quality, sentence.MatchedWords.FirstOrDefault(), MnemonicAccountKey);
+            _contextSentences.Save(sourceWord, sentence.English, sentence.Translation, sourceLabel, sentence.MatchedWords.FirstOrDefault(), MnemonicAccountKey);
             RefreshExampleSaveButtons();
             RenderSavedContexts(_word);
             UpdateContextReviewButtons();
