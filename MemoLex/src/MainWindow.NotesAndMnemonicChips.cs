@@ -202,15 +202,15 @@ public partial class MainWindow : Window
                 text.FontFamily = FontFamily;
                 if (hasBreakdown)
                 {
-                    var frequency = new Border
+                    var ruledText = new Border
                     {
                         Margin = new Thickness(0, 7, 0, 0),
                         Padding = new Thickness(0, 6, 0, 0),
                         BorderThickness = new Thickness(0, 1, 0, 0),
                         Child = text,
                     };
-                    frequency.SetResourceReference(Border.BorderBrushProperty, "RuleBrush");
-                    block.Children.Add(frequency);
+                    ruledText.SetResourceReference(Border.BorderBrushProperty, "RuleBrush");
+                    block.Children.Add(ruledText);
                 }
                 else
                 {
