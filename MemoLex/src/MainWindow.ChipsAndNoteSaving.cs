@@ -261,7 +261,7 @@ namespace MemoLex
                 RefreshChips(clickedChip);
             }
 
-            internal void OnBackgroundMouseDown(object sender, MouseButtonEventArgs e)
+            internal void OnWholeWordMouseUp(object sender, MouseButtonEventArgs e)
             {
                 // Clicks whose source is a Button are ignored so a chip or action click is not
                 // undone here. An empty selection needs no refresh.

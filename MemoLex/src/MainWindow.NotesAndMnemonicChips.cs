@@ -474,7 +474,7 @@ public partial class MainWindow : Window
         whole.SetResourceReference(Border.BackgroundProperty, "AccentWashBrush");
         whole.SetResourceReference(Border.BorderBrushProperty, "PillBorderBrush");
         // Clicking the whole-word box brings back the full explanation, as its tooltip says.
-        whole.MouseLeftButtonUp += panel.OnBackgroundMouseDown;
+        whole.MouseLeftButtonUp += panel.OnWholeWordMouseUp;
         row.Children.Add(whole);
         // Runs after every chip, the detail text and the drawer parts exist, so the starting state
         // it sets covers all of them.
