@@ -26,7 +26,7 @@ public partial class MainWindow
             var words = choices.SelectedItems.Count;
             selection.Text = $"已选 {words} 词 · Ctrl / Shift 多选";
             // Confirm is limited to 1000 words, the same cap used for random picks and manual staging.
-            confirm.IsEnabled = !busy && words is > 0 and <= 1000;
+            confirm.IsEnabled = !busy && words is > 0 and <= MaiMemoClient.StudyBatchLimit;
             selectAll.IsEnabled = !busy && choices.Items.Count > 0;
             clear.IsEnabled = !busy && words > 0;
             refresh.IsEnabled = pads.IsEnabled = count.IsEnabled = !busy;
@@ -129,10 +129,10 @@ public partial class MainWindow
             var needReview = plan.Items.Count(item => !item.IsNew && !item.IsFinished);
             var newText = plan.NewWordsNeeded is { } missing ? $"还需加入 {missing} 词" : "新词缺口待同步";
             overview.Text = $"{plan.Day} · 已完成 {plan.Finished}/{plan.Target} · 待新学 {needNew} · 待复习 {needReview} · {newText}"
-                + (plan.Items.Count == 1000 ? " · 词表最多显示前 1000 条" : "");
+                + (plan.Items.Count == MaiMemoClient.StudyBatchLimit ? " · 词表最多显示前 1000 条" : "");
             ShowProgress();
             // The random count defaults to the remaining new-word gap, capped at 1000.
-            if (plan.NewWordsNeeded is { } wanted) count.Text = Math.Min(wanted, 1000).ToString();
+            if (plan.NewWordsNeeded is { } wanted) count.Text = Math.Min(wanted, MaiMemoClient.StudyBatchLimit).ToString();
             var entries = plan.Items.Where(item => !item.IsFinished).ToArray();
             await FetchMeanings(entries.Select(item => item.Spelling));
             dueRows = entries.Select(item => Row(item.Id, item.Spelling, item.Kind)).ToArray();
@@ -211,7 +211,7 @@ public partial class MainWindow
         {
             await RunPendingAction("正在随机选词…", async () =>
             {
-                if (!int.TryParse(count.Text, out var amount) || amount is < 1 or > 1000) throw new ArgumentException("随机数量请输入 1 到 1000");
+                if (!int.TryParse(count.Text, out var amount) || amount is < 1 or > MaiMemoClient.StudyBatchLimit) throw new ArgumentException("随机数量请输入 1 到 1000");
                 var pad = pads.SelectedItem as CloudNotepad;
                 // Random picks come from the selected list, loading it first when a different list is
                 // currently loaded.

@@ -70,7 +70,7 @@ public partial class MainWindow : System.Windows.Window
             {
                 // Every eligible item is recorded, but the selection only grows while it has fewer
                 // than 1000 ids. Ids the user had already picked are kept.
-                eligible[item.Id] = item; if (ids.Count < 1000) ids.Add(item.Id);
+                eligible[item.Id] = item; if (ids.Count < MaiMemoClient.StudyBatchLimit) ids.Add(item.Id);
             }
             ClearSearches(); await RefreshCandidates(ids); input.Clear(); manualRow.Visibility = Visibility.Collapsed; manualButton.Content = "手动输入";
             // Focus is queued at Input priority rather than set directly, so it runs after the
