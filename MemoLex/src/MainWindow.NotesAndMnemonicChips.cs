@@ -378,7 +378,7 @@ public partial class MainWindow : Window
                 };
                 neutral.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
                 neutral.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
-                ((TextBlock)((Border)neutral).Child).SetResourceReference(
+                ((TextBlock)neutral.Child).SetResourceReference(
                     TextBlock.ForegroundProperty, "MutedBrush");
                 row.Children.Add(neutral);
                 continue;
