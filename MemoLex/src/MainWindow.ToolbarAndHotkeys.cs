@@ -646,8 +646,7 @@ public partial class MainWindow : Window
                         // ExternalException.
                         if (Clipboard.ContainsText())
                         {
-                            string text = Clipboard.GetText().Trim();
-                            await ProcessClipboardTextAsync(text);
+                            await ProcessClipboardTextAsync(Clipboard.GetText().Trim());
                         }
                     }
                     catch (ExternalException)
