@@ -67,11 +67,10 @@ public partial class MainWindow
                 if (!refreshed.Complete && _stubbornWords?.Complete == true) _stubbornError = $"本次只收到 {refreshed.Words.Count}/{refreshed.Total} 个单词，仍显示上次的列表。";
                 else
                 {
-                    var words = refreshed;
                     // The cache is written only when an account id was known at the start; without
                     // one the list is kept in memory only.
-                    if (accountId is not null) StubbornWordCache.Save(_tokens.ProfileDirectory, accountId, words);
-                    _stubbornWords = words;
+                    if (accountId is not null) StubbornWordCache.Save(_tokens.ProfileDirectory, accountId, refreshed);
+                    _stubbornWords = refreshed;
                     ApplyStubbornOrder(true);
                 }
             }
