@@ -149,8 +149,7 @@ public partial class MainWindow
                         - 2);
         };
         var hint = InputDialog.Text("", false); hint.FontSize = 11; hint.Margin = new Thickness(0,11,0,0); Grid.SetRow(hint, 4); grid.Children.Add(hint);
-        var entries = new Dictionary<string, WordListRow>(StringComparer.OrdinalIgnoreCase);
-        view.entries = entries; view.meaningColumn = meaningColumn; view.list = list; view.filter = filter; view.count = count; view.refresh = refresh;
+        view.entries = new Dictionary<string, WordListRow>(StringComparer.OrdinalIgnoreCase); view.meaningColumn = meaningColumn; view.list = list; view.filter = filter; view.count = count; view.refresh = refresh;
         view.practiceButton = practiceButton; view.hint = hint; view.sort = sort; view.direction = direction; view.conceal = conceal;
         practiceButton.Click += view.Practice;
         sort.SelectionChanged += view.ChangeSort;
