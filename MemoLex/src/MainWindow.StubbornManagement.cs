@@ -15,16 +15,16 @@ using System.Windows.Documents;
 namespace MemoLex;
 public partial class MainWindow
 {
-    private async Task RefreshStubbornWordsAsync(bool forceFreshCertification = false)
+    private async Task RefreshStubbornWordsAsync(bool forceRefresh = false)
     {
         // A refresh that is already running wins; a second call returns at once instead of
-        // queueing, so the forceFreshCertification flag of that call has no effect.
+        // queueing, so the forceRefresh flag of that call has no effect.
         if (_stubbornLoading) return;
         // Without the cloud there is nothing to load; a failed load is not retried before its
         // hold-off ends, and a fresh list (under 15 minutes old) is kept unless forced.
         if (!_ready || !_allowCloud || !_tokens.HasToken) { UpdateStubbornCard(); return; }
-        if (!forceFreshCertification && _stubbornRetryAt is { } retry && DateTimeOffset.UtcNow < retry) return;
-        if (!forceFreshCertification && _stubbornFetched is { } fetched &&
+        if (!forceRefresh && _stubbornRetryAt is { } retry && DateTimeOffset.UtcNow < retry) return;
+        if (!forceRefresh && _stubbornFetched is { } fetched &&
             DateTimeOffset.UtcNow - fetched < TimeSpan.FromMinutes(15)) return;
         // The new source replaces the field without cancelling the previous one; cancelling it
         // from elsewhere stops this load, and Current() then rejects anything that still arrives.
@@ -67,11 +67,10 @@ public partial class MainWindow
                 if (!refreshed.Complete && _stubbornWords?.Complete == true) _stubbornError = $"本次只收到 {refreshed.Words.Count}/{refreshed.Total} 个单词，仍显示上次的列表。";
                 else
                 {
-                    var words = refreshed;
                     // The cache is written only when an account id was known at the start; without
                     // one the list is kept in memory only.
-                    if (accountId is not null) StubbornWordCache.Save(_tokens.ProfileDirectory, accountId, words);
-                    _stubbornWords = words;
+                    if (accountId is not null) StubbornWordCache.Save(_tokens.ProfileDirectory, accountId, refreshed);
+                    _stubbornWords = refreshed;
                     ApplyStubbornOrder(true);
                 }
             }
@@ -329,10 +328,10 @@ public partial class MainWindow
         public string? loadedPad;
         public CancellationTokenSource? session;
         // Delegates made once per dialog and reused on every later call.
-        public Func<Task>? SyncAction;
+        public Func<Task>? CheckInputAction;
         public Func<Vocabulary, bool>? EligibilityFilter;
-        public Action? ResetAction;
-        public Func<string, string>? WordNormalizer;
+        public Action? FocusChoicesAction;
+        public Func<string, string>? MeaningLookup;
 
         /// <summary>
         /// Closing is deferred to the dispatcher and skipped if the dialog has already been closed

@@ -32,7 +32,7 @@ public partial class MainWindow
         UpdateContextReviewButtons();
         actions.activePad = NotepadCombo.SelectedItem as CloudNotepad;
         // Without cloud access or a selected notepad, the dialog gets no add-to-notepad callback.
-        var padSource = _allowCloud && _tokens.HasToken && actions.activePad is not null
+        var addToNotepad = _allowCloud && _tokens.HasToken && actions.activePad is not null
             ? new Func<IReadOnlyList<string>, Task<string>>(actions.AddWordsToNotepadAsync)
             : null;
         MistakeBookDialog.Build(this,
@@ -43,7 +43,7 @@ public partial class MainWindow
             actions.RemoveMistake,
             actions.ShowSpellingQuiz,
             actions.PickNotepadForMistakesAsync,
-            padSource,
+            addToNotepad,
             actions.activePad?.Title,
             actions.RunMistakeBookSentenceQuizAsync).ShowDialog();
         _mistakeBook.MarkViewed();
@@ -133,10 +133,10 @@ public partial class MainWindow
 
     private async Task<bool> DeleteContextSentenceAsync(ContextSentenceItem item, bool rethrowOnError = false, Window? dialogOwner = null)
     {
-        var account = MnemonicAccountKey;
+        var accountKey = MnemonicAccountKey;
         // A cloud id from another account does not count, so that item is deleted only locally and
         // without asking.
-        var hasCloudCopy = !string.IsNullOrWhiteSpace(item.CloudId) && item.AccountKey == account;
+        var hasCloudCopy = !string.IsNullOrWhiteSpace(item.CloudId) && item.AccountKey == accountKey;
         if (hasCloudCopy)
         {
             if (!InputDialog.Confirm(dialogOwner ?? this, "删除云端例句", "这条例句已同步到墨墨云端。确认后将同时从本机和墨墨云端删除，手机端也会同步移除。", "确认删除", "取消"))

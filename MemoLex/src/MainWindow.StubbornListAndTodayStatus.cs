@@ -24,7 +24,7 @@ public partial class MainWindow
         // Only one instance is kept; a second click brings the open one to the front.
         if (_stubbornDialog != null) { _stubbornDialog.Activate(); return; }
         var accountVersion = _accountVersion;
-        var tokenAccount = _accountCredentialKey;
+        var credentialKey = _accountCredentialKey;
 
         var dialog = InputDialog.Shell(this, "顽固单词", out _);
         _stubbornDialog = dialog;
@@ -149,8 +149,7 @@ public partial class MainWindow
                         - 2);
         };
         var hint = InputDialog.Text("", false); hint.FontSize = 11; hint.Margin = new Thickness(0,11,0,0); Grid.SetRow(hint, 4); grid.Children.Add(hint);
-        var entries = new Dictionary<string, WordListRow>(StringComparer.OrdinalIgnoreCase);
-        view.entries = entries; view.meaningColumn = meaningColumn; view.list = list; view.filter = filter; view.count = count; view.refresh = refresh;
+        view.entries = new Dictionary<string, WordListRow>(StringComparer.OrdinalIgnoreCase); view.meaningColumn = meaningColumn; view.list = list; view.filter = filter; view.count = count; view.refresh = refresh;
         view.practiceButton = practiceButton; view.hint = hint; view.sort = sort; view.direction = direction; view.conceal = conceal;
         practiceButton.Click += view.Practice;
         sort.SelectionChanged += view.ChangeSort;
@@ -197,7 +196,7 @@ public partial class MainWindow
             { RefreshGlobalShortcut(); RefreshDoubleCopy(); RefreshHoverLookup(); }
         }
         if (view.chosen is not null && accountVersion == _accountVersion
-            && tokenAccount == _tokens.CredentialKey)
+            && credentialKey == _tokens.CredentialKey)
         {
             await SearchAsync(view.chosen, true);
             // Read after the lookup, which stops any playing pronunciation when it starts.

@@ -202,15 +202,15 @@ public partial class MainWindow : Window
                 text.FontFamily = FontFamily;
                 if (hasBreakdown)
                 {
-                    var frequency = new Border
+                    var ruledText = new Border
                     {
                         Margin = new Thickness(0, 7, 0, 0),
                         Padding = new Thickness(0, 6, 0, 0),
                         BorderThickness = new Thickness(0, 1, 0, 0),
                         Child = text,
                     };
-                    frequency.SetResourceReference(Border.BorderBrushProperty, "RuleBrush");
-                    block.Children.Add(frequency);
+                    ruledText.SetResourceReference(Border.BorderBrushProperty, "RuleBrush");
+                    block.Children.Add(ruledText);
                 }
                 else
                 {
@@ -378,7 +378,7 @@ public partial class MainWindow : Window
                 };
                 neutral.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
                 neutral.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
-                ((TextBlock)((Border)neutral).Child).SetResourceReference(
+                ((TextBlock)neutral.Child).SetResourceReference(
                     TextBlock.ForegroundProperty, "MutedBrush");
                 row.Children.Add(neutral);
                 continue;
@@ -474,7 +474,7 @@ public partial class MainWindow : Window
         whole.SetResourceReference(Border.BackgroundProperty, "AccentWashBrush");
         whole.SetResourceReference(Border.BorderBrushProperty, "PillBorderBrush");
         // Clicking the whole-word box brings back the full explanation, as its tooltip says.
-        whole.MouseLeftButtonUp += panel.OnBackgroundMouseDown;
+        whole.MouseLeftButtonUp += panel.OnWholeWordMouseUp;
         row.Children.Add(whole);
         // Runs after every chip, the detail text and the drawer parts exist, so the starting state
         // it sets covers all of them.
