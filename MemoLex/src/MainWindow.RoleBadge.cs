@@ -3,8 +3,7 @@ using System.Windows.Controls;
 
 namespace MemoLex;
 
-// The role badge of a word part, used by the notes, the mnemonic editor and the flashcards, which
-// come into the build before the rest of MainWindow.
+// The role badge of a word part, used by the notes, the mnemonic editor and the flashcards.
 public partial class MainWindow : Window
 {
     internal static Border BuildMorphemeRoleBadge(string role, double fontSize = 9.5)
