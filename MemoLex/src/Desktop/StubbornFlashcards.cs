@@ -440,8 +440,6 @@ internal static class StubbornFlashcards
             : contextSentences?.FindLatestForWord(word, accountKey);
 
         // 当前词的拼写微型回合状态，换词时重算。
-        ContextSentenceItem? unusedContextPlaceholder = null;
-        _ = unusedContextPlaceholder;
         // Per-word state for the optional two-choice spelling drill. PrepareMicroDrill resets all
         // of it whenever the word changes or spelling mode is switched on.
         SpellingMicroDrill? activeDrill = null;
