@@ -45,7 +45,7 @@ public sealed class RelatedWords : IDisposable
     private readonly string _directory;
     private readonly RelatedPhrases _phrases;
     private readonly Dictionary<string, (long Offset, int Length)> _index = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(string Word, int Rank)> _spellings = [];
+    private (string Word, int Rank)[] _spellings = [];
     private readonly object _gate = new();
     private FileStream? _data;
 
@@ -92,10 +92,8 @@ public sealed class RelatedWords : IDisposable
                 }
             }
         }
-        lock (_gate)
-        {
-            _spellings.AddRange(spellings);
-        }
+        // Published whole once read, so a lookup sees either no list or all of it.
+        _spellings = spellings.ToArray();
     });
 
     private Record? Read(string word)
@@ -168,12 +166,7 @@ public sealed class RelatedWords : IDisposable
         // other input gets no spelling neighbours.
         if (word.Length is >= 3 and <= 24 && word.All(char.IsAsciiLetter))
         {
-            (string Word, int Rank)[] spellings;
-            lock (_gate)
-            {
-                spellings = _spellings.ToArray();
-            }
-            foreach (var (spelling, spellingRank) in spellings)
+            foreach (var (spelling, spellingRank) in _spellings)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // The length gap is checked here as well so most of the list is skipped before any

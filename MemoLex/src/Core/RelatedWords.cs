@@ -72,7 +72,7 @@ namespace MemoLex.Core
         private ChineseReverseSearch? _chinese;
         private readonly Dictionary<string, (long Offset, int Length)> _index =
             new(StringComparer.OrdinalIgnoreCase);
-        private readonly List<(string Spelling, int Frequency)> _spellings = new();
+        private (string Spelling, int Frequency)[] _spellings = [];
         private readonly object _gate = new();
         private FileStream? _data;
 
@@ -128,8 +128,8 @@ namespace MemoLex.Core
                         if (cells.Length == 2 && int.TryParse(cells[1], out int frequency))
                             spellings.Add((cells[0], frequency));
                     }
-                lock (_gate)
-                    _spellings.AddRange(spellings);
+                // Published whole once read, so a lookup sees either no list or all of it.
+                _spellings = spellings.ToArray();
             });
         }
 
@@ -228,9 +228,7 @@ namespace MemoLex.Core
                     // Words of five letters or more allow three edits and the two looser passes;
                     // shorter words allow two edits only.
                     int maximumDistance = longEnoughForRearrangement ? 3 : 2;
-                    (string Spelling, int Frequency)[] spellings;
-                    lock (_gate) spellings = _spellings.ToArray();
-                    foreach (var candidate in spellings)
+                    foreach (var candidate in _spellings)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         if (deduplicationWords.Contains(candidate.Spelling) ||
