@@ -135,12 +135,29 @@ public class MaiMemoClientTests
         api.RefuseNext = 1;
         Assert.NotNull(await client.ResolveWordAsync("apple"));
         Assert.True(tokens.HasToken);
+        // So is a read answered 200 with success false and an unauthorized code.
+        var refusing = new RefusedInBody(api) { RefuseNext = 1 };
+        Assert.NotNull(await new MaiMemoClient(tokens, refusing, TimeSpan.Zero).ResolveWordAsync("apple"));
 
         api.Token = "another-token-0123456789abcdef";
         var refused = await Assert.ThrowsAsync<MaiMemoException>(() => client.ResolveWordAsync("apple"));
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
         Assert.False(tokens.HasToken);
         Assert.NotNull(tokens.ExpiredAccount);
+    }
+
+    private sealed class RefusedInBody(HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        internal int RefuseNext { get; set; }
+
+        protected override Task<HttpResponseMessage> SendAsync(
+            HttpRequestMessage request, CancellationToken cancellationToken)
+            => RefuseNext-- > 0
+                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+                {
+                    Content = new StringContent("{\"success\":false,\"errors\":\"UNAUTHORIZED\"}")
+                })
+                : base.SendAsync(request, cancellationToken);
     }
 
     [Fact]
